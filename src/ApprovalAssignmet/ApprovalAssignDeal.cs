@@ -252,11 +252,11 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.ApprovalAssignmet
                 }
 
                 string temp = string.Empty;
-                temp = base.DistinctUserMember(dictAssign, this.m_nextHandlerWapper.RejectActivityModel.ActHandlerList);
-                // With the Random reject policy, the users selected in the reject form are shown
+                temp = base.DistinctUserMember(dictAssign, this.m_nextHandlerWapper.RejectActivityModel?.ActHandlerList);
+                // With the BackTo reject policy, the users selected in the reject form are shown
                 // in addition to the node's default handlers. A leading or trailing comma is
                 // possible when one of the two parts is empty.
-                if (this.m_nextHandlerWapper.RejectActivityModel != null && this.m_nextHandlerWapper.RejectActivityModel.RejectPolicy == RejectPolicy.Random)
+                if (this.m_nextHandlerWapper.RejectActivityModel != null && this.m_nextHandlerWapper.RejectActivityModel.RejectPolicy == RejectPolicy.BackTo)
                 {
                     temp = temp + "," + base.DistinctUserMember(dictAssign, this.m_nextHandlerWapper.RejectActivityModel.SelectUserList);
                 }
@@ -1582,7 +1582,7 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.ApprovalAssignmet
             Dictionary<string, string> dictAssign = new Dictionary<string, string>();
             string temp = "";
 
-            if (this.m_nextHandlerWapper.RejectActivityModel.RejectPolicy == RejectPolicy.Default)
+            if (this.m_nextHandlerWapper.RejectActivityModel.RejectPolicy == RejectPolicy.RejectTo)
             {
                 temp = this.DistinctUserMember(dictAssign, this.m_nextHandlerWapper.RejectActivityModel.ActHandlerList);
             }

@@ -5,16 +5,13 @@ using System.Linq;
 using System.Text;
 using Kingdee.BOS.Core;
 using Kingdee.BOS.Core.Bill;
-using Kingdee.BOS.Core.Bill.PlugIn;
 using Kingdee.BOS.Core.CommonFilter;
 using Kingdee.BOS.Core.DynamicForm;
 using Kingdee.BOS.Core.DynamicForm.PlugIn;
 using Kingdee.BOS.Core.DynamicForm.PlugIn.Args;
 using Kingdee.BOS.Core.DynamicForm.PlugIn.ControlModel;
-using Kingdee.BOS.Core.List;
 using Kingdee.BOS.Core.Metadata;
 using Kingdee.BOS.Core.Metadata.BarElement;
-using Kingdee.BOS.Core.Metadata.EntityElement;
 using Kingdee.BOS.Core.Metadata.FormElement;
 using Kingdee.BOS.ServiceHelper;
 using Kingdee.BOS.Util;
@@ -349,7 +346,7 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.ApprovalAssignmet
             else if ((StringUtils.EqualsIgnoreCase(e.FieldKey, "FOpinionId")))
             {
                 AssignResultApprovalType approvalType = GetAssignResultType(null);
-                if (approvalType != AssignResultApprovalType.None)
+                if (approvalType != AssignResultApprovalType.Agree)
                 {
                     var param = (ListRegularFilterParameter)e.ListFilterParameter;
                     // The opinion list is limited to the approval type of the current result. No
@@ -555,7 +552,7 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.ApprovalAssignmet
                     if (customParameter != null)
                     {
                         IDynamicFormView parentView = this.View.GetView(customParameter.ToString());
-                        if (parentView != null && parentView.BillBusinessInfo.GetForm().Id.Equals("WF_ApprovalProcess", StringComparison.OrdinalIgnoreCase))
+                        if (parentView != null && parentView.BillBusinessInfo.GetForm().Id.Equals("WF_ApprovalProcessH5", StringComparison.OrdinalIgnoreCase))
                         {
                             parentView.Session["SubmitSuccess"] = true;
                         }
@@ -613,7 +610,7 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.ApprovalAssignmet
                     }
                 }
             }
-            else if (ObjectUtils.IsNullOrEmptyOrWhiteSpace(m_elementControl) || m_elementControl.AssignDealRadioGroup == AfterAssignDealFormStatus.ReturnInbox)
+            else if (ObjectUtils.IsNullOrEmptyOrWhiteSpace(m_elementControl) || m_elementControl.AssignDealRadioGroup == AfterAssignDealFormStatus.Close)
             {
                 string success = ResManager.LoadKDString("待办任务处理成功！", "002406030017962", SubSystemType.SYS);
                 this.View.ShowMessage(success);
@@ -638,7 +635,7 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.ApprovalAssignmet
                 else if (this.View.ParentFormView != null && StringUtils.EqualsIgnoreCase(ObjectUtils.GetString(this.View.ParentFormView.UserParameterKey), "BOS_Html5SmartAgencyTaskCard"))
                 {
                     //后退到待办任务列表
-                    this.View.ReturnToParentWindow(AfterAssignDealFormStatus.ReturnInbox);
+                    this.View.ReturnToParentWindow(AfterAssignDealFormStatus.Close);
                     this.View.Close();
                 }
             }
@@ -738,11 +735,11 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.ApprovalAssignmet
             if (!_dicSetNextActHandler.TryGetValue(approvalResult.ToString(), out setNextActHandler))
             {
                 // When the user never picked handlers by hand for this result, the computed
-                // handlers are kept only if all of these hold: the item's result type is More, at
+                // handlers are kept only if all of these hold: the item's result type is Reject, at
                 // least one activity has a user, and the policy has no rules. Otherwise
                 // nextHandler becomes null. The option variable was already set above, so that
                 // value is not affected.
-                if (!(_approvalItem != null && _approvalItem.ActionResultType == AssignResultApprovalType.More && !ListUtils.IsEmpty(nextHandler) && nextHandler.Any(r => r.Value.Any()) && ListUtils.IsEmpty(_policy.Rule)))
+                if (!(_approvalItem != null && _approvalItem.ActionResultType == AssignResultApprovalType.Reject && !ListUtils.IsEmpty(nextHandler) && nextHandler.Any(r => r.Value.Any()) && ListUtils.IsEmpty(_policy.Rule)))
                 {
                     nextHandler = null;
                 }
@@ -762,7 +759,7 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.ApprovalAssignmet
             context.ActivityInstance = _activityInstance;
 
             // 审批通过时，传入下一步处理人；如果包含【下一审批人返回发送阅知】传入任意目标。
-            if (approvalResult == ApprovalAssignResult.Approve)
+            if (approvalResult == ApprovalAssignResult.Consent)
             {
                 context.NextActHandler = nextHandler;
                 // When policy rules exist, the reject activity model sets the target on approve.
@@ -940,7 +937,7 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.ApprovalAssignmet
         protected override void InitApprovalInfo()
         {
             base.InitApprovalInfo();
-            if (_approvalItem.Status == ApprovalItemStatus.Done)
+            if (_approvalItem.Status == ApprovalItemStatus.Finished)
                 if (!ObjectUtils.IsNullOrEmptyOrWhiteSpace(_approvalItem.Disposition))
                     this.View.GetControl("FDisposition").SetValue(_approvalItem.Disposition);
         }
@@ -981,7 +978,7 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.ApprovalAssignmet
 
             switch (result)
             {
-                case (ApprovalAssignResult.Approve):
+                case (ApprovalAssignResult.Consent):
                     if (!m_nextHandlerWapper.CanSpecifyNext(out safeInfo))
                     {
                         this.View.ShowErrMessage(safeInfo);
@@ -1015,7 +1012,7 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.ApprovalAssignmet
                     // The indexer throws KeyNotFoundException unless InitOriginalUserIds already
                     // ran for this result. InitNextHandler runs that method when handlers were not
                     // set by hand.
-                    serIds = SerializatonUtil.SerializeToBase64(dictOriginalUserIds[ApprovalAssignResult.Approve]);//需要序列化ID
+                    serIds = SerializatonUtil.SerializeToBase64(dictOriginalUserIds[ApprovalAssignResult.Consent]);//需要序列化ID
                     dictIdValue = string.Join(",", m_nextHandlerWapper.NextCountersignActivityIds);
                     parameter.CustomParams.Add("CountersignActivityIds", dictIdValue);
                     break;
@@ -1134,7 +1131,7 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.ApprovalAssignmet
 
             ApprovalAssignResult result = (ApprovalAssignResult)Enum.Parse(typeof(ApprovalAssignResult), this.View.Model.GetValue(KEY_AssignResultGroup).ToString());
 
-            if (result == ApprovalAssignResult.Approve)
+            if (result == ApprovalAssignResult.Consent)
             {
                 this.EnableNextActHandler(canSpecifyNext);
                 if (!m_nextHandlerWapper.CanSpecifyNextHandle)
@@ -1203,9 +1200,9 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.ApprovalAssignmet
 
                 // 根据驳回策略取值
                 // 按当前节点指定的原始驳回人：取节点配置的驳回人，作为下一步处理人
-                disValue = DistinctUserMember(dictIds, m_nextHandlerWapper.RejectActivityModel.ActHandlerList);
+                disValue = DistinctUserMember(dictIds, m_nextHandlerWapper.RejectActivityModel?.ActHandlerList);
                 // 由历史活动实例的处理人自行选择：取指定的驳回人来显示
-                if (m_nextHandlerWapper.RejectActivityModel != null && m_nextHandlerWapper.RejectActivityModel.RejectPolicy == RejectPolicy.Self)
+                if (m_nextHandlerWapper.RejectActivityModel != null && m_nextHandlerWapper.RejectActivityModel.RejectPolicy == RejectPolicy.BackTo)
                 {
                     // With the Self policy, the users chosen from history are appended after the
                     // configured handlers. Both calls share dictIds, so a user listed twice
@@ -1319,7 +1316,7 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.ApprovalAssignmet
             string disValue = "";
 
             // 根据驳回策略取值
-            if (m_nextHandlerWapper.RejectActivityModel.RejectPolicy == RejectPolicy.Origin)
+            if (m_nextHandlerWapper.RejectActivityModel.RejectPolicy == RejectPolicy.RejectTo)
             {
                 // 按当前节点指定的原始驳回人：取节点配置的驳回人，作为下一步处理人
                 disValue = DistinctUserMember(dictIds, m_nextHandlerWapper.RejectActivityModel.ActHandlerList);
@@ -1347,7 +1344,7 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.ApprovalAssignmet
             // 结果审批的非法情况
             switch (result)
             {
-                case ApprovalAssignResult.Approve:
+                case ApprovalAssignResult.Consent:
                     if (m_nextHandlerWapper.JumpActivityModel != null)
                     {
                         nextPerson.Add(m_nextHandlerWapper.JumpActivityModel);
@@ -1378,7 +1375,7 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.ApprovalAssignmet
             Dictionary<int, IList<UserMember>> nextHandler = new Dictionary<int, IList<UserMember>>();
             switch (result)
             {
-                case (ApprovalAssignResult.Approve):
+                case (ApprovalAssignResult.Consent):
                     nextHandler = m_nextHandlerWapper.GetConsentNextHandler(getEmptyList);
                     break;
                 case (ApprovalAssignResult.Reject):
@@ -1466,7 +1463,7 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.ApprovalAssignmet
             {
                 dicData = new Dictionary<int, List<string>>();
 
-                if (result == ApprovalAssignResult.Approve)
+                if (result == ApprovalAssignResult.Consent)
                 {
                     foreach (NextPersonModel next in m_nextHandlerWapper.SpecifyNextList.ModelList)
                     {
@@ -1529,7 +1526,7 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.ApprovalAssignmet
             ApprovalAssignResult result = (ApprovalAssignResult)Enum.Parse(typeof(ApprovalAssignResult), assignResult.ToString());
             // Only approve is checked against the next-handler rules. Returning false skips the
             // check for reject and the other results.
-            if (result != ApprovalAssignResult.Approve)
+            if (result != ApprovalAssignResult.Consent)
             {
                 // 避免意见为驳回时，当前节点设置了下一步处理人校验不能指定到下一步的bug
                 return false;

@@ -10,15 +10,12 @@ using Kingdee.BOS.Core.Interaction;
 using Kingdee.BOS.Core.Metadata;
 using Kingdee.BOS.Core.Metadata.BarElement;
 using Kingdee.BOS.Core.Metadata.ControlElement;
-using Kingdee.BOS.Core.Metadata.EntityAppearance;
-using Kingdee.BOS.Core.Metadata.EntityElement;
 using Kingdee.BOS.Core.Metadata.FieldElement;
 using Kingdee.BOS.Core.Metadata.FormElement;
 using Kingdee.BOS.JSON;
 using Kingdee.BOS.Mobile.ServiceHelper;
 using Kingdee.BOS.Orm;
 using Kingdee.BOS.Orm.DataEntity;
-using Kingdee.BOS.Orm.Metadata.ConfigEntityElement;
 using Kingdee.BOS.Orm.Metadata.DataEntity;
 using Kingdee.BOS.Resource;
 using Kingdee.BOS.ServiceHelper;
@@ -257,7 +254,7 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.ApprovalAssignmet
             var resultType = GetAssignResultType();
             // With no specific result chosen (Default), opinions of every approval type are
             // offered. Otherwise only those matching the chosen result's type are offered.
-            if (resultType != AssignResultApprovalType.Default)
+            if (resultType != AssignResultApprovalType.Agree)
             {
                 sb.AppendFormat(" and FApprovalType = '{0}' ", (int)resultType);
             }
@@ -543,7 +540,7 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.ApprovalAssignmet
                 approvalItem.Actions.FirstOrDefault(i => i.Id == approvalItem.ActionResult) : null;
             // A result key that is not in the item's actions falls back to Default, which skips
             // the reject routing below.
-            var actionResultType = actionResult != null ? actionResult.ApprovalType : AssignResultApprovalType.Default;
+            var actionResultType = actionResult != null ? actionResult.ApprovalType : AssignResultApprovalType.Agree;
 
             approvalItem.ActionResultType = actionResultType;
             approvalItem.AssignResult = actionResult;
@@ -566,7 +563,7 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.ApprovalAssignmet
                 hasRules = false;
             }
             //如果是驳回，系统是否存在驳回重新参与固定规则，且当前流程实例不是驳回重参与流程实例历史实例
-            if (!hasRules && actionResultType == AssignResultApprovalType.RejectType)
+            if (!hasRules && actionResultType == AssignResultApprovalType.Reject)
             {
                 var rejectToParticipantsByRule = SystemParameterServiceHelper.Load(this.Context, 0, 0, "WF_SystemParameter", 0, true);
                 var rejectToParticipants = ObjectUtils.Object2Bool(rejectToParticipantsByRule["FRejectToParticipants"], false);
@@ -629,11 +626,11 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.ApprovalAssignmet
                 
             }
             IOperationResult res;
-                // Only mobile processes route by target here. Other types go straight to the
+                // Only approval-flow processes route by target here. Other types go straight to the
                 // normal submit service.
-                if (processType == Kingdee.BOS.Workflow.Models.EnumStatus.ProcessType.Mobile)
+                if (processType == Kingdee.BOS.Workflow.Models.EnumStatus.ProcessType.ApprovalFlow)
             {
-                // For mobile processes the result key must be an ApprovalAssignResult name. Any
+                // For approval-flow processes the result key must be an ApprovalAssignResult name. Any
                 // other key throws.
                 ApprovalAssignResult result1 = (ApprovalAssignResult)Enum.Parse(typeof(ApprovalAssignResult), approvalItem.ActionResult);
                 if (result1 == ApprovalAssignResult.Reject)
@@ -658,7 +655,7 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.ApprovalAssignmet
                     }
 
                 }
-                else if (result1 == ApprovalAssignResult.Agree)
+                else if (result1 == ApprovalAssignResult.Consent)
                 {
                     //存在审批策略且有驳回节点时，指向驳回节点
                     if (hasRules && m_nextHandlerWapper != null && m_nextHandlerWapper.RejectActivityModel != null)

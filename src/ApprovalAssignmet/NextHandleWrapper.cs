@@ -114,7 +114,7 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.ApprovalAssignmet
                 }
                 else if (ActivityDefine is ManualOperationActivity)
                 {
-                    return ((ManualOperationActivity)ActivityDefine).CanReject;
+                    return ((ManualOperationActivity)ActivityDefine).CanSpecifyNext;
                 }
                 return false;
             }
@@ -692,7 +692,7 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.ApprovalAssignmet
                 // When rejecting to the creator, the recorded handlers of that step are the
                 // fallback if nobody was selected. Under any other policy, an empty selection
                 // returns an empty dictionary.
-                if (this.RejectActivityModel.RejectPolicy == RejectPolicy.RejectToCreator)
+                if (this.RejectActivityModel.RejectPolicy == RejectPolicy.RejectTo)
                 {
                     if (ListUtils.IsEmpty(this.RejectActivityModel.SelectUserList))
                     {
@@ -722,7 +722,7 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.ApprovalAssignmet
             {
                 // Unlike GetRejectNextHandler, recorded handlers win over the selection here
                 // whenever the policy is RejectToCreator and they are not empty.
-                if (this.RejectActivityModel.RejectPolicy == RejectPolicy.RejectToCreator
+                if (this.RejectActivityModel.RejectPolicy == RejectPolicy.RejectTo
                     && !ListUtils.IsEmpty(this.RejectActivityModel.ActHandlerList))
                 {
                     dctNextHandler.Add(this.RejectActivityModel.ActivityId, this.RejectActivityModel.ActHandlerList);
@@ -749,16 +749,15 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.ApprovalAssignmet
             List<NextPersonModel> lstPerson = new List<NextPersonModel>();
             // Approval resolves handlers for the computed next steps. Rejection resolves them for
             // the reject targets. Any other result leaves both collections empty and does nothing.
-            if (approvalResult == ApprovalAssignResult.Approved)
+            if (approvalResult == ApprovalAssignResult.Consent)
             {
                 dctActivity = _dictNextActivitys;
                 lstPerson = this.SpecifyNextList.ModelList;
             }
-            else if (approvalResult == ApprovalAssignResult.Rejected)
+            else if (approvalResult == ApprovalAssignResult.Reject)
             {
                 dctActivity = _dictRejectactivitys;
                 lstPerson = this.RejectPersonModelList.ModelList;
-                int activityId = this.RejectActivityModel.ActivityId;
             }
 
             //将环节转为字典
@@ -778,7 +777,7 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.ApprovalAssignmet
 
             // Jump steps are resolved only on approval, and only after the regular next steps.
             // GetJumpPreNextHandler copies participants from those steps when the ids match.
-            if (approvalResult == ApprovalAssignResult.Approved)
+            if (approvalResult == ApprovalAssignResult.Consent)
             {
                 ////选择后继节点时，考虑跳跃后继节点的情况； 选择驳回节点时，不考虑跳跃节点的情况 
                 foreach (NextPersonModel item in this.JumpActivityModelList.ModelList)
@@ -809,8 +808,8 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.ApprovalAssignmet
             // The same reject flag is written to both the caller's variables and the customer
             // variables, so whichever one the engine reads gives the same answer. The caller's
             // dictionary is changed in place.
-            customerVariables["KeyIsActionResultReject"] = approvalResult == ApprovalAssignResult.Rejected ? true : false;
-            variables["KeyIsActionResultReject"] = approvalResult == ApprovalAssignResult.Rejected ? true : false;
+            customerVariables["KeyIsActionResultReject"] = approvalResult == ApprovalAssignResult.Reject ? true : false;
+            variables["KeyIsActionResultReject"] = approvalResult == ApprovalAssignResult.Reject ? true : false;
             GetPreNextHandlerArgs args = new GetPreNextHandlerArgs
             {
                 ActInstId = ActivityInstanceID,
@@ -844,7 +843,7 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.ApprovalAssignmet
             //在拿到处理人是同意下一步处理人，否则不同意下一步处理人
             //1.如果系统参数未设置（默认在界面显示出来）
             //2.如果系统参数设置为能，则显示
-            if (approvalResult == ApprovalAssignResult.Rejected)
+            if (approvalResult == ApprovalAssignResult.Reject)
             {
                 // The system parameter is read again for every model. A missing or unreadable
                 // FRejectToParticipants value counts as false, which means reject to creator.
@@ -852,17 +851,17 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.ApprovalAssignmet
                 bool isRejectParticipant = ObjectUtils.Object2Bool(obj["FRejectToParticipants"], false);
                 if (isRejectParticipant)
                 {
-                    item.RejectPolicy = RejectPolicy.RejectToParticipant;
+                    item.RejectPolicy = RejectPolicy.BackTo;
                 }
                 else
                 {
-                    item.RejectPolicy = RejectPolicy.RejectToCreator;
+                    item.RejectPolicy = RejectPolicy.RejectTo;
                 }
             }
 
             // On a reject back to the start step, the users preset in InitRejectActList (the
             // creator) are kept and not overwritten with the engine result.
-            if (approvalResult != ApprovalAssignResult.Rejected || !(activity is StartActivity))
+            if (approvalResult != ApprovalAssignResult.Reject || !(activity is StartActivity))
             {
                 item.UserList = userList;
                 item.SelectUserList = userList;
@@ -886,8 +885,8 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.ApprovalAssignmet
             if (!dctNextPersionModel.ContainsKey(item.ActivityId))
             {
                 IDictionary<string, object> customerVariables = new Dictionary<string, object>();
-                customerVariables.Add("KeyIsActionResultReject", approvalResult == ApprovalAssignResult.Rejected ? true : false);
-                variables["KeyIsActionResultReject"] = approvalResult == ApprovalAssignResult.Rejected ? true : false;
+                customerVariables.Add("KeyIsActionResultReject", approvalResult == ApprovalAssignResult.Reject ? true : false);
+                variables["KeyIsActionResultReject"] = approvalResult == ApprovalAssignResult.Reject ? true : false;
                 GetPreNextHandlerArgs args = new GetPreNextHandlerArgs
                 {
                     ActInstId = ActivityInstanceID,
@@ -927,22 +926,22 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.ApprovalAssignmet
             //在拿到处理人是同意下一步处理人，否则不同意下一步处理人
             //1.如果系统参数未设置（默认在界面显示出来）
             //2.如果系统参数设置为能，则显示
-            if (approvalResult == ApprovalAssignResult.Rejected)
+            if (approvalResult == ApprovalAssignResult.Reject)
             {
                 DynamicObject obj = SystemParameterServiceHelper.Load(Ctx, 0, 0, "WF_SystemParameter", 0, true);
                 bool isRejectParticipant = ObjectUtils.Object2Bool(obj["FRejectToParticipants"], false);
                 if (isRejectParticipant)
                 {
-                    item.RejectPolicy = RejectPolicy.RejectToParticipant;
+                    item.RejectPolicy = RejectPolicy.BackTo;
                 }
                 else
                 {
-                    item.RejectPolicy = RejectPolicy.RejectToCreator;
+                    item.RejectPolicy = RejectPolicy.RejectTo;
                 }
             }
 
             // The same rule applies here: a reject back to the start step keeps its preset users.
-            if (approvalResult != ApprovalAssignResult.Rejected || !(activity is StartActivity))
+            if (approvalResult != ApprovalAssignResult.Reject || !(activity is StartActivity))
             {
                 item.UserList = userList;
                 item.SelectUserList = userList;

@@ -21,7 +21,6 @@ using Kingdee.BOS.Workflow.Models.EnumStatus;
 using Kingdee.BOS.Workflow.PlugIns;
 using Newtonsoft.Json;
 using Kingdee.BOS.Orm.DataEntity;
-using Kingdee.BOS.Collections.Generic;
 
 namespace Kingdee.BOS.ApprovalFlow.PlugIns.ApprovalDesign
 {
@@ -65,7 +64,7 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.ApprovalDesign
                     Name = LocaleValue.Parse("/2052/审批同意/1033/Consent/3076/審批同意"),
                     bSave = 0,
                     AllowCancel=true,
-                    ApprovalType=EnumStatus.AssignResultApprovalType.Non,
+                    ApprovalType=EnumStatus.AssignResultApprovalType.WorkflowForward,
                 },
                 new AssignResult(){
                     Id = EnumStatus.ApprovalAssignResult.Reject.ToString(),
@@ -939,11 +938,8 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.ApprovalDesign
         private void SetActions()
         {
             int rowCount = this.View.Model.GetEntryRowCount("FActions");
-            for (int i = 0; i < rowCount; i++)
+            for (int i = rowCount - 1; i >= 0; i--)
             {
-                // The loop deletes by increasing index while the grid shrinks, so rows can be
-                // missed; for example, with 4 rows, indexes 0 and 1 are deleted and indexes 2 and
-                // 3 no longer exist.
                 this.View.Model.DeleteEntryRow("FActions", i);
             }
 
@@ -1043,7 +1039,7 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.ApprovalDesign
                 }
                 else
                 {
-                    assignResult.ApprovalType = EnumStatus.AssignResultApprovalType.Non;
+                    assignResult.ApprovalType = EnumStatus.AssignResultApprovalType.WorkflowForward;
                 }
             }
         }

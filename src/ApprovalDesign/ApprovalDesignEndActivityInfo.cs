@@ -32,8 +32,7 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.ApprovalDesign
         protected override void GetValue()
         {
             base.GetValue();
-            // Only the description is read back; the display name edited on this page is not
-            // copied to the activity.
+            m_approvalAct.DisplayName = GetLocaleValue(KEY_FNAME);
             m_approvalAct.Description = GetLocaleValue(KEY_FDES);
         }
 

@@ -46,10 +46,10 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.ApprovalDesign
         /// </summary>
         AssignResult _consetAction = new AssignResult
         {
-            Id = EnumStatus.ApprovalAssignResult.AppResultAgree.ToString(),
+            Id = EnumStatus.ApprovalAssignResult.Consent.ToString(),
             Name = LocaleValue.Parse("/2052/审批同意/1033/Consent/3076/審批同意"),
             OperationKey = "",
-            ApprovalType = EnumStatus.AssignResultApprovalType.AppResultPass
+            ApprovalType = EnumStatus.AssignResultApprovalType.WorkflowForward
         };
 
         /// <summary>
@@ -57,9 +57,9 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.ApprovalDesign
         /// </summary>
         AssignResult _terminateAction = new AssignResult
         {
-            Id = EnumStatus.ApprovalAssignResult.AppResultStopSp.ToString(),
+            Id = EnumStatus.ApprovalAssignResult.Terminate.ToString(),
             Name = LocaleValue.Parse("/2052/终止流程/1033/Terminate Flow/3076/終止流程"),
-            ApprovalType = EnumStatus.AssignResultApprovalType.AppResultEnd
+            ApprovalType = EnumStatus.AssignResultApprovalType.Termination
         };
 
         /// <summary>
@@ -67,10 +67,10 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.ApprovalDesign
         /// </summary>
         AssignResult _rejectAction = new AssignResult
         {
-            Id = EnumStatus.ApprovalAssignResult.AppResultRej.ToString(),
+            Id = EnumStatus.ApprovalAssignResult.Reject.ToString(),
             Name = LocaleValue.Parse("/2052/驳回重审/1033/Reject/3076/駁回重審"),
             bSave = 0,
-            ApprovalType = EnumStatus.AssignResultApprovalType.AppResultRej
+            ApprovalType = EnumStatus.AssignResultApprovalType.Reject
         };
 
         public override void OnInitialize(InitializeEventArgs e)
@@ -195,7 +195,7 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.ApprovalDesign
                 // The operation number is read back from the agree outcome's OperationKey, the
                 // same place GetActions writes it, so load and save round-trip through that
                 // outcome.
-                AssignResult operationAction = actions.FirstOrDefault(item => StringUtils.EqualsIgnoreCase(item.Id, EnumStatus.ApprovalAssignResult.AppResultAgree.ToString()));
+                AssignResult operationAction = actions.FirstOrDefault(item => StringUtils.EqualsIgnoreCase(item.Id, EnumStatus.ApprovalAssignResult.Consent.ToString()));
 
                 if (operationAction != null)
                 {

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
 using Kingdee.BOS.ApprovalFlow.Elements;
-using Kingdee.BOS.Core.DynamicForm.Operation;
 using Kingdee.BOS.Core.DynamicForm.PlugIn.Args;
 using Kingdee.BOS.Core.DynamicForm.PlugIn.ControlModel;
 using Kingdee.BOS.Core.Metadata;
@@ -14,7 +13,6 @@ using Kingdee.BOS.Util;
 using Kingdee.BOS.Workflow;
 using Kingdee.BOS.Workflow.ActionEvents;
 using Kingdee.BOS.Workflow.Elements;
-using Kingdee.BOS.ApprovalFlow.PlugIns.Common;
 using Kingdee.BOS.Workflow.Models.EnumStatus;
 using Kingdee.BOS.Workflow.Extends;
 

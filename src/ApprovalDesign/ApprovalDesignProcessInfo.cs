@@ -38,6 +38,7 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.ApprovalDesign
             Process proc = _wfElement.Process;
             //"流程配置"[自动执行]
             this.View.Model.SetValue("FAutoExecute", proc.AutoExecute);
+            this.View.Model.SetValue("FAutoExecuteSponsor", proc.AutoExecuteSponsor);
         }
 
         /// <summary>
@@ -51,7 +52,7 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.ApprovalDesign
             //"流程配置"[自动执行]
             proc.AutoExecute = Convert.ToBoolean(this.View.Model.GetValue("FAutoExecute"));
             // Both flags are read back with Convert.ToBoolean, so a null field value becomes
-            // false; AutoExecuteSponsor is written here but not loaded in SetValue.
+            // false.
             proc.AutoExecuteSponsor = Convert.ToBoolean(this.View.Model.GetValue("FAutoExecuteSponsor"));
         }
     }

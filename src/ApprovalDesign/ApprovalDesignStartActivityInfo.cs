@@ -78,15 +78,15 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.ApprovalDesign
                     Id = ((ApprovalAssignResult)ApprovalAssignResult.HANDLE).ToString(),
                     Name = LocaleValue.Parse("/2052/重新提交/1033/Re-submit/3076/重新提交", null),
                     bSave = (int)AssignResultSave.Allow,
-                    ApprovalType = AssignResultApprovalType.Normal,
+                    ApprovalType = AssignResultApprovalType.WorkflowForward,
                     AllowCancel = true
                 },
                 new AssignResult
                 {
-                    Id = ((ApprovalAssignResult)ApprovalAssignResult.TERMINATION).ToString(),
+                    Id = ((ApprovalAssignResult)ApprovalAssignResult.Terminate).ToString(),
                     Name = LocaleValue.Parse("/2052/终止流程/1033/Terminate Flow/3076/終止流程", null),
                     bSave = (int)AssignResultSave.Allow,
-                    ApprovalType = AssignResultApprovalType.For_Termination
+                    ApprovalType = AssignResultApprovalType.Termination
                 }
             };
         #region InitailizeCore
@@ -189,7 +189,7 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.ApprovalDesign
         {
             #region 表格编辑控件：操作、
             base.BeforeUpdateValue(e);
-            if (StringUtils.EqualsIgnoreCase(e.Key, KEY_FOperationName))
+            if (StringUtils.EqualsIgnoreCase(e.Key, KEY_FOperationName) || StringUtils.EqualsIgnoreCase(e.Key, KEY_FCancelOperationName))
             {
                 CheckOperation(e);
 
@@ -242,7 +242,7 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.ApprovalDesign
             FlowTimeoutStrategy strategy = (FlowTimeoutStrategy)Convert.ToInt32(View.Model.GetValue("FRadioGroup"));
             switch (strategy)
             {
-                case FlowTimeoutStrategy.Auto:
+                case FlowTimeoutStrategy.AutoApproval:
                     // With the automatic strategy the specified handler is cleared, and with the
                     // specified strategy the automatic item is cleared, so only one timeout target
                     // is kept. These writes happen during validation, before the values are read
@@ -256,7 +256,7 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.ApprovalDesign
                         return false;
                     }
                     break;
-                case FlowTimeoutStrategy.Specified:
+                case FlowTimeoutStrategy.SpecifyNext:
                     View.Model.SetValue("FAutoApproval", "");
                     View.UpdateView("FAutoApproval");
                     if (View.Model.GetValue("FTimeoutDealWith") == null)
@@ -414,6 +414,7 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.ApprovalDesign
         {
             int rowIndex = e.Row;
             object objValue = e.Value;
+            string keyField = StringUtils.EqualsIgnoreCase(e.Key, KEY_FOperationName) ? KEY_FOperationKey : KEY_FCancelOperationKey;
             if (objValue != null && objValue.ToString().Length > 0)
             {
                 // Typed text is matched against operation display names in the current locale,
@@ -422,17 +423,17 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.ApprovalDesign
                 if (_operations != null && _operations.Count > 0 && _operations.Exists(o => o.OperationName.ToString((CultureInfo)null).Equals(objValue.ToString().Trim(), StringComparison.OrdinalIgnoreCase)))
                 {
                     FormOperation formOperation = _operations.Find(o => o.OperationName.ToString((CultureInfo)null).Equals(objValue.ToString().Trim(), StringComparison.OrdinalIgnoreCase));
-                    Model.SetItemValueByID(KEY_FOperationKey, formOperation.Operation, rowIndex);
+                    Model.SetItemValueByID(keyField, formOperation.Operation, rowIndex);
                 }
                 else
                 {
                     e.Value = "";
-                    Model.SetItemValueByID(KEY_FOperationKey, "", rowIndex);
+                    Model.SetItemValueByID(keyField, "", rowIndex);
                 }
             }
             else
             {
-                Model.SetItemValueByID(KEY_FOperationKey, "", rowIndex);
+                Model.SetItemValueByID(keyField, "", rowIndex);
             }
             View.UpdateView("FActions", rowIndex);
         }
@@ -481,6 +482,7 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.ApprovalDesign
             SetConstArgument("FSendSMSMinute", action.SendSMSMinute);
             SetConstArgument("FSendXunTongMinute", action.SendXunTongMinute);
             SetConstArgument("FTimeoutMinute", action.TimeoutMinute);
+            SetConstArgument("FRadioGroup", action.TimeoutStrategy);
 
             SetConstArgument("FAutoApproval", action.AutoApproval);
             SetConstArgument("FTimeOutDealWith", action.TimeOutDealWith);
@@ -536,6 +538,7 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.ApprovalDesign
             action.TimeoutStrategy = GetConstArgument<InArgument<FlowTimeoutStrategy>>("FRadioGroup");
             action.AutoApproval = GetConstArgument<InArgument<string>>("FAutoApproval");
             action.TimeOutDealWith = GetConstArgument<InArgument<long>>("FTimeOutDealWith");
+            action.JumpNoReceiver = GetConstArgument<InArgument<bool>>("FJumpNoReceiver");
 
             action.IsRepeatSend = GetConstArgument<InArgument<bool>>("FCheckRepeatSend");
             action.RepeatNoticeMinute = GetConstArgument<InArgument<int>>("FRepeatNoticeMinute");
@@ -573,6 +576,7 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.ApprovalDesign
                     View.Model.SetValue("FName", result.Name, row);
                     View.Model.SetValue("FApprovalType", (int)result.ApprovalType, row);
                     View.Model.SetValue("FAllowCancel", result.AllowCancel, row);
+                    View.Model.SetValue("FChkSave", result.bSave == (int)AssignResultSave.Allow, row);
                 }
                 else
                 {
@@ -585,7 +589,7 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.ApprovalDesign
                     }
                     else
                     {
-                        SetApprovalType(result);
+                        SetApprovalType(action);
                         View.Model.SetValue("FSelect", true, row);
                         View.Model.SetValue("FName", action.Name, row);
                         View.Model.SetValue("FChkSave", action.bSave == (int)AssignResultSave.Allow, row);
@@ -626,19 +630,18 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.ApprovalDesign
         {
             if (assignResult != null)
             {
-                // Ids that are neither submit nor termination, including the re-submit outcome,
-                // get the normal type.
-                if (ApprovalAssignResult.SUBMIT.ToString().Equals(assignResult.Id))
+                // Ids that are neither re-submit nor termination get the normal type.
+                if (ApprovalAssignResult.HANDLE.ToString().Equals(assignResult.Id))
                 {
-                    assignResult.ApprovalType = AssignResultApprovalType.For_Subbmiter;
+                    assignResult.ApprovalType = AssignResultApprovalType.WorkflowForward;
                 }
-                else if (ApprovalAssignResult.TERMINATION.ToString().Equals(assignResult.Id))
+                else if (ApprovalAssignResult.Terminate.ToString().Equals(assignResult.Id))
                 {
-                    assignResult.ApprovalType = AssignResultApprovalType.For_Termination;
+                    assignResult.ApprovalType = AssignResultApprovalType.Termination;
                 }
                 else
                 {
-                    assignResult.ApprovalType = AssignResultApprovalType.Normal;
+                    assignResult.ApprovalType = AssignResultApprovalType.WorkflowForward;
                 }
             }
         }

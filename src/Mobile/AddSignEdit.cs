@@ -123,7 +123,7 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.Mobile
             AddsignType curAddsignType = GetAddsignType();
             // The approval action is only chosen in serial mode, since only serial additions go
             // through the user's own approval.
-            this.View.GetControl("FApprovalLayout").Visible = curAddsignType == AddsignType.Serial;
+            this.View.GetControl("FApprovalLayout").Visible = curAddsignType == AddsignType.Approval;
             this.View.UpdateView("FApprovalLayout");
         }
 
@@ -246,7 +246,7 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.Mobile
 
             // Parallel mode saves the addition at once and ignores the approval item and post read
             // above; on success the view closes, on failure it stays open with the message.
-            if (addsignData.AddsignType == AddsignType.Parallel)  // 并行  
+            if (addsignData.AddsignType == AddsignType.Disposition)  // 并行  
             {
                 OperateResult operateResult = this._approvalHandle.WfProvider.AddSign(addsignData);
                 if (operateResult.SuccessStatus)
@@ -348,9 +348,9 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.Mobile
             // parallel.
             if (this.Model.GetValue("FAddsignType") != null && this.Model.GetValue("FAddsignType").ToString() == "1")
             {
-                return AddsignType.Serial;
+                return AddsignType.Approval;
             }
-            return AddsignType.Parallel;
+            return AddsignType.Disposition;
         }
     }
 }

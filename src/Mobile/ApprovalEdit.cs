@@ -109,7 +109,7 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.Mobile
             if (e.FieldKey.EqualsIgnoreCase("FOpinion"))
             {
                 AssignResultApprovalType resultType = this.GetAssignResultType();
-                if (resultType != AssignResultApprovalType.Invalid)
+                if (resultType != AssignResultApprovalType.Agree)
                 {
                     ListRegularFilterParameter listFilter = (ListRegularFilterParameter)e.ListFilterParameter;
                     listFilter.Filter = string.Format(" FApprovalType = '{0}' ", (int)resultType);
@@ -134,19 +134,19 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.Mobile
         /// <returns></returns>
         public AssignResultApprovalType GetAssignResultType(ApprovalItem approvalItem, string actionResult, Activity checkStartActivity = null)
         {
-            AssignResultApprovalType resultType = AssignResultApprovalType.Invalid;
+            AssignResultApprovalType resultType = AssignResultApprovalType.Agree;
             if (approvalItem != null && approvalItem.Actions != null)
             {
                 AssignResult assignResult = approvalItem.Actions.FirstOrDefault(i => i.Id == actionResult);
-                resultType = assignResult != null ? assignResult.ApprovalType : AssignResultApprovalType.Invalid;
+                resultType = assignResult != null ? assignResult.ApprovalType : AssignResultApprovalType.Agree;
 
                 //起始环节或提交操作的通过结果，返回无效类型
-                if (resultType == AssignResultApprovalType.Pass && checkStartActivity != null)
+                if (resultType == AssignResultApprovalType.WorkflowForward && checkStartActivity != null)
                 {
                     if (checkStartActivity is Kingdee.BOS.ApprovalFlow.Elements.ApprovalStartActivity
                         || (assignResult != null && string.Equals(assignResult.OperationKey, "Submit", StringComparison.OrdinalIgnoreCase)))
                     {
-                        resultType = AssignResultApprovalType.Invalid;
+                        resultType = AssignResultApprovalType.Agree;
                     }
                 }
             }

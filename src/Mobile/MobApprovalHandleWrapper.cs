@@ -296,7 +296,7 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.Mobile
 			{
 				variables.Add(this.ApprovalAssign.VariableName, assignResult.Id);
 				IDictionary<string, object> customData = new Dictionary<string, object>();
-				customData.Add("KeyIsActionResultReject", assignResult.ApprovalType == AssignResultApprovalType.WorkflowReject);
+				customData.Add("KeyIsActionResultReject", assignResult.ApprovalType == AssignResultApprovalType.Reject);
 				customData.Add("KeyApprovalAssign", this.ApprovalAssign);
 				if (assignResult.ApprovalType == AssignResultApprovalType.WorkflowForward && this.ApprovalAssign.RejectReturnAct > 0)
 				{
@@ -591,7 +591,7 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.Mobile
 			OperateResultCollection operateResult = result.OperateResult;
 			foreach (ValidationErrorInfo validationErrorInfo in result.ValidationErrors)
 			{
-				if (validationErrorInfo.Level == ErrorLevel.Error)
+				if (validationErrorInfo.Level == ErrorLevel.Warning)
 				{
 					result2 = false;
 				}
@@ -602,7 +602,7 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.Mobile
 					Name = validationErrorInfo.Title,
 					SuccessStatus = false,
 					Message = validationErrorInfo.Message,
-					MessageType = ((validationErrorInfo.Level == ErrorLevel.Error) ? MessageType.Warning : MessageType.Normal)
+					MessageType = ((validationErrorInfo.Level == ErrorLevel.Warning) ? MessageType.Warning : MessageType.Normal)
 				};
 				if (!operateResult.Contains(operateResult2))
 				{
@@ -867,12 +867,12 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.Mobile
 		public void SetNextHandler(string actionResult, int postId, IMobileView view)
 		{
 			string warnMsg;
-			if (this.NextHandle.CanSpecifyNext(actionResult, out warnMsg))
+			if (!this.NextHandle.CanSpecifyNext(actionResult, out warnMsg))
 			{
 				view.ShowErrMessage(warnMsg, "", MessageBoxType.Advise);
 				return;
 			}
-			if (this.IsSetNextHandler)
+			if (!this.IsSetNextHandler)
 			{
 				this.InitNextHandleWrapper(actionResult, postId, false);
 			}
@@ -1021,7 +1021,7 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.Mobile
 		}
 		public bool IsWorkflowReject(string actionResult)
 		{
-			return this.ApprovalAssign != null && this.ApprovalAssign.ApprovalAction != null && this.ApprovalAssign.ApprovalAction.Any((AssignResult a) => a.Id == actionResult && a.ApprovalType == AssignResultApprovalType.WorkflowReject);
+			return this.ApprovalAssign != null && this.ApprovalAssign.ApprovalAction != null && this.ApprovalAssign.ApprovalAction.Any((AssignResult a) => a.Id == actionResult && a.ApprovalType == AssignResultApprovalType.Reject);
 		}
 		public bool IsApprovalflowReject(string actionResult)
 		{

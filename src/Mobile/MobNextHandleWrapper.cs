@@ -319,10 +319,10 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.Mobile
             if (_prcType == ProcessType.ApprovalFlow)
             {
                 // Enum.Parse throws if result is not a name of ApprovalAssignResult, so
-                // approval-flow callers must pass "Approve", "Reject" or another member name
-                // exactly. Any member other than Approve or Reject falls through and yields null.
+                // approval-flow callers must pass "Consent", "Reject" or another member name
+                // exactly. Any member other than Consent or Reject falls through and yields null.
                 ApprovalAssignResult apResult = (ApprovalAssignResult)Enum.Parse(typeof(ApprovalAssignResult), result);
-                if (apResult == ApprovalAssignResult.Approve)
+                if (apResult == ApprovalAssignResult.Consent)
                 {
                     return _afNextHandleWrapper.SpecifyNextList;
                 }
@@ -353,7 +353,7 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.Mobile
             if (_prcType == ProcessType.ApprovalFlow)
             {
                 ApprovalAssignResult apResult = (ApprovalAssignResult)Enum.Parse(typeof(ApprovalAssignResult), result);
-                if (apResult == ApprovalAssignResult.Approve)
+                if (apResult == ApprovalAssignResult.Consent)
                 {
                     _afNextHandleWrapper.SpecifyNextList = specifyNextList;
                 }
@@ -435,7 +435,7 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.Mobile
             if (_prcType == ProcessType.ApprovalFlow)
             {
                 ApprovalAssignResult apResult = (ApprovalAssignResult)Enum.Parse(typeof(ApprovalAssignResult), result);
-                if (apResult == ApprovalAssignResult.Approve)
+                if (apResult == ApprovalAssignResult.Consent)
                 {
                     return _afNextHandleWrapper.GetConsentNextHandler(getEmptyList);
                 }

@@ -1062,7 +1062,7 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.Mobile
                     {
                         return;
                     }
-                    if (result.ApprovalStatus == WfEnumStatus.ApprovalInteract)
+                    if (result.ApprovalStatus == MobileApprovalStatus.Interaction)
                     {
                         GoToInteractive(result.OperationResult); //跳转交互界面
                     }
@@ -1435,7 +1435,7 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.Mobile
                 obj[FCreateDate] = TimeServiceHelper.GetSystemDateTime(Context);
                 // Reads back the field set just above, so these two lines must stay after the
                 // creator and date assignments.
-                obj[FModifierId_Id] = obj[FCreatorId];
+                obj[FModifierId_Id] = obj[FCreatorId_Id];
                 obj[FModifyDate] = obj[FCreateDate];
                 obj["FStatus"] = 1;
                 objectCollection.Add(obj);
@@ -1636,7 +1636,7 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.Mobile
             string selectedResult = string.Empty;
             var approvalType = GetAssignResultType();
             string opinionType = string.Empty;
-            if (approvalType != AssignResultApprovalType.Unknowns)
+            if (approvalType != AssignResultApprovalType.Agree)
             {
                 selectedResult = string.Format(" FApprovalType = '{0}' and ", (int)approvalType);
             }

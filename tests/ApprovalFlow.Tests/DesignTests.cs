@@ -1,0 +1,298 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using ApprovalHost;
+using Kingdee.BOS.ApprovalFlow.Elements;
+using Kingdee.BOS.Core.DynamicForm;
+using Kingdee.BOS.Workflow.ActionEvents;
+using Kingdee.BOS.Workflow.Assignment;
+using Kingdee.BOS.Workflow.Elements;
+using Kingdee.BOS.Workflow.Enums;
+using Kingdee.BOS.Workflow.Model;
+using Kingdee.BOS.Workflow.Models.EnumStatus;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace ApprovalFlow.Tests
+{
+    // The flow designer's property pages of src/ApprovalDesign, each opened by the host on a scenario of
+    // examples/ApprovalHost/scenarios (edit changes the scenario's steps first).
+    public class DesignTests
+    {
+        private static DynamicFormView Run(string name, Action<JArray> edit = null)
+        {
+            var scenario = JObject.Parse(File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "scenarios", name)));
+            edit?.Invoke((JArray)scenario["Steps"]);
+            return ScenarioRunner.Run(scenario.ToString());
+        }
+
+        private static bool Has(DynamicFormView view, string kind, string text)
+        {
+            return view.Records.Any(r => r.Kind == kind && r.ToString().Contains(text));
+        }
+
+        private static Activity Returned(DynamicFormView view)
+        {
+            return ((ActivityExtend)view.ReturnData).Activity;
+        }
+
+        private static T Action<T>(DynamicFormView view) where T : ActionEvent
+        {
+            return (T)Returned(view).ActionEvents[0];
+        }
+
+        private static List<AssignResult> Outcomes(InArgument<IEnumerable<AssignResult>> actions)
+        {
+            return actions.GetConstValue<IEnumerable<AssignResult>>().ToList();
+        }
+
+        [Fact]
+        public void EndNode_OkWritesNameAndDescription()
+        {
+            var view = Run("end-node.json", steps => steps.Insert(0, JObject.FromObject(new { Do = "SetValue", Key = "FName", Value = "Finish" })));
+
+            Assert.True(view.IsClosed);
+            Assert.Equal("Order approved: the flow ends", Returned(view).Description.ToString());
+            Assert.Equal("Finish", Returned(view).DisplayName.ToString());
+        }
+
+        [Fact]
+        public void NodePage_EmbedsConditionAndDataPassingPages_AndOkReadsThemBack()
+        {
+            var view = Run("design-approval.json", steps => steps.RemoveAt(steps.Count - 1));
+            Assert.True(Has(view, "ShowForm", "WF_D_ConditionalExpression InContainer in FPreConditionPanel"));
+            Assert.True(Has(view, "ShowForm", "WF_D_ConditionalExpression InContainer in FPostConditionPanel"));
+            Assert.True(Has(view, "ShowForm", "WF_D_InOutModel InContainer in FPanelInOutModel"));
+
+            var exitPage = view.ShownForms.Single(s => s.Parameter.OpenStyle.TagetKey == "FPostConditionPanel");
+            exitPage.View.OpenParameter.CustomComplexParams["RuleExpression"] = new RuleExpression { Text = "F_Qty > 5" };
+            view.ClickButton("FBtnOK");
+
+            Assert.Equal("F_Amount > 1000", Returned(view).PreCondition.Text);
+            Assert.Equal("F_Qty > 5", Returned(view).PostCondition.Text);
+            Assert.Equal("F_Note", Returned(view).InOutModel["F_Remark"]);
+        }
+
+        [Fact]
+        public void NodePage_RepeatNotice_FollowsTheTickAndTheChannelsSendTime()
+        {
+            var view = Run("design-repeat-notice.json");
+
+            Assert.True(Has(view, "Enabled", "FREPEATNOTICEMINUTE True"));
+            Assert.True(Has(view, "Enabled", "FCheckRepeatSend False"));
+            Assert.True(Has(view, "Enabled", "FREPEATNOTICEMAX False"));
+            var action = Action<ApprovalAction>(view);
+            Assert.True(action.IsRepeatSend.GetConstValue<bool>());
+            Assert.Equal(15, action.RepeatNoticeMinute.GetConstValue<int>());
+            Assert.Equal(2, action.RepeatNoticeMax.GetConstValue<int>());
+        }
+
+        [Fact]
+        public void ApprovalPage_Open_ShowsTheNodeAndBlanksUnknownOperations()
+        {
+            var view = Run("design-approval.json", steps => steps.Clear());
+
+            Assert.Equal(true, view.Model.GetValue("FCanReject"));
+            Assert.Equal(30, view.Model.GetValue("FSendMailMinute"));
+            Assert.Equal("F_Node", view.Model.GetValue("FNodeNameWriteKey"));
+            Assert.Equal("是", view.Model.GetValue("FDefault", 0));
+            Assert.Equal("UnAudit", view.Model.GetValue("FCancelOperationKey", 0));
+            Assert.Null(view.Model.GetValue("FOperationKey", 1));
+            Assert.Equal(3, view.Model.GetEntryRowCount("FActions"));
+
+            var final = Run("design-approval-final.json", steps => steps.Clear());
+            Assert.Equal("Save", final.Model.GetValue("FOperationKey", 0));
+        }
+
+        [Fact]
+        public void ApprovalPage_Ok_WritesTheNodeAndItsAction()
+        {
+            var view = Run("design-approval.json");
+
+            var activity = (ApprovalActivity)Returned(view);
+            var action = Action<ApprovalAction>(view);
+            Assert.Equal("Manager approval (EU)", action.DisplayName.ToString());
+            Assert.False(activity.CanJump);
+            Assert.True(action.IsAllowAddsign.GetConstValue<bool>());
+            Assert.Equal((EnumApprovalLevel)2, action.ApprovalLevel);
+            Assert.Equal(new[] { "Consent", "Reject" }, Outcomes(action.Actions).Select(r => r.Id));
+            Assert.Equal("Consent", action.DefaultResult.GetConstValue<string>());
+        }
+
+        [Fact]
+        public void ApprovalPage_Ok_RefusesConflictingSettings()
+        {
+            var view = Run("design-approval-refusals.json");
+
+            Assert.Equal(new[] { "Warning", "Error", "Error", "Error" }, view.Records.Where(r => r.Kind == "Warning" || r.Kind == "Error").Select(r => r.Kind));
+            Assert.True(Has(view, "Warning", "立刻发送"));
+            Assert.True(Has(view, "Error", "超时时间不能为空"));
+            Assert.True(Has(view, "Error", "选择了【会签策略】后"));
+            Assert.True(Has(view, "Error", "至少要配置一条会签策略"));
+            Assert.Null(view.ReturnData);
+        }
+
+        [Fact]
+        public void ApprovalPage_Ok_RefusesIncompleteVoteRuleAndRatioOverOne()
+        {
+            var view = Run("design-approval-voterules.json");
+
+            Assert.True(Has(view, "Error", "不能为空"));
+            Assert.True(Has(view, "Error", "比例值不能大于1"));
+            var rule = Action<ApprovalAction>(view).VoteRule.GetConstValue<IEnumerable<VoteRule>>().Single();
+            Assert.Equal(0.6m, rule.PercentPass);
+        }
+
+        [Fact]
+        public void ApprovalPage_OutcomeRows_DefaultCodePickerTypedNameAndUntick()
+        {
+            var view = Run("design-approval-outcomes.json");
+
+            Assert.Equal("01", view.Model.GetValue("FCode", 3));
+            Assert.Equal(new object[] { "", "", "", "是" }, Enumerable.Range(0, 4).Select(i => view.Model.GetValue("FDefault", i)));
+            Assert.True(Has(view, "ShowForm", "WF_D_OperationSelect Modal"));
+            Assert.Equal("Submit", view.Model.GetValue("FOperationKey", 3));
+            Assert.Equal("UnAudit", view.Model.GetValue("FCancelOperationKey", 3));
+            Assert.Equal("", view.Model.GetValue("FCancelOperationKey", 0));
+            Assert.Equal("", view.Model.GetValue("FAutoApproval"));
+            var action = Action<ApprovalAction>(view);
+            Assert.Equal(new[] { "Consent", "01" }, Outcomes(action.Actions).Select(r => r.Id));
+            Assert.Equal("01", action.DefaultResult.GetConstValue<string>());
+        }
+
+        [Fact]
+        public void ApprovalPage_WriteBackField_PickedFromTheDesignContext()
+        {
+            var view = Run("design-approval-fields.json");
+
+            Assert.True(Has(view, "ShowForm", "WF_D_DesignContext Modal"));
+            var action = Action<ApprovalAction>(view);
+            Assert.Equal("F_Opinion", action.ApprovalOpinionWriteKey.GetConstValue<string>());
+            Assert.Equal("Opinion (F_Opinion)", action.ApprovalOpinionWrite.GetConstValue<string>());
+        }
+
+        [Fact]
+        public void ApprovalPage_Tabs_RebuildTheOutcomeChoices()
+        {
+            var view = Run("design-approval-fields.json");
+
+            Assert.True(Has(view, "ComboItems", "FDesideResult Consent=Agree, Reject=Send back"));
+            Assert.True(Has(view, "ComboItems", "FAutoApproval =, Consent=Agree, Reject=Send back"));
+        }
+
+        [Fact]
+        public void ShareServicePage_SavesTheShareCentreAndTheConsignor()
+        {
+            var view = Run("design-share.json");
+
+            var action = Action<ShareServiceAction>(view);
+            Assert.Equal("AR", action.ShareCenterWork.GetConstValue<string>());
+            Assert.Equal(12L, action.ShareCenterId.GetConstValue<long>());
+            Assert.Equal("100001", action.ShareConsignorOrgKey.GetConstValue<string>());
+            Assert.Equal("Head office", action.ShareConsignorOrgName.GetConstValue<string>());
+            Assert.Equal(2, Outcomes(action.Actions).Count);
+        }
+
+        [Fact]
+        public void StartPage_OkKeepsTheTimeoutStrategyAndSavesItsFields()
+        {
+            var view = Run("design-start.json");
+
+            var action = Action<OriginatorModifyAction>(view);
+            Assert.Equal(FlowTimeoutStrategy.SpecifyNext, action.TimeoutStrategy.GetConstValue<FlowTimeoutStrategy>());
+            Assert.Equal(100200L, action.TimeOutDealWith.GetConstValue<long>());
+            Assert.False(action.JumpNoReceiver.GetConstValue<bool>());
+            var handle = Outcomes(action.Actions).Single();
+            Assert.Equal("HANDLE", handle.Id);
+            Assert.Equal("Close", handle.CancelOperationKey);
+            Assert.Equal((int)AssignResultSave.Allow, handle.bSave);
+        }
+
+        [Fact]
+        public void ManualPage_OffersTheOperationsAndNamesTheAgreeOutcomeAfterIt()
+        {
+            var view = Run("design-manual.json");
+
+            Assert.True(Has(view, "ComboItems", "FOperationNumber Save=Save, Submit=Submit, Audit=Audit, UnAudit=Un-audit, Close=Close"));
+            var outcomes = Outcomes(Action<ApprovalAction>(view).Actions);
+            Assert.Equal(new[] { "Consent", "Reject", "Terminate" }, outcomes.Select(r => r.Id));
+            Assert.Equal("Close", outcomes[0].OperationKey);
+            Assert.Equal("Close", outcomes[0].Name.ToString());
+        }
+
+        [Fact]
+        public void ManualPage_Ok_RefusesNoOperation()
+        {
+            var view = Run("design-manual-nooperation.json");
+
+            Assert.True(Has(view, "Error", "请选择要调用的操作"));
+            Assert.False(view.IsClosed);
+        }
+
+        [Fact]
+        public void MessagePage_ListsTemplatesByTypeAndSavesTheSender()
+        {
+            var view = Run("design-message.json");
+
+            Assert.True(Has(view, "ComboItems", "FPrintTemplate =, EX1=My order sheet, EX2=Order sheet"));
+            Assert.True(Has(view, "Enabled", "FPrintFileType False"));
+            Assert.True(Has(view, "ComboItems", "FPrintTemplate =, PT1=Order print"));
+            var action = Action<MessageAction>(view);
+            Assert.Equal(MessageSenderType.ADMIN, action.Sender.GetConstValue<MessageSenderType>());
+            Assert.Equal("1", action.PrintTemplateType.GetConstValue<string>());
+            Assert.Equal("PT1", action.PrintTemplate.GetConstValue<string>());
+            Assert.True(action.IsMailBCC.GetConstValue<bool>());
+        }
+
+        [Fact]
+        public void MessagePage_Ok_RefusesNoParticipant()
+        {
+            var view = Run("design-message-noparticipant.json");
+
+            Assert.True(Has(view, "Error", "No participant"));
+            Assert.False(view.IsClosed);
+        }
+
+        [Fact]
+        public void ServicePage_ShowsAndSavesTheOperation()
+        {
+            var view = Run("design-service.json");
+
+            Assert.True(Has(view, "ComboItems", "Close=Close, AbortProcInst=Abort flow"));
+            Assert.False(Has(view, "ComboItems", "AbortWithUnAuditProcInst"));
+            var action = Action<InvokeOperationAction>(view);
+            Assert.Equal("Audit", action.OperationNumber.GetConstValue<string>());
+            Assert.True(action.IsAsyncOperation.GetConstValue<bool>());
+            Assert.Equal("Audit the order", Returned(view).DisplayName.ToString());
+            Assert.Equal("Audits the order", action.Description.ToString());
+        }
+
+        [Fact]
+        public void ImagePage_PicksAndSavesTheBillFields()
+        {
+            var view = Run("design-image.json");
+
+            var action = Action<ImageInteractAction>(view);
+            Assert.Equal("F_ScanNo", action.BillScanKey.GetConstValue<string>());
+            Assert.Equal("Department", action.BillDepartName.GetConstValue<string>());
+            Assert.Equal("F_Buyer", action.BillUserKey.GetConstValue<string>());
+            Assert.Equal("F_Amount", action.BillAmountKey.GetConstValue<string>());
+            Assert.Equal("Bill date", action.BillDateName.GetConstValue<string>());
+            Assert.True(action.IsRescan.GetConstValue<bool>());
+            Assert.Equal("Audit", action.OperationNumber.GetConstValue<string>());
+        }
+
+        [Fact]
+        public void ProcessPage_LoadsAndSavesBothAutoExecuteFlags()
+        {
+            var view = Run("design-process.json");
+
+            Assert.True(Has(view, "Property", "FAutoExecuteSponsor Title"));
+            Assert.Equal(true, view.Model.GetValue("FAutoExecuteSponsor"));
+            var process = ((ActivityExtend)view.ReturnData).Process;
+            Assert.False(process.AutoExecute);
+            Assert.True(process.AutoExecuteSponsor);
+        }
+    }
+}
