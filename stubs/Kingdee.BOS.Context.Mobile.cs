@@ -9,6 +9,5 @@ namespace Kingdee.BOS
     public partial class OrganizationInfo
     {
         public long ID { get; set; }
-        public string Name { get; set; }
     }
 }

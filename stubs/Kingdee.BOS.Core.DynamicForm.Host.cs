@@ -27,6 +27,8 @@ namespace Kingdee.BOS.Core.DynamicForm
         public List<string> PlugIns { get; set; } = new List<string>();
         public List<string> Controls { get; set; } = new List<string>();
         public Dictionary<string, List<string>> Entities { get; set; } = new Dictionary<string, List<string>>();
+        // Layout parents of controls that sit inside another (e.g. a panel in a tab page): control key -> container key.
+        public Dictionary<string, string> Containers { get; set; } = new Dictionary<string, string>();
 
         public string EntityOf(string fieldKey)
         {
@@ -107,7 +109,7 @@ namespace Kingdee.BOS.Core.DynamicForm
             view.Model = p is BillShowParameter ? new BillModel(meta) { Context = ctx, BusinessInfo = view.BusinessInfo } : new DynamicFormModel(meta);
             foreach (var key in meta.Controls.Concat(meta.Entities.Keys).Concat(meta.Entities.Values.SelectMany(f => f)))
             {
-                view.LayoutInfo.Add(new ControlAppearance { Key = key });
+                view.LayoutInfo.Add(new ControlAppearance { Key = key, Container = meta.Containers.TryGetValue(key, out string container) ? container : null });
             }
             if (parent != null) parent.ChildViews[p.PageId] = view;
             foreach (var name in meta.PlugIns)
@@ -275,7 +277,7 @@ namespace Kingdee.BOS.Core.DynamicForm
         public void AddAction(string actionName, object data) { Record("Action", actionName, null, data); }
         public void SendDynamicFormAction(IDynamicFormView view) { Record("Action", "SendDynamicFormAction", view?.PageId, null); }
 
-        public void MainBarItemClick(string barItemKey) { ClickBarItem(barItemKey); }
+        public void MainBarItemClick(string barItemKey) { Record("Click", barItemKey, null, null); ClickBarItem(barItemKey); }
 
         public void SetFormTitle(LocaleValue title) { Title = title?.ToString(); Record("Title", null, Title, null); }
         public void SetInnerTitle(LocaleValue title) { Record("Title", "Inner", title?.ToString(), null); }
@@ -401,6 +403,7 @@ namespace Kingdee.BOS.Core.DynamicForm
             {
                 DataObject[entity] = new DynamicObjectCollection(new DynamicObjectType(entity), DataObject);
             }
+            foreach (var value in meta.Defaults.Where(d => meta.EntityOf(d.Key) == null)) DataObject[value.Key] = value.Value;
         }
 
         public FormMeta Meta { get; set; }
@@ -461,6 +464,7 @@ namespace Kingdee.BOS.Core.DynamicForm
             if (rows == null) return;
             var row = new DynamicObject(rows.DynamicCollectionItemPropertyType);
             row["Seq"] = rows.Count + 1;
+            foreach (var value in Meta.Defaults.Where(d => entityKey.Equals(Meta.EntityOf(d.Key), StringComparison.OrdinalIgnoreCase))) row[value.Key] = value.Value;
             rows.Add(row);
         }
 

@@ -42,7 +42,7 @@ namespace Kingdee.BOS.Core.DynamicForm.PlugIn.ControlModel
     // The form's main menu; clicking an item fires the form's bar item click.
     public partial class MenuControl : Control
     {
-        public void ItemClick(string barItemKey) { Owner?.ClickBarItem(barItemKey); }
+        public void ItemClick(string barItemKey) { Record("Click", barItemKey, null); Owner?.ClickBarItem(barItemKey); }
     }
 
     public partial class SplitContainer : Control

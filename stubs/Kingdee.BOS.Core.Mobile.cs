@@ -45,7 +45,7 @@ namespace Kingdee.BOS.Core.DynamicForm
 
 namespace Kingdee.BOS.Core.Log
 {
-    public enum OperatingEnvironment { Desktop, Mobile }
+    public enum OperatingEnvironment { Mobile }
 
     public partial class LogObject
     {
@@ -65,7 +65,6 @@ namespace Kingdee.BOS.Core.List
 
     public partial class ListSelectedRow
     {
-        public string PrimaryKeyValue { get; set; }
         public string Name { get; set; }
     }
 }
@@ -161,12 +160,11 @@ namespace Kingdee.BOS.Core.Metadata.FieldElement
     // The bill type field as a screen reads it from a form's business info (GetBillTypeField gives a Field).
     public partial class BillTypeField
     {
-        public string Key { get; set; }
         public Kingdee.BOS.Orm.Metadata.DataEntity.DynamicProperty RefIDDynamicProperty { get; set; }
 
         public static implicit operator BillTypeField(Field field)
         {
-            return field == null ? null : new BillTypeField { Key = field.Key, RefIDDynamicProperty = new Kingdee.BOS.Orm.Metadata.DataEntity.DynamicProperty(field.PropertyName) };
+            return field == null ? null : new BillTypeField { RefIDDynamicProperty = new Kingdee.BOS.Orm.Metadata.DataEntity.DynamicProperty(field.PropertyName) };
         }
     }
 }

@@ -63,10 +63,6 @@ namespace Kingdee.BOS.Mobile
             {
                 view.Controls[key] = new MobileListViewControl { Key = key, Owner = view };
             }
-            foreach (var pair in meta.Defaults)
-            {
-                view.Model.SetValue(pair.Key, pair.Value);
-            }
             if (parent != null) parent.ChildViews[p.PageId] = view;
             foreach (var name in meta.PlugIns)
             {

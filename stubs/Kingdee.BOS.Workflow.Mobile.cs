@@ -55,37 +55,25 @@ namespace Kingdee.BOS.Workflow.PlugIns.AssignNextHandlerBase
     public partial class NextPersonItem
     {
         public UserMember Member { get; set; }
-        public List<IMember> ParticipantTypes { get; set; } = new List<IMember>();
     }
 
-    // One next step's people: its actual handlers and every user it may go to (by user id), with the
-    // participant definitions that brought each one in.
+    // One next step's people: its actual handlers and every user it may go to, by user id.
     public partial class ActivityNextPersonCollection
     {
         public ActivityNextPersonCollection(string schemeName, int activityId, Dictionary<string, List<IMember>> members, IList<UserMember> actHandlers, List<UserMember> users)
         {
-            SchemeName = schemeName;
-            ActivityId = activityId;
-            ActualHandlerList = (actHandlers ?? new List<UserMember>()).Select(u => Item(members, u)).ToList();
+            ActualHandlerList = (actHandlers ?? new List<UserMember>()).Select(u => new NextPersonItem { Member = u }).ToList();
             InitUserMembers(members, users);
         }
 
-        public string SchemeName { get; set; }
-        public int ActivityId { get; set; }
         public List<NextPersonItem> ActualHandlerList { get; set; }
         public Dictionary<string, NextPersonItem> AllUserMembers { get; } = new Dictionary<string, NextPersonItem>();
         public List<string> SelectUserMemberIdsList { get; } = new List<string>();
 
-        private static NextPersonItem Item(Dictionary<string, List<IMember>> members, UserMember user)
-        {
-            List<IMember> types;
-            return new NextPersonItem { Member = user, ParticipantTypes = members != null && members.TryGetValue(user.Id, out types) ? types : new List<IMember>() };
-        }
-
         public void InitUserMembers(Dictionary<string, List<IMember>> members, List<UserMember> users)
         {
             AllUserMembers.Clear();
-            foreach (var user in users ?? new List<UserMember>()) AllUserMembers[user.Id] = Item(members, user);
+            foreach (var user in users ?? new List<UserMember>()) AllUserMembers[user.Id] = new NextPersonItem { Member = user };
         }
     }
 }

@@ -53,7 +53,7 @@ namespace Kingdee.BOS.Workflow.Models.EnumStatus
     public enum ProcessType
     {
         WorkFlow = 0,
-        ApprovalFlow = 1      // = Mobile (IndexApprovaEdit: its result keys are ApprovalAssignResult names)
+        ApprovalFlow = 1      // = Mobile (IndexApprovaEdit: that branch parses ApprovalAssignResult names and uses NextHandleWrapper, which MobNextHandleWrapper builds only for ApprovalFlow)
     }
 
     public enum AfterAssignDealFormStatus

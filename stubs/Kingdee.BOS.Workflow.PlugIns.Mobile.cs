@@ -24,10 +24,7 @@ using Store = Kingdee.BOS.ServiceHelper.PlatformStore;
 namespace Kingdee.BOS.Workflow.PlugIns.Mobile
 {
     // What the list the screen came from was filtered by; handed on to the list it goes back to.
-    public partial class FilterData
-    {
-        public string Filter { get; set; }
-    }
+    public partial class FilterData { }
 
     public partial class ApprovalArg
     {
@@ -69,10 +66,9 @@ namespace Kingdee.BOS.Workflow.PlugIns.Mobile
         private readonly List<string> _interactionFlags = new List<string>();
 
         public MobileWFProvider(Context ctx) : this(ctx, null) { }
-        public MobileWFProvider(Context ctx, IDynamicFormView view) { Context = ctx; View = view; }
+        public MobileWFProvider(Context ctx, IDynamicFormView view) { Context = ctx; }
 
         public Context Context { get; }
-        public IDynamicFormView View { get; }
         public Dictionary<string, AddsignContext> AddsignContextDict { get; } = new Dictionary<string, AddsignContext>();
         public WfUserSettingModel WfUserSettingModel { get; } = new WfUserSettingModel();
 

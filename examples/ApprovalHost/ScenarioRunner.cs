@@ -138,6 +138,7 @@ namespace ApprovalHost
             foreach (var c in view.Controls.Values) output.WriteLine("  " + c.Key + (c.Row > 0 ? "#" + c.Row : "") + ": Enabled=" + c.Enabled + " Visible=" + c.Visible);
             output.WriteLine("== Back to the opener");
             var opener = view.ParentFormView as DynamicFormView;
+            foreach (var r in opener?.Records.Where(r => r.Kind != "Returned" && r.Kind != "ShowForm") ?? Enumerable.Empty<HostRecord>()) output.WriteLine("  (opener) " + r);
             var returned = opener?.Records.Where(r => r.Kind == "Returned").ToList();
             if (returned == null || returned.Count == 0) output.WriteLine("  (nothing: the form is " + (view.IsClosed ? "closed" : "still open") + ")");
             else foreach (var r in returned) output.WriteLine(JsonConvert.SerializeObject(r.Value, Formatting.Indented, FormHost.JsonSettings));

@@ -319,22 +319,24 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.ApprovalAssignmet
                     var formId = procInstWaitCancel.FormId ?? procInst.FormId;
                     var formMetaData = FormMetaDataCache.GetCachedFormMetaData(Context, formId);
 
+                    var billCancelOp = cancelOp;
+                    var billSubStatusKey = subStatusPropKey;
                     // 如果打开页面没有带撤销选项，调用按状态取默认选项逻辑
                     if (cancelOp.IsNullOrEmptyOrWhiteSpace())
                     {
                         var dVal = GetDefaultCancelAssignOp(formMetaData.BusinessInfo, procInst.ProcessInstanceId, subStatusPropKey);
-                        cancelOp = dVal.Item1;
+                        billCancelOp = dVal.Item1;
                         if (subStatusPropKey.IsNullOrEmptyOrWhiteSpace())
                         {
-                            subStatusPropKey = dVal.Item2;
+                            billSubStatusKey = dVal.Item2;
                         }
                     }
 
                     WfCancelAssignInfo cancelAssignInfo = new WfCancelAssignInfo()
                     {
                         DocumentStatusFieldKey = doStatusPropKey,
-                        SubmitStatusFieldKey = subStatusPropKey,
-                        CancelOperation = cancelOp,
+                        SubmitStatusFieldKey = billSubStatusKey,
+                        CancelOperation = billCancelOp,
                         Disposition = disposition,
                         AssignId = assignId,
                         ProcInstId = procInst.ProcessInstanceId,

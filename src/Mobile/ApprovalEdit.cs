@@ -585,7 +585,7 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.Mobile
 
                 //能跳转的环节大于0
                 bool isJumpActivityList = true;
-                if (_mobNextHandleWrapper.JumpActivityModelList.ModelList.Count == 0)
+                if (_mobNextHandleWrapper.JumpActivityModelList == null || _mobNextHandleWrapper.JumpActivityModelList.ModelList.Count == 0)
                 {
                     isJumpActivityList = false;
                 }

@@ -920,7 +920,7 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.Mobile
 			if (actionResult.EqualsIgnoreCase("Consent"))
 			{
 				string text = string.Empty;
-				bool flag = this.NextHandle.JumpActivityModelList.ModelList.Count != 0;
+				bool flag = this.NextHandle.JumpActivityModelList != null && this.NextHandle.JumpActivityModelList.ModelList.Count != 0;
 				param.CustomParams.Add("CanJump", flag.ToString());
 				if (flag)
 				{

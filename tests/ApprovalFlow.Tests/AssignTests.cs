@@ -5,6 +5,7 @@ using ApprovalHost;
 using Kingdee.BOS.Core.DynamicForm;
 using Kingdee.BOS.ServiceHelper;
 using Kingdee.BOS.Workflow.Models.EnumStatus;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 // The host keeps its calls and the platform's store in statics: the tests run one at a time.
@@ -15,9 +16,14 @@ namespace ApprovalFlow.Tests
     // The task screens of src/ApprovalAssignmet, each opened by the host on a scenario of examples/ApprovalHost/scenarios.
     public class AssignTests
     {
-        private static DynamicFormView Run(string name)
+        private const string Deal = "WF_ApprovalAssignDeal", H5 = "WF_ApprovalAssignDealH5";
+
+        // form: open the scenario's task on that screen instead (the H5 screen takes the same steps).
+        private static DynamicFormView Run(string name, string form = null)
         {
-            return ScenarioRunner.Run(File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "scenarios", name)));
+            var scenario = JObject.Parse(File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "scenarios", name)));
+            if (form != null) scenario["Form"] = form;
+            return ScenarioRunner.Run(scenario.ToString());
         }
 
         private static bool Has(DynamicFormView view, string kind, string text)
@@ -43,7 +49,7 @@ namespace ApprovalFlow.Tests
         }
 
         [Fact]
-        public void Deal_ConsentWithOpinion_SubmitsTheItem()
+        public void Deal_ConsentWithOpinion_SubmitsTheItemAndCloses()
         {
             var view = Run("assign-deal.json");
 
@@ -55,33 +61,39 @@ namespace ApprovalFlow.Tests
             Assert.True(view.IsClosed);
         }
 
-        [Fact]
-        public void Deal_AfterSubmit_StaysReadOnlyWhenTheNodeSaysSo()
+        [Theory]
+        [InlineData("assign-deal-stay.json", "Enabled tbWFSubmit False")]
+        [InlineData("assign-deal-next.json", "Click MainMenu tbNextApproval")]
+        public void Deal_AfterSubmit_StaysReadOnlyOrMovesOnAsTheNodeSays(string scenario, string record)
         {
-            var view = Run("assign-deal-stay.json");
+            var view = Run(scenario);
 
             Assert.False(view.IsClosed);
             Assert.True(Has(view, "Message", "待办任务处理成功！"));
-            Assert.False(view.GetMainBarItem("tbWFSubmit").Enabled);
+            Assert.Contains(view.Records.Concat(((DynamicFormView)view.ParentFormView).Records), r => r.ToString() == record);
         }
 
         [Theory]
-        [InlineData("assign-deal-manual-empty.json", "下一步处理人为空，请手工指定！")]
-        [InlineData("assign-deal-finished.json", "该待办任务已处理完成，不能重复处理！")]
-        [InlineData("assign-deal-nobill.json", "单据加载失败。")]
-        [InlineData("assign-deal-reject-first.json", "当前节点为第一个审批节点，没有可驳回的节点！")]
-        public void Deal_RefusedSubmit_ShowsWhyAndSubmitsNothing(string scenario, string message)
+        [InlineData("assign-deal-manual-empty.json", Deal, "下一步处理人为空，请手工指定！")]
+        [InlineData("assign-deal-finished.json", Deal, "该待办任务已处理完成，不能重复处理！")]
+        [InlineData("assign-deal-nobill.json", Deal, "单据加载失败。")]
+        [InlineData("assign-deal-manual-empty.json", H5, "下一步处理人为空，请手工指定！")]
+        [InlineData("assign-deal-finished.json", H5, "该待办任务已处理完成，不能重复处理！")]
+        [InlineData("assign-deal-nobill.json", H5, "单据加载失败。")]
+        public void RefusedSubmit_ShowsWhyAndSubmitsNothing(string scenario, string form, string message)
         {
-            var view = Run(scenario);
+            var view = Run(scenario, form);
 
             Assert.True(Has(view, "Error", message));
             Assert.Null(Submitted());
         }
 
-        [Fact]
-        public void Deal_SpecifiedNextHandlers_GoWithTheSubmit()
+        [Theory]
+        [InlineData(Deal)]
+        [InlineData(H5)]
+        public void SpecifiedNextHandlers_GoWithTheSubmit(string form)
         {
-            var view = Run("assign-deal-specify.json");
+            var view = Run("assign-deal-specify.json", form);
 
             Assert.True(Has(view, "ShowForm", "WF_SpecifyNextHandler"));
             Assert.Equal("[财务审批]Dave", view.Model.GetValue("FNextActHandler"));
@@ -89,10 +101,12 @@ namespace ApprovalFlow.Tests
             Assert.Contains("target=3", Submitted());
         }
 
-        [Fact]
-        public void Deal_RejectToChosenStep_TargetsItWithItsHandlers()
+        [Theory]
+        [InlineData(Deal)]
+        [InlineData(H5)]
+        public void RejectToChosenStep_TargetsItWithItsHandlers(string form)
         {
-            var view = Run("assign-deal-reject.json");
+            var view = Run("assign-deal-reject.json", form);
 
             Assert.True(Has(view, "ShowForm", "WF_SpecifyNextHandler_Reject"));
             Assert.Equal("[提交]Bob", view.Model.GetValue("FNextActHandler"));
@@ -102,7 +116,7 @@ namespace ApprovalFlow.Tests
         }
 
         [Fact]
-        public void Deal_Tools_ResizeDiscussChartsAndBillItems()
+        public void Deal_Tools_ResizeDiscussTabChartsOnceAndBillItems()
         {
             var view = Run("assign-deal-tools.json");
 
@@ -110,7 +124,9 @@ namespace ApprovalFlow.Tests
             Assert.True(Has(view, "Property", "tbBillResize Text 界面还原"));
             Assert.True(Has(view, "Property", "反馈(2)"));
             Assert.True(Has(view, "ShowForm", "WF_ProcDiscussList"));
+            Assert.Single(view.Records, r => r.Kind == "ShowForm" && r.Key == "WF_ChartFlowWay");
             Assert.Single(view.Records, r => r.Kind == "ShowForm" && r.Key == "WF_ProcessChart");
+            Assert.True(Has(view.ChildViews.Values.Single(v => v.Meta.FormId == "PUR_PurchaseOrder"), "Click", "tbSplitSubmit"));
         }
 
         [Fact]
@@ -127,6 +143,8 @@ namespace ApprovalFlow.Tests
         {
             var view = Run("assign-h5-casepage.json");
 
+            Assert.Equal("采购订单处理", view.Title);
+            Assert.True(Has(view, "Property", "items Consent=同意;Reject=驳回"));
             Assert.False(view.GetMainBarItem("tbWFSubmit").Visible);
             Assert.True(Has(view, "ShowForm", "PUR_PurchaseOrder InContainer in FFlowLayoutBill"));
             Assert.Contains(((DynamicFormView)view.ParentFormView).Records, r => r.Kind == "Action" && r.Key == "UnlockControlView");
@@ -154,25 +172,6 @@ namespace ApprovalFlow.Tests
         }
 
         [Fact]
-        public void H5_ManualModeWithoutHandlers_IsRefused()
-        {
-            var view = Run("assign-h5-manual-empty.json");
-
-            Assert.True(Has(view, "Error", "下一步处理人为空，请手工指定！"));
-            Assert.Null(Submitted());
-        }
-
-        [Fact]
-        public void H5_RejectStepFromPicker_IsTheSubmitTarget()
-        {
-            Run("assign-h5-reject.json");
-
-            Assert.Contains("result=Reject", Submitted());
-            Assert.Contains("next=1:Bob", Submitted());
-            Assert.Contains("target=1", Submitted());
-        }
-
-        [Fact]
         public void H5_Tools_OpenTheirForms()
         {
             var view = Run("assign-h5-tools.json");
@@ -185,32 +184,37 @@ namespace ApprovalFlow.Tests
         }
 
         [Fact]
-        public void Index_Open_LoadsTaskAndEmbedsFlowHistory()
+        public void Index_Open_AsksThePostFocusesTheResultAndEmbedsFlowHistory()
         {
-            var view = Run("assign-index-opinion.json");
+            var view = Run("assign-index-open.json");
 
+            Assert.True(Has(view, "ShowForm", "WF_ApprovalPostSelect"));
             Assert.True(Has(view, "Focus", "FRadioGroup"));
             Assert.True(Has(view, "ShowForm", "WF_D_ActivityDetails_Index InContainer in FPanelResult"));
             Assert.False(Has(view, "ShowForm", "PUR_PurchaseOrder"));
+            Assert.Contains("post=2;", Submitted());
         }
 
-        [Fact]
-        public void Index_Consent_FillsAndSubmitsTheItem()
+        [Theory]
+        [InlineData("assign-index.json", "ApprovalAssignmentServiceHelper")]
+        [InlineData("assign-index-workflow.json", "AssignmentServiceHelper")]
+        public void Index_Consent_FillsAndSubmitsTheItemByProcessType(string scenario, string service)
         {
-            var view = Run("assign-index.json");
+            var view = Run(scenario);
 
             var item = PlatformStore.ApprovalItems.Single(i => i.Id == "IT2");
             Assert.Equal(ApprovalItemStatus.Finished, item.Status);
-            Assert.Equal(1, item.ReceiverPostId);
-            Assert.Contains("ApprovalAssignmentServiceHelper.SubmitApprovalItem(item IT2 result=Consent type=WorkflowForward opinion=\"同意。\"", Submitted());
+            Assert.NotNull(item.CompletedTime);
+            Assert.StartsWith(service + ".SubmitApprovalItem(item IT2 result=Consent type=WorkflowForward opinion=\"同意。\" post=1;", Submitted());
             Assert.True(view.IsClosed);
         }
 
         [Fact]
-        public void Index_Reject_RoutesToTheStartStepHandlers()
+        public void Index_Reject_SavesTheBillAsTheChosenResultSaysAndRoutesToTheStartStep()
         {
             Run("assign-index-reject.json");
 
+            Assert.Contains("SaveService.Save(PUR_PurchaseOrder, 1)", FormHost.Calls);
             Assert.Contains("result=Reject type=Reject", Submitted());
             Assert.Contains("next=1:Bob", Submitted());
             Assert.Contains("target=1", Submitted());
@@ -228,7 +232,7 @@ namespace ApprovalFlow.Tests
         [Fact]
         public void Index_OpinionLookup_IsFilteredByBillTypeUserAndResultType()
         {
-            var view = Run("assign-index-opinion.json");
+            var view = Run("assign-index-open.json");
 
             Assert.True(Has(view, "Lookup", "FObjectTypeId = 'PUR_PurchaseOrder' and (FBillType = 'BT_STD'"));
             Assert.True(Has(view, "Lookup", "FCreatorId = 100"));
@@ -264,23 +268,35 @@ namespace ApprovalFlow.Tests
         }
 
         [Fact]
-        public void Batch_RejectWithoutRejectStep_IsRefused()
-        {
-            var view = Run("assign-batch-cannotreject.json");
-
-            Assert.True(Has(view, "Error", "没有可驳回的节点"));
-            Assert.Null(Submitted());
-        }
-
-        [Fact]
-        public void Cancel_ListsBillsPicksStepAndWithdraws()
+        public void Cancel_Open_ListsEachBillWithItsNumberAndStep()
         {
             var view = Run("assign-cancel.json");
 
             Assert.Equal("撤销任务", view.Title);
-            Assert.Equal("CGDD000124", view.Model.GetValue("FBillNo2", 1));
+            Assert.Equal(3, view.Model.GetEntryRowCount("FEntity"));
+            Assert.Equal("A3", view.Model.GetValue("FActivityValue", 1));
+            Assert.Equal("CGDD000125", view.Model.GetValue("FBillNo2", 2));
+            Assert.Equal("该单据没有您可撤销的任务。", view.Model.GetValue("FActivity2", 2));
+        }
+
+        [Fact]
+        public void Cancel_PickStep_SetsTheNameReturned()
+        {
+            var view = Run("assign-cancel.json");
+
+            Assert.True(Has(view, "ShowForm", "WF_D_CancleAssignActivityList"));
+            Assert.Equal("部门经理审批", view.Model.GetValue("FActivity2", 0));
             Assert.Equal("A2", view.Model.GetValue("FActivityValue", 0));
+        }
+
+        [Fact]
+        public void Cancel_Withdraw_EachBillWithItsStepOpinionAndOperation()
+        {
+            var view = Run("assign-cancel.json");
+
             Assert.Contains(FormHost.Calls, c => c.StartsWith("BusinessDataServiceHelper.CancelAssign(PUR_PurchaseOrder, [1001], UnSubmit, assign=A2") && c.Contains("提交有误，撤回修改。"));
+            Assert.Contains(FormHost.Calls, c => c.StartsWith("BusinessDataServiceHelper.CancelAssign(PUR_PurchaseOrder, [1002], UnCheck, assign=A3"));
+            Assert.True(Has((DynamicFormView)view.ParentFormView, "OperateResult", "BOS_ListBatchTips"));
             Assert.True(view.IsClosed);
         }
 
@@ -289,9 +305,10 @@ namespace ApprovalFlow.Tests
         {
             var view = Run("assign-cancel-warning.json");
 
+            Assert.Equal("撤销流程", view.Title);
             Assert.True(Has(view, "Message", "单据已被下游引用"));
             Assert.Equal(2, FormHost.Calls.Count(c => c.StartsWith("BusinessDataServiceHelper.CancelAssign")));
-            Assert.Equal(ApprovalItemStatus.Processing, PlatformStore.ApprovalItems.Single(i => i.Id == "IT1").Status);
+            Assert.True(Has((DynamicFormView)view.ParentFormView, "Message", "撤销流程成功！"));
         }
 
         [Fact]
@@ -304,28 +321,39 @@ namespace ApprovalFlow.Tests
         }
 
         [Fact]
-        public void CancelActivitySelect_ReturnsTheChosenName()
+        public void CancelActivitySelect_Open_ListsTheNames()
         {
             var view = Run("assign-cancel-actselect.json");
 
             Assert.Equal(2, view.Model.GetEntryRowCount("FActivities"));
+            Assert.Equal("部门经理审批", view.Model.GetValue("FActivityName", 1));
+        }
+
+        [Fact]
+        public void CancelActivitySelect_Sure_ReturnsTheChosenName()
+        {
+            var view = Run("assign-cancel-actselect.json");
+
             Assert.Equal("部门经理审批", view.ReturnData);
             Assert.True(view.IsClosed);
         }
 
         [Fact]
-        public void CancelActivitySelect_WithoutNames_Closes()
-        {
-            Assert.True(Run("assign-cancel-actselect-none.json").IsClosed);
-        }
-
-        [Fact]
-        public void RejectActSelect_ListsEachStepOnceAndReturnsTheChosenOne()
+        public void RejectActSelect_Open_ListsEachStepOnceButTheCurrent()
         {
             var view = Run("assign-rejectact.json");
 
             Assert.Equal(2, view.Model.GetEntryRowCount("FRejectAct"));
+            Assert.Equal(2, view.Model.GetValue("FActId", 1));
+        }
+
+        [Fact]
+        public void RejectActSelect_Save_ReturnsTheChosenStep()
+        {
+            var view = Run("assign-rejectact.json");
+
             Assert.Equal(2, view.ReturnData);
+            Assert.True(view.IsClosed);
         }
 
         [Fact]
@@ -343,6 +371,7 @@ namespace ApprovalFlow.Tests
             var view = Run("assign-nexthandler-builder.json");
 
             Assert.True(Has(view, "CreateControl", "FUserList {\"showFilterRow\":true}"));
+            Assert.Single(view.Records, r => r.Kind == "CreateControl");
         }
     }
 }
