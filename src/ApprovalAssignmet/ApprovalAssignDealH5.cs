@@ -1204,7 +1204,7 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.ApprovalAssignmet
                 // 由历史活动实例的处理人自行选择：取指定的驳回人来显示
                 if (m_nextHandlerWapper.RejectActivityModel != null && m_nextHandlerWapper.RejectActivityModel.RejectPolicy == RejectPolicy.BackTo)
                 {
-                    // With the Self policy, the users chosen from history are appended after the
+                    // With the BackTo policy, the users chosen from history are appended after the
                     // configured handlers. Both calls share dictIds, so a user listed twice
                     // appears only once.
                     disValue = disValue + "," + DistinctUserMember(dictIds, m_nextHandlerWapper.RejectActivityModel.SelectUserList);

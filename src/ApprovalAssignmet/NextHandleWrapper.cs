@@ -721,7 +721,7 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.ApprovalAssignmet
             if (this.RejectActivityModel != null)
             {
                 // Unlike GetRejectNextHandler, recorded handlers win over the selection here
-                // whenever the policy is RejectToCreator and they are not empty.
+                // whenever the policy is RejectTo and they are not empty.
                 if (this.RejectActivityModel.RejectPolicy == RejectPolicy.RejectTo
                     && !ListUtils.IsEmpty(this.RejectActivityModel.ActHandlerList))
                 {

@@ -18,11 +18,15 @@ namespace ApprovalFlow.Tests
     {
         private const string Deal = "WF_ApprovalAssignDeal", H5 = "WF_ApprovalAssignDealH5";
 
-        // form: open the scenario's task on that screen instead (the H5 screen takes the same steps).
+        // form: open the scenario's task on that screen instead (the H5 screen submits with its own button).
         private static DynamicFormView Run(string name, string form = null)
         {
             var scenario = JObject.Parse(File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "scenarios", name)));
             if (form != null) scenario["Form"] = form;
+            if (form == H5)
+            {
+                foreach (var step in scenario["Steps"].Where(s => (string)s["Key"] == "tbWFSubmit")) { step["Do"] = "ClickButton"; step["Key"] = "FBtnWFSubmit"; }
+            }
             return ScenarioRunner.Run(scenario.ToString());
         }
 
