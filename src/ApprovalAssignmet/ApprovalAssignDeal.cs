@@ -959,7 +959,7 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.ApprovalAssignmet
         /// </summary>
         private void IsCloseTab()
         {
-            if (Kingdee.BOS.Util.ObjectUtils.IsNullOrEmptyOrWhiteSpace(this.m_elementControl) || this.m_elementControl.isClose == true)
+            if (Kingdee.BOS.Util.ObjectUtils.IsNullOrEmptyOrWhiteSpace(this.ElementControl) || this.ElementControl.isClose == true)
             {
                 this.View.Close();
                 object caseId = this.View.OpenParameter.GetCustomParameter("CasePageId");
@@ -975,7 +975,7 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.ApprovalAssignmet
             }
             else
             {
-                if (Kingdee.BOS.Util.ObjectUtils.IsNullOrEmptyOrWhiteSpace(this.m_elementControl) || this.m_elementControl.AssignDealRadioGroup == AfterAssignDealFormStatus.Close)
+                if (Kingdee.BOS.Util.ObjectUtils.IsNullOrEmptyOrWhiteSpace(this.ElementControl) || this.ElementControl.AssignDealRadioGroup == AfterAssignDealFormStatus.Close)
                 {
                     this.View.ShowMessage(ResManager.LoadKDString("待办任务处理成功！", "002406030017962", SubSystemType.WF), MessageBoxType.Notice);
                     if (this.View.UserParameterKey == "AF_BillAssignment")

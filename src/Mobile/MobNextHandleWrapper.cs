@@ -450,7 +450,7 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.Mobile
                     }
                     return _afNextHandleWrapper.GetRejectNextHandler();
                 }
-                // Approval-flow results other than Approve and Reject have no next handlers here.
+                // Approval-flow results other than Consent and Reject have no next handlers here.
                 return null;
             }
             return _wfNextHandleWrapper.GetConsentNextHandler(result, getEmptyList);

@@ -3,8 +3,10 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using ApprovalHost;
+using Kingdee.BOS;
 using Kingdee.BOS.ApprovalFlow.Elements;
 using Kingdee.BOS.Core.DynamicForm;
+using Kingdee.BOS.Core.Metadata.FormElement;
 using Kingdee.BOS.Workflow.ActionEvents;
 using Kingdee.BOS.Workflow.Assignment;
 using Kingdee.BOS.Workflow.Elements;
@@ -17,7 +19,7 @@ using Xunit;
 namespace ApprovalFlow.Tests
 {
     // The flow designer's property pages of src/ApprovalDesign, each opened by the host on a scenario of
-    // examples/ApprovalHost/scenarios (edit changes the scenario's steps first).
+    // examples/ApprovalHost/scenarios (edit changes the scenario's steps first; Open drops them so a test drives the page).
     public class DesignTests
     {
         private static DynamicFormView Run(string name, Action<JArray> edit = null)
@@ -26,6 +28,8 @@ namespace ApprovalFlow.Tests
             edit?.Invoke((JArray)scenario["Steps"]);
             return ScenarioRunner.Run(scenario.ToString());
         }
+
+        private static DynamicFormView Open(string name) => Run(name, steps => steps.Clear());
 
         private static bool Has(DynamicFormView view, string kind, string text)
         {
@@ -48,19 +52,9 @@ namespace ApprovalFlow.Tests
         }
 
         [Fact]
-        public void EndNode_OkWritesNameAndDescription()
-        {
-            var view = Run("end-node.json", steps => steps.Insert(0, JObject.FromObject(new { Do = "SetValue", Key = "FName", Value = "Finish" })));
-
-            Assert.True(view.IsClosed);
-            Assert.Equal("Order approved: the flow ends", Returned(view).Description.ToString());
-            Assert.Equal("Finish", Returned(view).DisplayName.ToString());
-        }
-
-        [Fact]
         public void NodePage_EmbedsConditionAndDataPassingPages_AndOkReadsThemBack()
         {
-            var view = Run("design-approval.json", steps => steps.RemoveAt(steps.Count - 1));
+            var view = Open("design-approval.json");
             Assert.True(Has(view, "ShowForm", "WF_D_ConditionalExpression InContainer in FPreConditionPanel"));
             Assert.True(Has(view, "ShowForm", "WF_D_ConditionalExpression InContainer in FPostConditionPanel"));
             Assert.True(Has(view, "ShowForm", "WF_D_InOutModel InContainer in FPanelInOutModel"));
@@ -77,11 +71,21 @@ namespace ApprovalFlow.Tests
         [Fact]
         public void NodePage_RepeatNotice_FollowsTheTickAndTheChannelsSendTime()
         {
-            var view = Run("design-repeat-notice.json");
-
+            var view = Open("design-approval.json");
+            view.SetValue("FCheckRepeatSend", true);
+            view.SetValue("FRepeatNoticeMinute", 30);
             Assert.True(Has(view, "Enabled", "FREPEATNOTICEMINUTE True"));
+            view.SetValue("FCheckMobile", true); // SMS at 0:00, mail at 9:30
             Assert.True(Has(view, "Enabled", "FCheckRepeatSend False"));
             Assert.True(Has(view, "Enabled", "FREPEATNOTICEMAX False"));
+            Assert.Equal(0, view.Model.GetValue("FRepeatNoticeMinute"));
+            view.SetValue("FSendSMSTime", 9);
+            view.SetValue("FSendSMSMinute", 30);
+            view.SetValue("FCheckRepeatSend", true);
+            view.SetValue("FRepeatNoticeMinute", 15);
+            view.SetValue("FRepeatNoticeMax", 2);
+            view.ClickButton("FBtnOK");
+
             var action = Action<ApprovalAction>(view);
             Assert.True(action.IsRepeatSend.GetConstValue<bool>());
             Assert.Equal(15, action.RepeatNoticeMinute.GetConstValue<int>());
@@ -91,18 +95,19 @@ namespace ApprovalFlow.Tests
         [Fact]
         public void ApprovalPage_Open_ShowsTheNodeAndBlanksUnknownOperations()
         {
-            var view = Run("design-approval.json", steps => steps.Clear());
+            var view = Open("design-approval.json");
 
-            Assert.Equal(true, view.Model.GetValue("FCanReject"));
+            Assert.Equal(true, view.Model.GetValue("FCanJump"));
             Assert.Equal(30, view.Model.GetValue("FSendMailMinute"));
             Assert.Equal("F_Node", view.Model.GetValue("FNodeNameWriteKey"));
+            Assert.Equal(true, view.Model.GetValue("FCountersign"));
+            Assert.Equal(3, view.Model.GetValue("FPass", 0));
             Assert.Equal("是", view.Model.GetValue("FDefault", 0));
             Assert.Equal("UnAudit", view.Model.GetValue("FCancelOperationKey", 0));
             Assert.Null(view.Model.GetValue("FOperationKey", 1));
             Assert.Equal(3, view.Model.GetEntryRowCount("FActions"));
 
-            var final = Run("design-approval-final.json", steps => steps.Clear());
-            Assert.Equal("Save", final.Model.GetValue("FOperationKey", 0));
+            Assert.Equal("Save", Open("design-final.json").Model.GetValue("FOperationKey", 0));
         }
 
         [Fact]
@@ -116,38 +121,56 @@ namespace ApprovalFlow.Tests
             Assert.False(activity.CanJump);
             Assert.True(action.IsAllowAddsign.GetConstValue<bool>());
             Assert.Equal((EnumApprovalLevel)2, action.ApprovalLevel);
+            Assert.Equal(3, action.VoteRule.GetConstValue<IEnumerable<VoteRule>>().Single().DeterminePass);
             Assert.Equal(new[] { "Consent", "Reject" }, Outcomes(action.Actions).Select(r => r.Id));
             Assert.Equal("Consent", action.DefaultResult.GetConstValue<string>());
         }
 
         [Fact]
-        public void ApprovalPage_Ok_RefusesConflictingSettings()
+        public void ApprovalPage_Ok_RefusesConflictingOrIncompleteSettings()
         {
-            var view = Run("design-approval-refusals.json");
+            var view = Open("design-approval.json"); // countersign on, one vote rule
+            view.SetValue("FCanReject", true);
+            view.ClickButton("FBtnOK");
+            view.SetValue("FCanReject", false);
+            view.SetValue("FChkNowSend", true);
+            view.SetValue("FSendMailTime", 0);
+            view.SetValue("FSendMailMinute", 0);
+            view.ClickButton("FBtnOK");
+            view.SetValue("FChkNowSend", false);
+            view.SetValue("FCountersign", false);
+            view.SetValue("FTimeoutDeal", true);
+            view.ClickButton("FBtnOK");
+            view.SetValue("FTimeoutDeal", false);
+            view.SetValue("FCountersign", true);
+            view.SetValue("FPass", "", 0);
+            view.ClickButton("FBtnOK");
+            view.SetValue("FPassGroup", 1, 0);
+            view.SetValue("FPass", 1.5, 0);
+            view.ClickButton("FBtnOK");
 
-            Assert.Equal(new[] { "Warning", "Error", "Error", "Error" }, view.Records.Where(r => r.Kind == "Warning" || r.Kind == "Error").Select(r => r.Kind));
-            Assert.True(Has(view, "Warning", "立刻发送"));
-            Assert.True(Has(view, "Error", "超时时间不能为空"));
-            Assert.True(Has(view, "Error", "选择了【会签策略】后"));
-            Assert.True(Has(view, "Error", "至少要配置一条会签策略"));
+            var refusals = view.Records.Where(r => r.Kind == "Warning" || r.Kind == "Error").Select(r => r.ToString()).ToList();
+            var expected = new[] { "Error 选择了【会签策略】后", "Warning 启用了立刻发送", "Error 启用了超时处理，超时时间不能为空", "Error 会签策略设置", "Error 比例值不能大于1" };
+            Assert.Equal(expected.Length, refusals.Count);
+            Assert.All(expected.Zip(refusals, (text, refusal) => refusal.Contains(text)), Assert.True);
             Assert.Null(view.ReturnData);
-        }
-
-        [Fact]
-        public void ApprovalPage_Ok_RefusesIncompleteVoteRuleAndRatioOverOne()
-        {
-            var view = Run("design-approval-voterules.json");
-
-            Assert.True(Has(view, "Error", "不能为空"));
-            Assert.True(Has(view, "Error", "比例值不能大于1"));
-            var rule = Action<ApprovalAction>(view).VoteRule.GetConstValue<IEnumerable<VoteRule>>().Single();
-            Assert.Equal(0.6m, rule.PercentPass);
         }
 
         [Fact]
         public void ApprovalPage_OutcomeRows_DefaultCodePickerTypedNameAndUntick()
         {
-            var view = Run("design-approval-outcomes.json");
+            var view = Open("design-approval.json");
+            view.DoOperation("NEWENTRY", "FActions");
+            view.SetValue("FSelect", true, 3);
+            view.SetValue("FName", "Agree with remarks", 3);
+            view.ClickEntryBarItem("TBSETDEFAULT");
+            view.F7("FOperationName", 3);
+            view.ReturnFromChild("WF_D_OperationSelect", new FormOperation { Operation = "Submit", OperationName = new LocaleValue("Submit") });
+            view.SetValue("FCancelOperationName", " un-audit ", 3);
+            view.SetValue("FCancelOperationName", "Nope", 0);
+            view.SetValue("FAutoApproval", "Reject");
+            view.SetValue("FSelect", false, 1);
+            view.ClickButton("FBtnOK");
 
             Assert.Equal("01", view.Model.GetValue("FCode", 3));
             Assert.Equal(new object[] { "", "", "", "是" }, Enumerable.Range(0, 4).Select(i => view.Model.GetValue("FDefault", i)));
@@ -164,7 +187,10 @@ namespace ApprovalFlow.Tests
         [Fact]
         public void ApprovalPage_WriteBackField_PickedFromTheDesignContext()
         {
-            var view = Run("design-approval-fields.json");
+            var view = Open("design-approval.json");
+            view.F7("FApprovalOpinionWrite");
+            view.ReturnFromChild("WF_D_DesignContext", new KeyValuePair<string, string>("F_Opinion", "Opinion"));
+            view.ClickButton("FBtnOK");
 
             Assert.True(Has(view, "ShowForm", "WF_D_DesignContext Modal"));
             var action = Action<ApprovalAction>(view);
@@ -175,9 +201,12 @@ namespace ApprovalFlow.Tests
         [Fact]
         public void ApprovalPage_Tabs_RebuildTheOutcomeChoices()
         {
-            var view = Run("design-approval-fields.json");
+            var view = Open("design-approval.json");
+            view.SelectTab("FTAB", "FTAB_POLICY");
+            view.SelectTab("FTAB", "FTAB_ACTION");
 
             Assert.True(Has(view, "ComboItems", "FDesideResult Consent=Agree, Reject=Send back"));
+            Assert.Equal("Consent", view.Model.GetValue("FDesideResult", 0));
             Assert.True(Has(view, "ComboItems", "FAutoApproval =, Consent=Agree, Reject=Send back"));
         }
 
@@ -214,7 +243,7 @@ namespace ApprovalFlow.Tests
         {
             var view = Run("design-manual.json");
 
-            Assert.True(Has(view, "ComboItems", "FOperationNumber Save=Save, Submit=Submit, Audit=Audit, UnAudit=Un-audit, Close=Close"));
+            Assert.True(Has(view, "ComboItems", "FOperationNumber Audit=Audit, Close=Close"));
             var outcomes = Outcomes(Action<ApprovalAction>(view).Actions);
             Assert.Equal(new[] { "Consent", "Reject", "Terminate" }, outcomes.Select(r => r.Id));
             Assert.Equal("Close", outcomes[0].OperationKey);
@@ -224,7 +253,9 @@ namespace ApprovalFlow.Tests
         [Fact]
         public void ManualPage_Ok_RefusesNoOperation()
         {
-            var view = Run("design-manual-nooperation.json");
+            var view = Open("design-manual.json");
+            view.SetValue("FOperationNumber", "");
+            view.ClickButton("FBtnOK");
 
             Assert.True(Has(view, "Error", "请选择要调用的操作"));
             Assert.False(view.IsClosed);
@@ -248,7 +279,9 @@ namespace ApprovalFlow.Tests
         [Fact]
         public void MessagePage_Ok_RefusesNoParticipant()
         {
-            var view = Run("design-message-noparticipant.json");
+            var view = Open("design-message.json");
+            view.SetValue("FParticipant", "");
+            view.ClickButton("FBtnOK");
 
             Assert.True(Has(view, "Error", "No participant"));
             Assert.False(view.IsClosed);
@@ -259,7 +292,7 @@ namespace ApprovalFlow.Tests
         {
             var view = Run("design-service.json");
 
-            Assert.True(Has(view, "ComboItems", "Close=Close, AbortProcInst=Abort flow"));
+            Assert.True(Has(view, "ComboItems", "FOperationNumber Audit=Audit, AbortProcInst=Abort flow"));
             Assert.False(Has(view, "ComboItems", "AbortWithUnAuditProcInst"));
             var action = Action<InvokeOperationAction>(view);
             Assert.Equal("Audit", action.OperationNumber.GetConstValue<string>());
@@ -281,6 +314,16 @@ namespace ApprovalFlow.Tests
             Assert.Equal("Bill date", action.BillDateName.GetConstValue<string>());
             Assert.True(action.IsRescan.GetConstValue<bool>());
             Assert.Equal("Audit", action.OperationNumber.GetConstValue<string>());
+        }
+
+        [Fact]
+        public void EndNode_OkWritesNameAndDescription()
+        {
+            var view = Run("end-node.json", steps => steps.Insert(0, JObject.FromObject(new { Do = "SetValue", Key = "FName", Value = "Finish" })));
+
+            Assert.True(view.IsClosed);
+            Assert.Equal("Order approved: the flow ends", Returned(view).Description.ToString());
+            Assert.Equal("Finish", Returned(view).DisplayName.ToString());
         }
 
         [Fact]

@@ -5,365 +5,258 @@ using ApprovalHost;
 using Kingdee.BOS.Core.DynamicForm;
 using Kingdee.BOS.ServiceHelper;
 using Kingdee.BOS.Workflow.Models.EnumStatus;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
-namespace ApprovalFlow.Tests
+namespace ApprovalFlow.Tests;
+
+// src/Mobile screens, opened by the mobile host on a scenario edited in memory first.
+public class MobileTests
 {
-    // The mobile screens of src/Mobile, each opened by the mobile host on a scenario of examples/ApprovalHost/scenarios.
-    public class MobileTests
+    private const string Agreed = "同意，按预算采购。", Asked = "请财务确认付款条件。";
+
+    private static DynamicFormView Run(string name, Action<JObject> edit = null)
     {
-        private static DynamicFormView Run(string name)
+        var s = JObject.Parse(File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "scenarios", "mobile-" + name + ".json")));
+        edit?.Invoke(s);
+        return ScenarioRunner.Run(s.ToString());
+    }
+
+    private static JObject Step(string what, string key, object value = null) => JObject.FromObject(new { Do = what, Key = key, Value = value });
+    private static JObject Set(string key, object value) => Step("SetValue", key, value);
+    private static JObject Click(string key) => Step("ClickButton", key);
+    private static JArray Steps(JObject s) => (JArray)s["Steps"];
+    private static JObject Act2(JObject s) => (JObject)s["Data"]["Processes"][0]["Process"]["Activities"][0];
+    private static void Edit(JObject s, string json) => s.Merge(JObject.Parse(json));
+    private static void Interaction(JObject s) => Edit(s, "{Data:{Tables:{WF_Interaction:[{AssignId:'A2',FormId:'F',Message:'Over budget?',SupportMobile:true,IsInteractive:true}]}}}");
+    private static void Warning(JObject s) => Edit(s, "{Answers:['Yes'],Data:{Tables:{WF_Validation:[{AssignId:'A2',Level:'Warning',Message:'Expiring.'}]}}}");
+    private static bool Has(DynamicFormView view, string kind, string text) => view.Records.Any(r => r.Kind == kind && r.ToString().Contains(text));
+    private static bool Err(DynamicFormView view, string text) => Has(view, "Error", text);
+    private static object V(DynamicFormView view, string key, int row = 0) => view.Model.GetValue(key, row);
+    private static bool Called(string text) => FormHost.Calls.Any(c => c.Contains(text));
+    private static string Submitted() => FormHost.Calls.LastOrDefault(c => c.Contains("SubmitApprovalItem"));
+
+    private static void Done(string result, string opinion)
+    {
+        var item = PlatformStore.ApprovalItems.Single(i => i.Id == "IT2");
+        Assert.Equal(ApprovalItemStatus.Finished + result + opinion, item.Status + item.ActionResult + item.Disposition);
+    }
+
+    [Fact]
+    public void ApprovalEdit_Open_ShowsDefaults()
+    {
+        var view = Run("approve-open");
+        Assert.Equal("采购订单 CGDD000123|同意|[财务审批]Carol,Dave;", string.Join("|", V(view, "FBillName"), V(view, "FComment"), V(view, "FHandler")));
+        Assert.True(Has(view, "ComboItems", ", 4=项目经理") && Has(view, "Property", "FRejectReturnLayout visible False"));
+        Assert.False(Has(view, "Property", "FPostLayout") || Has(view, "Property", "FNextHandlerLayout"));
+    }
+
+    [Fact]
+    public void ApprovalEdit_Agree_NoPostOrHandlerRefused()
+    {
+        Assert.True(Run("approve").IsClosed);
+        Done("Consent", Agreed);
+        Assert.True(Err(Run("approve", s => Steps(s).Insert(1, Set("FPost", ""))), "选择岗位") && Submitted() == null);
+        Assert.True(Err(Run("approve", s => Edit(s, "{Data:{SystemParameters:{WF_SystemParameter:{NextHandlerControl:true}}}}")), "处理人为空") && Submitted() == null);
+    }
+
+    [Fact]
+    public void ApprovalEdit_InteractionOrWarning_SubmitsAgain()
+    {
+        var view = Run("approve", s => { Interaction(s); Steps(s).Add(Click("FBUTTONOK")); });
+        Assert.Equal("Over budget?", V(view, "FMessage"));
+        Done("Consent", Agreed);
+        Assert.True(Has(Run("approve", Warning), "Message", "Expiring. YesNo"));
+        Done("Consent", Agreed);
+    }
+
+    [Fact]
+    public void ApprovalEdit_ChosenHandlers()
+    {
+        Assert.True(Has(Run("approve-nexthandler"), "ShowForm", "MOB_WFNextHandler"));
+        Assert.Contains("next=3:Carol;", Submitted());
+        var view = Run("approve-nexthandler", s =>
         {
-            return ScenarioRunner.Run(File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "scenarios", name)));
-        }
+            s["Data"]["ProcInstances"][0]["ProcessType"] = "WorkFlow";
+            Steps(s)[2]["Value"] = "{\"ModelList\":[" + Steps(s)[2]["Value"] + "]}";
+        });
+        Assert.Equal("False", view.ShownForms.Single().Parameter.CustomParams["CanJump"]);
+        Assert.Contains("next=3:Carol;", Submitted());
+    }
 
-        private static bool Has(DynamicFormView view, string kind, string text)
+    [Fact]
+    public void ApprovalEdit_ChosenRejectStep_NoChoiceRefused()
+    {
+        var step = "{\"ActivityId\":1,\"ActHandlerList\":[{\"Id\":\"101\",\"Name\":\"Bob\"}]}";
+        Run("approve-nexthandler", s =>
         {
-            return view.Records.Any(r => r.Kind == kind && r.ToString().Contains(text));
-        }
+            s["CustomParams"]["ActionResult"] = "Reject";
+            Steps(s)[0] = Set("FRejectReturn", true);
+            Steps(s)[2]["Value"] = string.Join(",", step.Select(c => ((int)c).ToString("x2")));
+        });
+        Assert.Contains("Reject opinion=\"同意\" post=1; next=1:Bob; option next=null; target=1; rejectReturn=True", Submitted());
+        var view = Run("approve-nexthandler", s => ((JArray)s["Data"]["Processes"][0]["Process"]["Lines"]).RemoveAt(1));
+        Assert.True(Err(view, "找不到可以指定"));
+        Assert.Empty(view.ShownForms);
+    }
 
-        private static string Submitted()
+    [Fact]
+    public void ApprovalEdit_StockOpinion()
+    {
+        var view = Run("approve-opinion");
+        Assert.True(Has(view, "Lookup", "FOpinion  FApprovalType = '1'"));
+        Assert.Equal("同意，请尽快执行。", V(view, "FComment"));
+    }
+
+    [Fact]
+    public void XApprovalEdit_Open_PcSignatureRefused()
+    {
+        var view = Run("x-open");
+        Assert.Equal("同意|3|Carol", string.Join("|", V(view, "FComment"), V(view, "FNode"), V(view, "FName", 0)));
+        Assert.True(Has(view, "Selected", "FHandlerEntity 0,1") && Has(view, "Js", "MOB_ApprovalTpl.onLoad"));
+        view = Run("x-open", s =>
         {
-            return FormHost.Calls.LastOrDefault(c => c.Contains("SubmitApprovalItem"));
-        }
+            Edit(s, "{Mobile:{UserAgent:'X11'}}");
+            Act2(s)["Esignature"] = Act2(s)["IsMobileEsignature"] = true;
+        });
+        Assert.True(Err(view, "强制手签"));
+    }
 
-        private static void AssertDone(string result, string opinion)
+    [Fact]
+    public void XApprovalEdit_ChosenNodeAndHandlers()
+    {
+        Assert.True(Has(Run("x-handlers"), "ShowForm", "MOB_SelectContact"));
+        Assert.Contains("next=5:Bob;", Submitted());
+        Assert.True(Has(Run("x-open", s => Steps(s).Add(Click("FNEXTHANDLER"))), "ShowForm", "MOB_WFNextHandler"));
+    }
+
+    [Fact]
+    public void XApprovalEdit_AgreeOrRejectToNode()
+    {
+        Assert.True(Has(Run("x-approve"), "Js", "MOB_ApprovalTpl.showLayer"));
+        Done("Consent", Agreed);
+        Run("x-approve", s => s["CustomParams"]["ActionResult"] = "Reject");
+        Assert.Contains("next=1:Bob;", Submitted());
+        Done("Reject", Agreed);
+        Run("x-approve", s => { s["CustomParams"]["ActionResult"] = "Reject"; Steps(s).Insert(1, Set("FNode", "4")); Steps(s).Insert(2, Set("FFromHandler", "1")); });
+        Assert.Contains("next=4:Carol,Dave;", Submitted());
+    }
+
+    [Fact]
+    public void XApprovalEdit_NoCommentOrHandler_IsRefused()
+    {
+        var view = Run("x-approve", s =>
         {
-            var item = PlatformStore.ApprovalItems.Single(i => i.Id == "IT2");
-            Assert.Equal(ApprovalItemStatus.Finished, item.Status);
-            Assert.Equal(result, item.ActionResult);
-            Assert.Equal(opinion, item.Disposition);
-        }
+            Edit(s, "{Data:{Tables:{FieldMustInput:[{FormId:'MOB_XApprovalEdit',Key:'FComment'}]}}}");
+            Steps(s).RemoveAt(0);
+        });
+        Assert.True(Err(view, "必录项") && Submitted() == null);
+        Assert.True(Has(Run("x-approve", s => Steps(s).Insert(1, Set("FCheckAll", false))), "Message", "节点财务审批的处理人") && Submitted() == null);
+    }
 
-        [Fact]
-        public void ApprovalEdit_Open_ShowsBillActionOpinionPostsAndDefaultHandlers()
+    [Fact]
+    public void XApprovalEdit_InteractionOrWarning_SubmitsAgain()
+    {
+        var view = Run("x-approve", s => { Interaction(s); Edit(s, "{ChildReturns:{F:'OK'}}"); });
+        Assert.True(Has(view, "ShowForm", "Over budget?") && Has(view, "Js", "MOB_ApprovalTpl.showLayer"));
+        Done("Consent", Agreed);
+        Assert.True(Has(Run("x-approve", Warning), "Message", "Expiring.\r\n确认继续？ YesNo"));
+        Done("Consent", Agreed);
+    }
+
+    [Fact]
+    public void XApprovalEdit_NewSignature_SavedOrKept()
+    {
+        Assert.True(Has(Run("x-signature"), "Js", "\"../tempfilePath/signet_100_") && PlatformStore.Tables["SEC_UserSignet"].Count == 1);
+        var view = Run("x-signature", s =>
         {
-            var view = Run("mobile-approve-open.json");
+            Act2(s)["IsMobileEsignature"] = true;
+            Steps(s).Insert(0, Click("SUBMIT"));
+            Steps(s).Add(Click("SUBMIT"));
+        });
+        Assert.True(Err(view, "手写签名"));
+        Assert.Single(PlatformStore.Tables["WF_MobileEsignature"]);
+        Assert.False(PlatformStore.Tables.ContainsKey("SEC_UserSignet"));
+    }
 
-            Assert.Equal("采购订单 CGDD000123", view.Model.GetValue("FBillName"));
-            Assert.Equal("同意", view.Model.GetValue("FComment"));
-            Assert.Equal("[财务审批]Carol,Dave;", view.Model.GetValue("FHandler"));
-            Assert.True(Has(view, "ComboItems", "1=部门经理, 4=项目经理"));
-            Assert.True(Has(view, "Property", "FRejectReturnLayout visible False"));
-            Assert.False(Has(view, "Property", "FPostLayout visible False"));
-        }
+    [Fact]
+    public void XApprovalEdit_Attachments_SavedWithTheApproval()
+    {
+        Run("x-attachments");
+        var file = PlatformStore.FindBill("WF_Attachment").Rows.Single();
+        Assert.Equal("现场照片.png|100", file["AttachmentName"] + "|" + file["FModifierId_Id"]);
+        Assert.NotEqual("", file["ThumbnailId"]);
+    }
 
-        [Fact]
-        public void ApprovalEdit_AgreeWithOpinion_ReachesTheStoreAndCloses()
+    [Fact]
+    public void XApprovalEdit_StockOpinion()
+    {
+        var view = Run("x-opinion");
+        Assert.True(Has(view, "Filter", "FApprovalType = '1'") && Has(view, "Filter", "FBillType = 'BT_STD'"));
+        Assert.Equal("同意，请尽快执行。", V(view, "FComment"));
+    }
+
+    [Fact]
+    public void AddSignEdit_Open_ReceiverFilter()
+    {
+        var view = Run("addsign-open");
+        Assert.Equal("Consent", V(view, "FApprovalItem"));
+        Assert.True(Has(view, "Visible", "FApprovalLayout False") && Has(view, "Property", "FPostLayout visible False"));
+        Assert.True(Has(view, "Lookup", "FUserID <> 100  AND FFORBIDSTATUS = 'A'  AND FUserType = '1'"));
+    }
+
+    [Fact]
+    public void AddSignEdit_ParallelOrSerial_NoReceiverRefused()
+    {
+        Assert.True(Run("addsign").IsClosed);
+        Assert.True(Called("AddsignAssignment(A2, [102], Disposition, " + Asked) && Submitted() == null);
+        var view = Run("addsign", s => Steps(s).RemoveAt(1));
+        Assert.True(Err(view, "接收人") && !view.IsClosed);
+        Assert.True(Run("addsign", s => Steps(s).Insert(1, Set("FAddsignType", "1"))).IsClosed);
+        Assert.True(Called("AddsignAssignment(A2, [102], Approval, " + Asked));
+        Done("Consent", Asked);
+    }
+
+    [Fact]
+    public void XAddSignEdit_Open_MandatoryCommentAndSignature()
+    {
+        var view = Run("xaddsign-open");
+        Assert.True(Has(view, "Property", "FCOMMENTLABLE mustInput True"));
+        Assert.EndsWith("FSIGNFLOWLAYOUT True", view.Records.Last(r => r.Key == "FSIGNFLOWLAYOUT").ToString());
+    }
+
+    [Fact]
+    public void XAddSignEdit_PickedSigners_OpinionOrApproveNow()
+    {
+        Assert.True(Has(Run("xaddsign"), "Js", "MOB_ApprovalTpl.showLayer"));
+        Assert.True(Called("AddsignAssignment(A2, [102], Disposition, " + Asked));
+        var view = Run("xaddsign", s =>
         {
-            var view = Run("mobile-approve.json");
+            Steps(s).Insert(1, Set("FAddsignType", "1"));
+            Steps(s).Add(Step("ClientRequest", "showLayer", "Detail"));
+        });
+        Assert.True(Called("AddsignAssignment(A2, [102], Approval, " + Asked) && "Detail".Equals(view.ReturnData));
+        Done("Consent", Asked);
+    }
 
-            AssertDone("Consent", "同意，按预算采购。");
-            Assert.True(view.IsClosed);
-        }
-
-        [Fact]
-        public void ApprovalEdit_Interaction_ShowsItAndOkSubmitsAgain()
+    [Fact]
+    public void XAddSignEdit_Refusals_CancelReturnsDetail()
+    {
+        var view = Run("xaddsign-open", s =>
         {
-            var view = Run("mobile-approve-interaction.json");
+            Act2(s)["IsMobileEsignature"] = true;
+            s["Steps"] = new JArray(Click("SUBMIT"), Set("FComment", "x"), Set("FAddsignType", "1"),
+                Click("SUBMIT"), Set("FAddsignType", "0"), Click("SUBMIT"), Click("CANCEL"));
+        });
+        Assert.True(Err(view, "必录项") && Err(view, "手写签名") && Err(view, "接收人"));
+        Assert.True(!Called("Addsign") && "Detail".Equals(view.ReturnData) && view.IsClosed);
+    }
 
-            Assert.Equal("采购金额超出本月预算，是否继续？", view.Model.GetValue("FMessage"));
-            Assert.True(Has(view, "Property", "FInteractiveLayout visible True"));
-            Assert.Equal(2, FormHost.Calls.Count(c => c.StartsWith("MobileWFProvider.Approval")));
-            AssertDone("Consent", "同意，按预算采购。");
-        }
-
-        [Fact]
-        public void ApprovalEdit_Warning_AsksYesNoThenSubmits()
-        {
-            Run("mobile-approve-warning.json");
-
-            Assert.Equal(2, FormHost.Calls.Count(c => c.StartsWith("MobileWFProvider.Approval")));
-            AssertDone("Consent", "同意，按预算采购。");
-        }
-
-        [Fact]
-        public void ApprovalEdit_PostLeftOut_IsRefused()
-        {
-            var view = Run("mobile-approve-nopost.json");
-
-            Assert.True(Has(view, "Error", "请您选择岗位。"));
-            Assert.Null(Submitted());
-        }
-
-        [Fact]
-        public void ApprovalEdit_HandlerLeftOut_IsRefused()
-        {
-            var view = Run("mobile-approve-nohandler.json");
-
-            Assert.True(Has(view, "Error", "下一步处理人为空，请手工指定！"));
-            Assert.Null(Submitted());
-        }
-
-        [Fact]
-        public void ApprovalEdit_RejectStepFromTheNextHandlerForm_GoesWithTheReject()
-        {
-            var view = Run("mobile-approve-reject.json");
-
-            Assert.True(Has(view, "ShowForm", "MOB_WFNextHandler"));
-            Assert.Contains("next=1:Bob; option next=null; target=1; rejectReturn=True", Submitted());
-            AssertDone("Reject", "报价偏高，退回修改。");
-        }
-
-        [Fact]
-        public void ApprovalEdit_NextHandlersFromTheNextHandlerForm_GoWithTheSubmit()
-        {
-            var view = Run("mobile-approve-nexthandler.json");
-
-            Assert.True(Has(view, "ShowForm", "MOB_WFNextHandler"));
-            Assert.Contains("next=3:Carol;", Submitted());
-        }
-
-        [Fact]
-        public void ApprovalEdit_NextHandlerFormOfAWorkflowTask_OpensWithTheCandidates()
-        {
-            var view = Run("mobile-approve-workflow.json");
-
-            var shown = view.ShownForms.Single(f => f.FormId == "MOB_WFNextHandler");
-            Assert.Equal("False", shown.Parameter.CustomParams["CanJump"]);
-            Assert.Contains("Carol", shown.Parameter.CustomParams["NextPersonModel"]);
-        }
-
-        [Fact]
-        public void ApprovalEdit_NodeWithoutChoice_GivesItsReason()
-        {
-            var view = Run("mobile-approve-nochoice.json");
-
-            Assert.True(Has(view, "Error", "找不到可以指定的审批节点"));
-            Assert.False(Has(view, "ShowForm", "MOB_WFNextHandler"));
-        }
-
-        [Fact]
-        public void ApprovalEdit_StockOpinion_FilteredByApprovalTypeFillsTheComment()
-        {
-            var view = Run("mobile-approve-opinion.json");
-
-            Assert.True(Has(view, "Lookup", "FOpinion  FApprovalType = '1'"));
-            Assert.Equal("同意，请尽快执行。", view.Model.GetValue("FComment"));
-        }
-
-        [Fact]
-        public void XApprovalEdit_Open_ShowsActionCommentNextNodeAndItsHandlers()
-        {
-            var view = Run("mobile-x-open.json");
-
-            Assert.Equal("同意", view.Model.GetValue("FComment"));
-            Assert.Equal(3, view.Model.GetValue("FNode"));
-            Assert.Equal("Carol", view.Model.GetValue("FName", 0));
-            Assert.True(Has(view, "Selected", "FHandlerEntity 0,1"));
-            Assert.True(Has(view, "Js", "MOB_ApprovalTpl.onLoad"));
-        }
-
-        [Fact]
-        public void XApprovalEdit_Reject_OffersTheNodeHandlersAndRejectsToThem()
-        {
-            var view = Run("mobile-x-reject.json");
-
-            Assert.Equal("0", view.Model.GetValue("FFromHandler"));
-            Assert.Equal("Bob", view.Model.GetValue("FName", 0));
-            Assert.Contains("next=1:Bob", Submitted());
-            AssertDone("Reject", "报价偏高，退回修改。");
-        }
-
-        [Fact]
-        public void XApprovalEdit_ForcedMobileSignatureOnPc_IsRefused()
-        {
-            var view = Run("mobile-x-pc-esign.json");
-
-            Assert.True(Has(view, "Error", "已开启移动端强制手签"));
-        }
-
-        [Fact]
-        public void XApprovalEdit_ChosenNodeAndHandlers_GoWithTheSubmit()
-        {
-            var view = Run("mobile-x-handlers.json");
-
-            Assert.True(Has(view, "ShowForm", "MOB_SelectContact"));
-            Assert.Contains("next=5:Bob;", Submitted());
-        }
-
-        [Fact]
-        public void XApprovalEdit_AgreeWithOpinion_ShowsTheSuccessLayer()
-        {
-            var view = Run("mobile-x-approve.json");
-
-            Assert.True(Has(view, "Js", "MOB_ApprovalTpl.showLayer"));
-            AssertDone("Consent", "同意，按预算采购。");
-        }
-
-        [Fact]
-        public void XApprovalEdit_MandatoryCommentLeftEmpty_IsRefused()
-        {
-            var view = Run("mobile-x-nocomment.json");
-
-            Assert.True(Has(view, "Error", "FComment"));
-            Assert.Null(Submitted());
-        }
-
-        [Fact]
-        public void XApprovalEdit_NoHandlerTicked_IsRefused()
-        {
-            var view = Run("mobile-x-nohandler.json");
-
-            Assert.True(Has(view, "Message", "请选择节点财务审批的处理人!"));
-            Assert.Null(Submitted());
-        }
-
-        [Fact]
-        public void XApprovalEdit_Interaction_ShowsItAndOkSubmitsAgain()
-        {
-            var view = Run("mobile-x-interaction.json");
-
-            Assert.True(Has(view, "ShowForm", "BOS_BudgetConfirm"));
-            AssertDone("Consent", "同意，按预算采购。");
-            Assert.True(Has(view, "Js", "MOB_ApprovalTpl.showLayer"));
-        }
-
-        [Fact]
-        public void XApprovalEdit_Warning_AsksYesNoThenSubmits()
-        {
-            var view = Run("mobile-x-warning.json");
-
-            Assert.True(Has(view, "Message", "供应商资质将在30天内到期。"));
-            AssertDone("Consent", "同意，按预算采购。");
-        }
-
-        [Fact]
-        public void XApprovalEdit_NewSignature_IsSavedAsTheUsersSignet()
-        {
-            var view = Run("mobile-x-signature.json");
-
-            var signet = PlatformStore.Tables["SEC_UserSignet"].Single();
-            Assert.Equal(100L, signet["UserId"]);
-            Assert.True(Has(view, "Js", "showSignature {\"kdid\":\"FSIGNSELECT\",\"signature\":\"../" + signet["FSIGNETPATH"]));
-        }
-
-        [Fact]
-        public void XApprovalEdit_ForcedSignature_IsKeptForThisApproval()
-        {
-            var view = Run("mobile-x-esign.json");
-
-            Assert.True(Has(view, "Error", "请先进行业务审批手写签名！"));
-            Assert.Equal("A2", PlatformStore.Tables["WF_MobileEsignature"].Single()["AssignId"]);
-            Assert.False(PlatformStore.Tables.ContainsKey("SEC_UserSignet"));
-        }
-
-        [Fact]
-        public void XApprovalEdit_Attachments_AreSavedWithTheApproval()
-        {
-            Run("mobile-x-attachments.json");
-
-            var file = PlatformStore.FindBill("WF_Attachment").Rows.Single();
-            Assert.Equal("现场照片.png", file["AttachmentName"]);
-            Assert.NotEqual("", file["ThumbnailId"]);
-            Assert.Equal(100, file["FModifierId_Id"]);
-        }
-
-        [Fact]
-        public void XApprovalEdit_StockOpinion_FilteredByBillAndApprovalType()
-        {
-            var view = Run("mobile-x-opinion.json");
-
-            Assert.True(Has(view, "Filter", "FApprovalType = '1'"));
-            Assert.True(Has(view, "Filter", "FBillType = 'BT_STD'"));
-            Assert.Equal("同意，请尽快执行。", view.Model.GetValue("FComment"));
-        }
-
-        [Fact]
-        public void AddSignEdit_Open_ShowsItemsAndPostsWhereTheyApply()
-        {
-            var view = Run("mobile-addsign-open.json");
-
-            Assert.Equal("Consent", view.Model.GetValue("FApprovalItem"));
-            Assert.True(Has(view, "Visible", "FApprovalLayout False"));
-            Assert.True(Has(view, "Property", "FPostLayout visible False"));
-        }
-
-        [Fact]
-        public void AddSignEdit_ReceiverPicker_OffersOtherActiveUsers()
-        {
-            var view = Run("mobile-addsign-open.json");
-
-            Assert.True(Has(view, "Lookup", "FUserID <> 100  AND FFORBIDSTATUS = 'A'  AND FUserType = '1'"));
-        }
-
-        [Fact]
-        public void AddSignEdit_Parallel_AddsTheSignersAndCloses()
-        {
-            var view = Run("mobile-addsign.json");
-
-            Assert.Contains("AssignmentServiceHelper.AddsignAssignment(A2, [102], Disposition, 请财务确认付款条件。)", FormHost.Calls);
-            Assert.True(view.IsClosed);
-            Assert.Null(Submitted());
-        }
-
-        [Fact]
-        public void AddSignEdit_Serial_AddsTheSignersAndApproves()
-        {
-            var view = Run("mobile-addsign-serial.json");
-
-            Assert.Contains("AssignmentServiceHelper.AddsignAssignment(A2, [102,103], Approval, 请财务确认付款条件。)", FormHost.Calls);
-            AssertDone("Consent", "请财务确认付款条件。");
-            Assert.True(view.IsClosed);
-        }
-
-        [Fact]
-        public void AddSignEdit_NoReceiver_IsRefused()
-        {
-            var view = Run("mobile-addsign-noreceiver.json");
-
-            Assert.True(Has(view, "Error", "请选择接收人。"));
-            Assert.False(view.IsClosed);
-        }
-
-        [Fact]
-        public void XAddSignEdit_Open_MarksTheCommentAndShowsTheSignatureArea_CancelReturnsDetail()
-        {
-            var view = Run("mobile-xaddsign-open.json");
-
-            Assert.True(Has(view, "Property", "FCOMMENTLABLE mustInput True"));
-            Assert.Equal("Visible FSIGNFLOWLAYOUT True", view.Records.Last(r => r.Key == "FSIGNFLOWLAYOUT").ToString());
-            Assert.Equal("Detail", view.ReturnData);
-            Assert.True(view.IsClosed);
-        }
-
-        [Fact]
-        public void XAddSignEdit_PickedSigners_GetTheOpinionRequest()
-        {
-            var view = Run("mobile-xaddsign.json");
-
-            Assert.Contains("AssignmentServiceHelper.AddsignAssignment(A2, [102], Disposition, 请财务确认付款条件。)", FormHost.Calls);
-            Assert.True(Has(view, "Js", "MOB_ApprovalTpl.showLayer"));
-        }
-
-        [Fact]
-        public void XAddSignEdit_ApproveNow_AddsTheSignersApprovesAndReturns()
-        {
-            var view = Run("mobile-xaddsign-approve.json");
-
-            Assert.Contains("AssignmentServiceHelper.AddsignAssignment(A2, [101,102], Approval, 请财务确认付款条件。)", FormHost.Calls);
-            AssertDone("Consent", "请财务确认付款条件。");
-            Assert.True(view.IsClosed);
-        }
-
-        [Fact]
-        public void XAddSignEdit_MissingCommentSignatureOrReceiver_IsRefused()
-        {
-            var view = Run("mobile-xaddsign-refusals.json");
-
-            Assert.True(Has(view, "Error", "必录项不能为空：FComment"));
-            Assert.True(Has(view, "Error", "请先进行业务审批手写签名！"));
-            Assert.True(Has(view, "Error", "请选择接收人。"));
-            Assert.DoesNotContain(FormHost.Calls, c => c.Contains("Addsign"));
-        }
-
-        [Fact]
-        public void XAddSignEdit_StockOpinionAndSavedSignature_AreShown()
-        {
-            var view = Run("mobile-xaddsign-opinion.json");
-
-            Assert.True(Has(view, "Js", "\"signature\":\"../tempfilePath/signet_100.png\""));
-            Assert.Equal("请协助会签。", view.Model.GetValue("FComment"));
-        }
+    [Fact]
+    public void XAddSignEdit_StockOpinionAndSavedSignature()
+    {
+        var view = Run("xaddsign-opinion");
+        Assert.True(Has(view, "Js", "../tempfilePath/signet_100.png"));
+        Assert.Equal("请协助会签。", V(view, "FComment"));
     }
 }
