@@ -124,18 +124,6 @@ namespace Kingdee.BOS.Core.Interaction
     }
 }
 
-namespace Kingdee.BOS.Core.BillVersion { internal static class MobileNamespaceMarker { } }
-namespace Kingdee.BOS.Core.Permission.PlugIn { internal static class MobileNamespaceMarker { } }
-namespace Kingdee.BOS.Core.Permission.PlugIn.Args { internal static class MobileNamespaceMarker { } }
-namespace Kingdee.BOS.Core.MultiLanguage { internal static class MobileNamespaceMarker { } }
-namespace Kingdee.BOS.Core.Report.PlugIn { internal static class MobileNamespaceMarker { } }
-namespace Kingdee.BOS.Core.Report.PlugIn.Args { internal static class MobileNamespaceMarker { } }
-namespace Kingdee.BOS.Core.SimpleStringTemplate { internal static class MobileNamespaceMarker { } }
-namespace Kingdee.BOS.Core.Enums { internal static class MobileNamespaceMarker { } }
-namespace Kingdee.BOS.Core.FormAttech { internal static class MobileNamespaceMarker { } }
-namespace Kingdee.BOS.Core.Bill.PlugIn.Args { internal static class MobileNamespaceMarker { } }
-namespace Kingdee.BOS.Core.List.PlugIn { internal static class MobileNamespaceMarker { } }
-namespace Kingdee.BOS.Core.List.PlugIn.Args { internal static class MobileNamespaceMarker { } }
 
 namespace Kingdee.BOS.Core.DynamicForm
 {

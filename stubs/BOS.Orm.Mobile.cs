@@ -30,10 +30,6 @@ namespace Kingdee.BOS.Orm.DataEntity
     }
 }
 
-namespace Kingdee.BOS.Orm.DataModel { internal static class MobileNamespaceMarker { } }
-namespace Kingdee.BOS.Orm.DataEntity.Serialization { internal static class MobileNamespaceMarker { } }
-namespace Kingdee.BOS.Orm.Metadata.EntityElement { internal static class MobileNamespaceMarker { } }
-namespace Kingdee.BOS.Orm.Metadata.QueryElement { internal static class MobileNamespaceMarker { } }
 
 namespace Kingdee.BOS.Orm.Metadata.DataEntity
 {

@@ -229,22 +229,6 @@ namespace Kingdee.BOS.Workflow.PlugIns
     }
 }
 
-namespace Kingdee.BOS.Workflow.WorkRuntimeForms
-{
-    internal static class NamespaceMarker { }
-}
 
-namespace Kingdee.BOS.Workflow.PlugIns.ExtPluginHelper
-{
-    internal static class NamespaceMarker { }
-}
 
-namespace Kingdee.BOS.Workflow.Runtime
-{
-    internal static class NamespaceMarker { }
-}
 
-namespace Kingdee.BOS.Workflow.Extends.Elements
-{
-    internal static class NamespaceMarker { }
-}

@@ -189,10 +189,6 @@ namespace Kingdee.BOS.Workflow.PlugIns
     }
 }
 
-namespace Kingdee.BOS.Workflow.Service { internal static class MobileNamespaceMarker { } }
-namespace Kingdee.BOS.Workflow.Services { internal static class MobileNamespaceMarker { } }
-namespace Kingdee.BOS.Workflow.WorkflowCommon { internal static class MobileNamespaceMarker { } }
-namespace Kingdee.BOS.Workflow.Models.Assignment { internal static class MobileNamespaceMarker { } }
 
 namespace Kingdee.BOS.Workflow.ServiceHelper
 {

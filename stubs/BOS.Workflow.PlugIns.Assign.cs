@@ -291,9 +291,7 @@ namespace Kingdee.BOS.Workflow.PlugIns
 
         protected bool HasPostRelation(Activity activity, Process process)
         {
-            var action = activity == null ? null : activity.ActionEvents.OfType<ApprovalAction>().FirstOrDefault();
-            var participants = action == null || action.Participants == null ? null : action.Participants.GetConstValue<IEnumerable<ActionParticipant>>();
-            return participants != null && participants.Any(p => p.Members.Any(m => m is PostMemeber));
+            return Mobile.MobileWFProvider.HasPostRelation(activity, process);
         }
 
         protected bool ShowApprovalDealByCilentType(string assignId, ApprovalItemStatus status)

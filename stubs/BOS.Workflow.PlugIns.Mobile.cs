@@ -12,6 +12,7 @@ using Kingdee.BOS.Orm;
 using Kingdee.BOS.Workflow.ActionEvents;
 using Kingdee.BOS.Workflow.Assignment;
 using Kingdee.BOS.Workflow.Elements;
+using Kingdee.BOS.Workflow.Extends;
 using Kingdee.BOS.Workflow.Models;
 using Kingdee.BOS.Workflow.Models.ApprovalAssignment;
 using Kingdee.BOS.Workflow.Models.EnumStatus;
@@ -85,9 +86,12 @@ namespace Kingdee.BOS.Workflow.PlugIns.Mobile
         public List<KeyValuePair<int, string>> GetPostInfoList(string assignId) { return GetPostList(assignId); }
 
         // Whether the step's participants may be found through the approver's post (any step of a process).
+        // A post relation is set up when the step's participants name a post.
         public static bool HasPostRelation(Activity activity, Process process)
         {
-            return activity != null && process != null;
+            var action = activity == null ? null : activity.ActionEvents.OfType<ApprovalAction>().FirstOrDefault();
+            var participants = action == null || action.Participants == null ? null : action.Participants.GetConstValue<IEnumerable<ActionParticipant>>();
+            return participants != null && participants.Any(p => p.Members.Any(m => m is PostMemeber));
         }
 
         // The bill is saved before the result is submitted when the result says so (bSave 0 = AssignResultSave.Allow).
@@ -102,7 +106,9 @@ namespace Kingdee.BOS.Workflow.PlugIns.Mobile
         public static IOperationResult BillSubmitVerification(IDynamicFormView view, OperateOption option, ApprovalAssign assign, ElementControlCollection elementControl, string objectTypeId)
         {
             FormHost.Record($"MobileWFProvider.BillSubmitVerification({objectTypeId}, {assign?.KeyValue})");
-            return new OperationResult { IsSuccess = true };
+            var info = Kingdee.BOS.ServiceHelper.MetaDataServiceHelper.GetFormMetaData(view.Context, objectTypeId).BusinessInfo;
+            var bill = Kingdee.BOS.ServiceHelper.BusinessDataServiceHelper.LoadSingle(view.Context, assign.KeyValue, info);
+            return Kingdee.BOS.Contracts.ServiceFactory.GetSaveService(view.Context).Save(view.Context, info, new[] { bill }, option, "Save");
         }
 
         public void SetInteractionFlag(string formId) { _interactionFlags.Add(formId); }
@@ -215,8 +221,3 @@ namespace Kingdee.BOS.Workflow.PlugIns.Mobile
     }
 }
 
-namespace Kingdee.BOS.Contracts.FileServer { internal static class MobileNamespaceMarker { } }
-namespace Kingdee.BOS.Contracts.Log { internal static class MobileNamespaceMarker { } }
-namespace Kingdee.BOS.Contracts.ServiceFacade.KSQL { internal static class MobileNamespaceMarker { } }
-namespace Kingdee.BOS.BusinessEntity { internal static class MobileNamespaceMarker { } }
-namespace Kingdee.BOS.Log.DataEntity { internal static class MobileNamespaceMarker { } }

@@ -331,7 +331,7 @@ namespace Kingdee.BOS.Workflow.ServiceHelper
                 {
                     continue;
                 }
-                var handlers = actInst.Handlers.Count == 0 && actInst.ActivityId == 1 && procInst != null ? new List<long> { procInst.CreatorId } : actInst.Handlers;
+                var handlers = actInst.Handlers.Count == 0 && activity is StartActivity && procInst != null ? new List<long> { procInst.CreatorId } : actInst.Handlers;
                 list.Add(new RejectActModel
                 {
                     ActivityId = actInst.ActivityId,

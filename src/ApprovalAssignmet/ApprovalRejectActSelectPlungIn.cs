@@ -2,10 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Kingdee.BOS.Util;
+using Kingdee.BOS.Core.Metadata.ConvertElement.ServiceArgs;
 using Kingdee.BOS.Core.DynamicForm.PlugIn;
 using Kingdee.BOS.Core.DynamicForm.PlugIn.Args;
 using Kingdee.BOS.Core.DynamicForm;
 using Kingdee.BOS.Core.Metadata;
+using Kingdee.BOS.Core.DynamicForm.Operation;
 using Kingdee.BOS.Resource;
 using Kingdee.BOS.Workflow.Models.ApprovalAssignment;
 

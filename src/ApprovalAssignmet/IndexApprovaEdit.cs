@@ -10,12 +10,15 @@ using Kingdee.BOS.Core.Interaction;
 using Kingdee.BOS.Core.Metadata;
 using Kingdee.BOS.Core.Metadata.BarElement;
 using Kingdee.BOS.Core.Metadata.ControlElement;
+using Kingdee.BOS.Core.Metadata.EntityAppearance;
+using Kingdee.BOS.Core.Metadata.EntityElement;
 using Kingdee.BOS.Core.Metadata.FieldElement;
 using Kingdee.BOS.Core.Metadata.FormElement;
 using Kingdee.BOS.JSON;
 using Kingdee.BOS.Mobile.ServiceHelper;
 using Kingdee.BOS.Orm;
 using Kingdee.BOS.Orm.DataEntity;
+using Kingdee.BOS.Orm.Metadata.ConfigEntityElement;
 using Kingdee.BOS.Orm.Metadata.DataEntity;
 using Kingdee.BOS.Resource;
 using Kingdee.BOS.ServiceHelper;
@@ -252,7 +255,7 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.ApprovalAssignmet
             #endregion
             #region 根据结果类型过滤
             var resultType = GetAssignResultType();
-            // With no specific result chosen (Default), opinions of every approval type are
+            // With no specific result chosen (Agree), opinions of every approval type are
             // offered. Otherwise only those matching the chosen result's type are offered.
             if (resultType != AssignResultApprovalType.Agree)
             {
@@ -538,7 +541,7 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.ApprovalAssignmet
             // 根据操作结果获取actionResultType
             var actionResult = approvalItem.Actions != null ?
                 approvalItem.Actions.FirstOrDefault(i => i.Id == approvalItem.ActionResult) : null;
-            // A result key that is not in the item's actions falls back to Default, which skips
+            // A result key that is not in the item's actions falls back to Agree, which skips
             // the reject routing below.
             var actionResultType = actionResult != null ? actionResult.ApprovalType : AssignResultApprovalType.Agree;
 

@@ -21,6 +21,7 @@ using Kingdee.BOS.Workflow.Models.EnumStatus;
 using Kingdee.BOS.Workflow.PlugIns;
 using Newtonsoft.Json;
 using Kingdee.BOS.Orm.DataEntity;
+using Kingdee.BOS.Collections.Generic;
 
 namespace Kingdee.BOS.ApprovalFlow.PlugIns.ApprovalDesign
 {
@@ -1023,7 +1024,7 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.ApprovalDesign
 
         /// <summary>
         /// The approval type comes from the id only: Reject and Terminate keep their own types and
-        /// every other id gets Non. The object passed in is changed.
+        /// every other id gets WorkflowForward. The object passed in is changed.
         /// </summary>
         private void SetApprovalType(AssignResult assignResult)
         {
