@@ -91,21 +91,20 @@ namespace Kingdee.BOS.Core.DynamicForm
             return meta;
         }
 
-        public static DynamicFormView Open(Context ctx, DynamicFormShowParameter p, DynamicFormView parent = null)
+        // A host with its own kind of view (the mobile host) hands it in, ready but for what every form gets here.
+        public static DynamicFormView Open(Context ctx, DynamicFormShowParameter p, DynamicFormView parent = null, DynamicFormView view = null)
         {
             var meta = LoadForm(p.FormId);
             if (string.IsNullOrEmpty(p.PageId)) p.PageId = Guid.NewGuid().ToString();
-            var view = new DynamicFormView
-            {
-                Context = ctx,
-                Meta = meta,
-                OpenParameter = p,
-                PageId = p.PageId,
-                UserParameterKey = meta.FormId,
-                ParentFormView = parent,
-                LayoutInfo = new LayoutInfo(),
-                BusinessInfo = new BusinessInfo { Form = new Form { Id = meta.FormId, Name = new LocaleValue(meta.Name ?? meta.FormId) } }
-            };
+            view = view ?? new DynamicFormView();
+            view.Context = ctx;
+            view.Meta = meta;
+            view.OpenParameter = p;
+            view.PageId = p.PageId;
+            view.UserParameterKey = meta.FormId;
+            view.ParentFormView = parent;
+            view.LayoutInfo = new LayoutInfo();
+            view.BusinessInfo = view.BusinessInfo ?? new BusinessInfo { Form = new Form { Id = meta.FormId, Name = new LocaleValue(meta.Name ?? meta.FormId) } };
             view.Model = p is BillShowParameter ? new BillModel(meta) { Context = ctx, BusinessInfo = view.BusinessInfo } : new DynamicFormModel(meta);
             foreach (var key in meta.Controls.Concat(meta.Entities.Keys).Concat(meta.Entities.Values.SelectMany(f => f)))
             {

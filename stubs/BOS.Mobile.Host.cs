@@ -43,53 +43,12 @@ namespace Kingdee.BOS.Mobile
         {
             BeginRequest();
             var meta = FormHost.LoadForm(p.FormId);
-            if (string.IsNullOrEmpty(p.PageId)) p.PageId = Guid.NewGuid().ToString();
-            var view = new MobileView
-            {
-                Context = ctx,
-                Meta = meta,
-                OpenParameter = p,
-                PageId = p.PageId,
-                ParentFormView = parent,
-                Model = new DynamicFormModel(meta),
-                LayoutInfo = new LayoutInfo(),
-                BusinessInfo = new BusinessInfo { Form = new Form { Id = meta.FormId, Name = new LocaleValue(meta.Name ?? meta.FormId), SubsysId = "MOB" } }
-            };
-            foreach (var key in meta.Controls.Concat(meta.Entities.Keys).Concat(meta.Entities.Values.SelectMany(f => f)))
-            {
-                view.LayoutInfo.Add(new ControlAppearance { Key = key });
-            }
+            var view = new MobileView { BusinessInfo = new BusinessInfo { Form = new Form { Id = meta.FormId, Name = new LocaleValue(meta.Name ?? meta.FormId), SubsysId = "MOB" } } };
             foreach (var key in meta.Entities.Keys)
             {
                 view.Controls[key] = new MobileListViewControl { Key = key, Owner = view };
             }
-            if (parent != null) parent.ChildViews[p.PageId] = view;
-            foreach (var name in meta.PlugIns)
-            {
-                var plugIn = (AbstractDynamicFormPlugIn)Activator.CreateInstance(FindType(name));
-                plugIn.View = view;
-                view.PlugIns.Add(plugIn);
-            }
-            view.Fire(x => x.OnInitialize(new InitializeEventArgs(p)));
-            if (view.IsClosed) return view;
-            view.Fire(x => x.AfterCreateNewData(EventArgs.Empty));
-            view.Fire(x => x.OnLoad(EventArgs.Empty));
-            view.Fire(x => x.AfterBindData(EventArgs.Empty));
-            return view;
-        }
-
-        // A plug-in class of a loaded assembly, else of an assembly of the host's folder.
-        private static Type FindType(string name)
-        {
-            var type = AppDomain.CurrentDomain.GetAssemblies().Select(a => a.GetType(name, false)).FirstOrDefault(t => t != null);
-            foreach (var file in type == null ? Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory, "*.dll") : new string[0])
-            {
-                try { type = Assembly.LoadFrom(file).GetType(name, false); }
-                catch (BadImageFormatException) { }
-                if (type != null) break;
-            }
-            if (type == null) throw new InvalidOperationException("Plug-in class not found: " + name);
-            return type;
+            return (MobileView)FormHost.Open(ctx, p, parent, view);
         }
 
         // The opener shows a mobile form (as DynamicFormView.ShowForm does for a desktop one).
