@@ -71,8 +71,6 @@ namespace Kingdee.BOS.ServiceHelper
             public object Infos { get; set; }
         }
 
-        public static readonly JsonSerializerSettings JsonSettings = new JsonSerializerSettings { TypeNameHandling = TypeNameHandling.Auto };
-
         public static List<User> Users = new List<User>();
         public static List<Post> Posts = new List<Post>();
         public static List<ProcessDefinition> Processes = new List<ProcessDefinition>();
@@ -113,7 +111,7 @@ namespace Kingdee.BOS.ServiceHelper
             {
                 return;
             }
-            var serializer = JsonSerializer.Create(JsonSettings);
+            var serializer = JsonSerializer.Create(Kingdee.BOS.Core.DynamicForm.FormHost.JsonSettings);
             T Read<T>(string key, T empty) => data[key] == null ? empty : data[key].ToObject<T>(serializer);
             Users = Read(nameof(Users), Users);
             Posts = Read(nameof(Posts), Posts);
@@ -139,7 +137,7 @@ namespace Kingdee.BOS.ServiceHelper
             {
                 return value;
             }
-            return JsonConvert.DeserializeObject<T>(JsonConvert.SerializeObject(value, JsonSettings), JsonSettings);
+            return JsonConvert.DeserializeObject<T>(JsonConvert.SerializeObject(value, Kingdee.BOS.Core.DynamicForm.FormHost.JsonSettings), Kingdee.BOS.Core.DynamicForm.FormHost.JsonSettings);
         }
 
         public static Assignment FindAssignment(string assignId)

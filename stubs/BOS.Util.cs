@@ -76,17 +76,15 @@ namespace Kingdee.BOS.Util
     {
         public static string SerializeToBase64(object value)
         {
-            return Convert.ToBase64String(Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(value, Settings)));
+            return Convert.ToBase64String(Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(value, Kingdee.BOS.Core.DynamicForm.FormHost.JsonSettings)));
         }
-
-        internal static readonly JsonSerializerSettings Settings = new JsonSerializerSettings { TypeNameHandling = TypeNameHandling.Auto };
     }
 
     public static partial class SerializationHelper
     {
         public static T DeserializeObject<T>(byte[] data)
         {
-            return JsonConvert.DeserializeObject<T>(Encoding.UTF8.GetString(data), SerializatonUtil.Settings);
+            return JsonConvert.DeserializeObject<T>(Encoding.UTF8.GetString(data), Kingdee.BOS.Core.DynamicForm.FormHost.JsonSettings);
         }
     }
 

@@ -23,12 +23,12 @@ namespace Kingdee.BOS.Workflow.Models.ApprovalAssignment
 
         public string Serialize(object value)
         {
-            return JsonConvert.SerializeObject(value, Kingdee.BOS.ServiceHelper.PlatformStore.JsonSettings);
+            return JsonConvert.SerializeObject(value, Kingdee.BOS.Core.DynamicForm.FormHost.JsonSettings);
         }
 
         public T Deserialize<T>(string text)
         {
-            return JsonConvert.DeserializeObject<T>(text, Kingdee.BOS.ServiceHelper.PlatformStore.JsonSettings);
+            return JsonConvert.DeserializeObject<T>(text, Kingdee.BOS.Core.DynamicForm.FormHost.JsonSettings);
         }
     }
 }
