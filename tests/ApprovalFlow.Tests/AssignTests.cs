@@ -8,9 +8,7 @@ using Kingdee.BOS.ServiceHelper;
 using Kingdee.BOS.Workflow.Models.EnumStatus;
 using Newtonsoft.Json.Linq;
 using Xunit;
-
-// The host keeps its calls and the platform's store in statics: the tests run one at a time.
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
+using static ApprovalFlow.Tests.Scenarios;
 
 namespace ApprovalFlow.Tests
 {
@@ -20,12 +18,7 @@ namespace ApprovalFlow.Tests
     {
         private const string Deal = "WF_ApprovalAssignDeal", BillDeal = "WF_ApprovalAssignBillDeal";
 
-        private static DynamicFormView Run(string name, Action<JObject> edit = null)
-        {
-            var scenario = JObject.Parse(File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "scenarios", name + ".json")));
-            edit?.Invoke(scenario);
-            return ScenarioRunner.Run(scenario.ToString());
-        }
+        private static DynamicFormView Run(string name, Action<JObject> edit = null) => Scenarios.RunFile(name + ".json", edit);
 
         // Steps (JSON with single quotes) put before the scenario's own.
         private static void Before(JObject scenario, string steps)
@@ -34,8 +27,6 @@ namespace ApprovalFlow.Tests
         }
 
         private static string Json(string singleQuoted) => singleQuoted.Replace('\'', '"');
-
-        private static bool Has(DynamicFormView view, string kind, string text) => view.Records.Any(r => r.Kind == kind && r.ToString().Contains(text));
 
         private static string Submitted => FormHost.Calls.LastOrDefault(c => c.Contains("SubmitApprovalItem"));
 

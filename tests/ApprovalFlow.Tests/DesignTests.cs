@@ -15,6 +15,7 @@ using Kingdee.BOS.Workflow.Model;
 using Kingdee.BOS.Workflow.Models.EnumStatus;
 using Newtonsoft.Json.Linq;
 using Xunit;
+using static ApprovalFlow.Tests.Scenarios;
 
 namespace ApprovalFlow.Tests
 {
@@ -22,19 +23,9 @@ namespace ApprovalFlow.Tests
     // examples/ApprovalHost/scenarios (edit changes the scenario's steps first; Open drops them so a test drives the page).
     public class DesignTests
     {
-        private static DynamicFormView Run(string name, Action<JArray> edit = null)
-        {
-            var scenario = JObject.Parse(File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "scenarios", name)));
-            edit?.Invoke((JArray)scenario["Steps"]);
-            return ScenarioRunner.Run(scenario.ToString());
-        }
+        private static DynamicFormView Run(string name, Action<JArray> edit = null) => Scenarios.RunFile(name, s => edit?.Invoke((JArray)s["Steps"]));
 
         private static DynamicFormView Open(string name) => Run(name, steps => steps.Clear());
-
-        private static bool Has(DynamicFormView view, string kind, string text)
-        {
-            return view.Records.Any(r => r.Kind == kind && r.ToString().Contains(text));
-        }
 
         private static Activity Returned(DynamicFormView view)
         {

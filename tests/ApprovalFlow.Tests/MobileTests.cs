@@ -7,6 +7,7 @@ using Kingdee.BOS.ServiceHelper;
 using Kingdee.BOS.Workflow.Models.EnumStatus;
 using Newtonsoft.Json.Linq;
 using Xunit;
+using static ApprovalFlow.Tests.Scenarios;
 
 namespace ApprovalFlow.Tests;
 
@@ -15,12 +16,7 @@ public class MobileTests
 {
     private const string Agreed = "同意，按预算采购。", Asked = "请财务确认付款条件。";
 
-    private static DynamicFormView Run(string name, Action<JObject> edit = null)
-    {
-        var s = JObject.Parse(File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "scenarios", "mobile-" + name + ".json")));
-        edit?.Invoke(s);
-        return ScenarioRunner.Run(s.ToString());
-    }
+    private static DynamicFormView Run(string name, Action<JObject> edit = null) => Scenarios.RunFile("mobile-" + name + ".json", edit);
 
     private static JObject Step(string what, string key, object value = null) => JObject.FromObject(new { Do = what, Key = key, Value = value });
     private static JObject Set(string key, object value) => Step("SetValue", key, value);
@@ -30,7 +26,6 @@ public class MobileTests
     private static void Edit(JObject s, string json) => s.Merge(JObject.Parse(json));
     private static void Interaction(JObject s) => Edit(s, "{Data:{Tables:{WF_Interaction:[{AssignId:'A2',FormId:'F',Message:'Over budget?',SupportMobile:true,IsInteractive:true}]}}}");
     private static void Warning(JObject s) => Edit(s, "{Answers:['Yes'],Data:{Tables:{WF_Validation:[{AssignId:'A2',Level:'Warning',Message:'Expiring.'}]}}}");
-    private static bool Has(DynamicFormView view, string kind, string text) => view.Records.Any(r => r.Kind == kind && r.ToString().Contains(text));
     private static bool Err(DynamicFormView view, string text) => Has(view, "Error", text);
     private static object V(DynamicFormView view, string key, int row = 0) => view.Model.GetValue(key, row);
     private static bool Called(string text) => FormHost.Calls.Any(c => c.Contains(text));
