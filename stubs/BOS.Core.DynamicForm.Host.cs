@@ -227,7 +227,6 @@ namespace Kingdee.BOS.Core.DynamicForm
         public BarItemControl GetBarItem(string entityKey, string key) { return GetControl<BarItemControl>(key); }
         public MenuControl GetMainMenu() { return GetControl<MenuControl>("MainMenu"); }
 
-        public void UpdateView() { Record("UpdateView", null, null, null); }
         public void UpdateView(string key) { Record("UpdateView", key, null, null); }
         public void UpdateView(string key, int row) { Record("UpdateView", key, "row " + row, null); }
 

@@ -30,7 +30,6 @@ namespace Kingdee.BOS.Core.DynamicForm
         BarItemControl GetMainBarItem(string key);
         BarItemControl GetBarItem(string entityKey, string key);
         MenuControl GetMainMenu();
-        void UpdateView();
         void UpdateView(string key);
         void UpdateView(string key, int row);
         void ShowForm(DynamicFormShowParameter parameter);
@@ -77,7 +76,6 @@ namespace Kingdee.BOS.Core.DynamicForm
         void SetEntryCurrentRowIndex(string entityKey, int row);
         void CreateNewEntryRow(string entityKey);
         bool DeleteEntryRow(string entityKey, int row);
-        DynamicObjectCollection GetEntityDataObject(string entityKey);
         void ClearNoDataRow();
     }
 
@@ -111,7 +109,6 @@ namespace Kingdee.BOS.Core.DynamicForm
 
     public partial class FormResult
     {
-        public FormResult() { }
         public FormResult(object returnData) { ReturnData = returnData; }
         public object ReturnData { get; set; }
     }

@@ -67,7 +67,6 @@ namespace Kingdee.BOS.Core.Metadata
 
     public partial class FormMetadata
     {
-        public string Id { get { return BusinessInfo.Form.Id; } }
         public LocaleValue Name { get; set; }
         public BusinessInfo BusinessInfo { get; set; } = new BusinessInfo();
         public LayoutInfo LayoutInfo { get; set; } = new LayoutInfo();
