@@ -25,7 +25,6 @@ namespace Kingdee.BOS.Core.Bill
     {
         public BillModel(FormMeta meta) : base(meta) { }
 
-        public Context Context { get; set; }
         public BusinessInfo BusinessInfo { get; set; }
 
         public IOperationResult Save(OperateOption option = null)

@@ -29,6 +29,8 @@ namespace Kingdee.BOS.Core.DynamicForm
         public Dictionary<string, List<string>> Entities { get; set; } = new Dictionary<string, List<string>>();
         // Layout parents of controls that sit inside another (e.g. a panel in a tab page): control key -> container key.
         public Dictionary<string, string> Containers { get; set; } = new Dictionary<string, string>();
+        // Fields that keep a text per language (a LocaleValue).
+        public List<string> MultiLangFields { get; set; } = new List<string>();
 
         public string EntityOf(string fieldKey)
         {
@@ -105,7 +107,7 @@ namespace Kingdee.BOS.Core.DynamicForm
             view.ParentFormView = parent;
             view.LayoutInfo = new LayoutInfo();
             view.BusinessInfo = view.BusinessInfo ?? new BusinessInfo { Form = new Form { Id = meta.FormId, Name = new LocaleValue(meta.Name ?? meta.FormId) } };
-            view.Model = p is BillShowParameter ? new BillModel(meta) { Context = ctx, BusinessInfo = view.BusinessInfo } : new DynamicFormModel(meta);
+            view.Model = p is BillShowParameter ? new BillModel(meta) { Context = ctx, BusinessInfo = view.BusinessInfo } : new DynamicFormModel(meta) { Context = ctx };
             foreach (var key in meta.Controls.Concat(meta.Entities.Keys).Concat(meta.Entities.Values.SelectMany(f => f)))
             {
                 view.LayoutInfo.Add(new ControlAppearance { Key = key, Container = meta.Containers.TryGetValue(key, out string container) ? container : null });
@@ -405,6 +407,7 @@ namespace Kingdee.BOS.Core.DynamicForm
         }
 
         public FormMeta Meta { get; set; }
+        public Context Context { get; set; }
         public DynamicObject DataObject { get; set; }
 
         public DynamicObjectCollection GetEntityDataObject(string entityKey)
@@ -439,9 +442,20 @@ namespace Kingdee.BOS.Core.DynamicForm
         public void SetValue(string key, object value, int row)
         {
             var entity = Meta.EntityOf(key);
+            if (Meta.MultiLangFields.Contains(key, StringComparer.OrdinalIgnoreCase)) value = LocaleValueOf(GetValue(key, row), value, Context.UserLocale.LCID);
             if (entity == null) { DataObject[key] = value; return; }
             var target = Row(entity, row);
             if (target != null) target[key] = value;
+        }
+
+        // Text typed into a multi-language field is the user's language's; the other languages of the value there stay.
+        public static LocaleValue LocaleValueOf(object kept, object typed, int lcid)
+        {
+            if (typed == null || typed is LocaleValue) return (LocaleValue)typed;
+            var value = new LocaleValue();
+            if (kept is LocaleValue languages) foreach (var text in languages) value[text.Key] = text.Value;
+            value[lcid] = Convert.ToString(typed);
+            return value;
         }
 
         public void SetItemValueByID(string key, object id, int row) { SetValue(key, id, row); }

@@ -101,11 +101,9 @@ namespace Kingdee.BOS.Workflow.PlugIns.ProcDesign
             Model.SetValue(key, value);
         }
 
-        // A text typed on the page counts for the user's language.
         protected LocaleValue GetLocaleValue(string key)
         {
-            var value = Model.GetValue(key);
-            return value == null ? null : value as LocaleValue ?? new LocaleValue(Convert.ToString(value), Context.UserLocale.LCID);
+            return DynamicFormModel.LocaleValueOf(null, Model.GetValue(key), Context.UserLocale.LCID);
         }
 
         private ActionEvent FirstAction

@@ -154,6 +154,7 @@ namespace ApprovalFlow.Tests
             view.DoOperation("NEWENTRY", "FActions");
             view.SetValue("FSelect", true, 3);
             view.SetValue("FName", "Agree with remarks", 3);
+            view.SetValue("FName", "Agree all", 0);
             view.ClickEntryBarItem("TBSETDEFAULT");
             view.F7("FOperationName", 3);
             view.ReturnFromChild("WF_D_OperationSelect", new FormOperation { Operation = "Submit", OperationName = new LocaleValue("Submit") });
@@ -172,6 +173,7 @@ namespace ApprovalFlow.Tests
             Assert.Equal("", view.Model.GetValue("FAutoApproval"));
             var action = Action<ApprovalAction>(view);
             Assert.Equal(new[] { "Consent", "01" }, Outcomes(action.Actions).Select(r => r.Id));
+            Assert.Equal(new[] { "1033=Agree 2052=Agree all", "2052=Agree with remarks" }, Outcomes(action.Actions).Select(r => string.Join(" ", r.Name.OrderBy(n => n.Key).Select(n => n.Key + "=" + n.Value))));
             Assert.Equal("01", action.DefaultResult.GetConstValue<string>());
         }
 
