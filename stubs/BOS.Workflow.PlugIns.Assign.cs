@@ -258,7 +258,7 @@ namespace Kingdee.BOS.Workflow.PlugIns
         public static bool GetAllowRejectReturn(ApprovalItem approvalItem, string actionResult)
         {
             var action = approvalItem == null ? null : approvalItem.Actions.FirstOrDefault(a => a.Id == actionResult);
-            return action != null && action.ApprovalType == AssignResultApprovalType.Reject;
+            return action != null && action.AllowRejectReturn;
         }
 
         protected bool CheckNextHandler()

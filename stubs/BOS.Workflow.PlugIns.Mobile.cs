@@ -106,9 +106,10 @@ namespace Kingdee.BOS.Workflow.PlugIns.Mobile
         public static IOperationResult BillSubmitVerification(IDynamicFormView view, OperateOption option, ApprovalAssign assign, ElementControlCollection elementControl, string objectTypeId)
         {
             FormHost.Record($"MobileWFProvider.BillSubmitVerification({objectTypeId}, {assign?.KeyValue})");
-            var info = Kingdee.BOS.ServiceHelper.MetaDataServiceHelper.GetFormMetaData(view.Context, objectTypeId).BusinessInfo;
-            var bill = Kingdee.BOS.ServiceHelper.BusinessDataServiceHelper.LoadSingle(view.Context, assign.KeyValue, info);
-            return Kingdee.BOS.Contracts.ServiceFactory.GetSaveService(view.Context).Save(view.Context, info, new[] { bill }, option, "Save");
+            var ctx = view == null ? null : view.Context; // a wrapper built without a view (AddSignEdit) saves the same bill
+            var info = Kingdee.BOS.ServiceHelper.MetaDataServiceHelper.GetFormMetaData(ctx, objectTypeId).BusinessInfo;
+            var bill = Kingdee.BOS.ServiceHelper.BusinessDataServiceHelper.LoadSingle(ctx, assign.KeyValue, info);
+            return Kingdee.BOS.Contracts.ServiceFactory.GetSaveService(ctx).Save(ctx, info, new[] { bill }, option, "Save");
         }
 
         public void SetInteractionFlag(string formId) { _interactionFlags.Add(formId); }

@@ -123,12 +123,14 @@ namespace ApprovalFlow.Tests
         }
 
         [Theory]
-        [InlineData("assign-deal")]
-        [InlineData("assign-h5")]
-        public void RejectToChosenStep_TargetsItWithItsHandlers(string scenario)
+        [InlineData("assign-deal", true)]
+        [InlineData("assign-h5", true)]
+        [InlineData("assign-deal", false)]
+        public void RejectToChosenStep_TargetsItWithItsHandlers_ReturningAsTheOutcomeAllows(string scenario, bool allowRejectReturn)
         {
             var view = Run(scenario, s =>
             {
+                s["Data"]["ApprovalItems"][0]["Actions"][1]["AllowRejectReturn"] = allowRejectReturn;
                 var step = Json("{'ActivityId':1,'ActivityName':{'2052':'提交'},'ActivityInst':'AI1','RejectPolicy':'RejectTo','ActHandlerList':[{'Id':'101','Name':'Bob','ParticipantType':'User'}]}");
                 s["ChildReturns"] = new JObject { ["WF_SpecifyNextHandler_Reject"] = string.Join(",", Encoding.UTF8.GetBytes(step).Select(b => b.ToString("X2"))) };
                 s["Steps"][0]["Value"] = "报价偏高，请重新询价。";
@@ -139,7 +141,7 @@ namespace ApprovalFlow.Tests
             Assert.Equal("[提交]Bob", view.Model.GetValue("FNextActHandler"));
             Assert.Contains("result=Reject", Submitted);
             Assert.Contains("next=1:Bob", Submitted);
-            Assert.Contains("target=1; rejectReturn=True", Submitted);
+            Assert.Contains("target=1; rejectReturn=" + allowRejectReturn, Submitted);
         }
 
         [Fact]

@@ -201,7 +201,7 @@ public class MobileTests
     }
 
     [Fact]
-    public void AddSignEdit_ParallelOrSerial_NoReceiverRefused()
+    public void AddSignEdit_ParallelOrSerialSavingTheBill_NoReceiverRefused()
     {
         Assert.True(Run("addsign").IsClosed);
         Assert.True(Called("AddsignAssignment(A2, [102], Disposition, " + Asked) && Submitted() == null);
@@ -209,6 +209,15 @@ public class MobileTests
         Assert.True(Err(view, "接收人") && !view.IsClosed);
         Assert.True(Run("addsign", s => Steps(s).Insert(1, Set("FAddsignType", "1"))).IsClosed);
         Assert.True(Called("AddsignAssignment(A2, [102], Approval, " + Asked));
+        Done("Consent", Asked);
+        Run("addsign", s =>
+        {
+            Steps(s).Insert(1, Set("FAddsignType", "1"));
+            Act2(s)["ActionEvents"] = JArray.Parse("[{'$type':'Kingdee.BOS.Workflow.ActionEvents.ApprovalAction, Platform.Stubs','Actions':[{Id:'Consent',bSave:0}]}]");
+            ((JObject)s["Data"]["Assignments"][0]["Policy"]).Merge(JObject.Parse("{ObjectTypeId:'PUR_PurchaseOrder',KeyValue:'1001'}"));
+            Edit(s, "{Data:{Bills:[{FormId:'PUR_PurchaseOrder',Rows:[{Id:'1001'}]}]}}");
+        });
+        Assert.True(Called("LoadSingle(PUR_PurchaseOrder, 1001)") && Called("SaveService.Save(PUR_PurchaseOrder, 1)"));
         Done("Consent", Asked);
     }
 
