@@ -254,11 +254,10 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.ApprovalAssignmet
                 string temp = string.Empty;
                 temp = base.DistinctUserMember(dictAssign, this.m_nextHandlerWapper.RejectActivityModel?.ActHandlerList);
                 // With the BackTo reject policy, the users selected in the reject form are shown
-                // in addition to the node's default handlers. A leading or trailing comma is
-                // possible when one of the two parts is empty.
+                // in addition to the node's default handlers.
                 if (this.m_nextHandlerWapper.RejectActivityModel != null && this.m_nextHandlerWapper.RejectActivityModel.RejectPolicy == RejectPolicy.BackTo)
                 {
-                    temp = temp + "," + base.DistinctUserMember(dictAssign, this.m_nextHandlerWapper.RejectActivityModel.SelectUserList);
+                    temp = (temp + "," + base.DistinctUserMember(dictAssign, this.m_nextHandlerWapper.RejectActivityModel.SelectUserList)).Trim(',');
                 }
 
                 if (!string.IsNullOrWhiteSpace(temp))

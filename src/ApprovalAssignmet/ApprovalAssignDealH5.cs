@@ -1210,7 +1210,7 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.ApprovalAssignmet
                     // With the BackTo policy, the users chosen from history are appended after the
                     // configured handlers. Both calls share dictIds, so a user listed twice
                     // appears only once.
-                    disValue = disValue + "," + DistinctUserMember(dictIds, m_nextHandlerWapper.RejectActivityModel.SelectUserList);
+                    disValue = (disValue + "," + DistinctUserMember(dictIds, m_nextHandlerWapper.RejectActivityModel.SelectUserList)).Trim(',');
                 }
 
                 // 驳回的下一步处理人的显示格式：【驳回节点名】处理人1, 处理人2

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using Kingdee.BOS.Core.DynamicForm;
 using Kingdee.BOS.Core.DynamicForm.PlugIn;
 using Kingdee.BOS.Core.DynamicForm.PlugIn.Args;
+using Kingdee.BOS.Resource;
 using Kingdee.BOS.Util;
 
 namespace Kingdee.BOS.ApprovalFlow.PlugIns.ApprovalAssignmet
@@ -60,6 +61,11 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.ApprovalAssignmet
             // Uses the current row of "FActivities"; the row must carry a name, since ToString is
             // called on the value.
             int selectindex = this.View.Model.GetEntryCurrentRowIndex("FActivities");
+            if (selectindex < 0)
+            {
+                this.View.ShowErrMessage(ResManager.LoadKDString("请选择要撤销的环节！", "002523030015893", SubSystemType.WF));
+                return;
+            }
             string name = this.View.Model.GetValue("FActivityName", selectindex).ToString();
             // The parent receives the chosen step name as a plain string.
             this.View.ReturnToParentWindow(name);

@@ -469,8 +469,8 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.ApprovalAssignmet
             NextPersonModel model = new NextPersonModel();
             model.ActivityId = act.ActivityId;
             model.ActivityName = act.DisplayName;
-            // The countersign id is recorded before the null check, so a step with no approval
-            // action still enters the countersign list even though it gets no model.
+            // The countersign id is recorded before the null check, from the first action event
+            // only.
             SetCountersignActivityId(act, this.NextCountersignActivityIds);
 
             KEApprovalAction defaultParticipant = (KEApprovalAction)act.ActionEvents.FirstOrDefault(p => p is KEApprovalAction);
@@ -554,8 +554,7 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.ApprovalAssignmet
                 model.ActivityInst = item.ActInstId;
                 model.ActivityName = item.ActivityDefine.DisplayName;
                 // A step without an approval action is still recorded in the reject activity
-                // dictionary and countersign list, but it is not offered as a reject target in the
-                // model list.
+                // dictionary, but it is not offered as a reject target in the model list.
                 KEApprovalAction defaultParticipant = (KEApprovalAction)item.ActivityDefine.ActionEvents.FirstOrDefault(p => p is KEApprovalAction);
                 if (defaultParticipant != null)
                 {
@@ -590,7 +589,7 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.ApprovalAssignmet
                 // Only the first action event is read here, and only the first vote rule decides
                 // whether the step is a countersign step.
                 KEApprovalAction approval = act.ActionEvents[0] as KEApprovalAction;
-                if (approval.VoteRule != null)
+                if (approval != null && approval.VoteRule != null)
                 {
                     IEnumerable<VoteRule> voteRules = approval.VoteRule.GetConstValue<IEnumerable<VoteRule>>();
                     if (voteRules != null && voteRules.Count() > 0)

@@ -992,9 +992,7 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.ApprovalDesign
                         this.View.Model.SetValue("FSelect", true, rowIndex);
                         this.View.Model.SetValue("FName", action.Name, rowIndex);
                         this.View.Model.SetValue("FChkSave", (action.bSave == 0) ? true : false, rowIndex);
-                        // _operations is null when the bound form id is blank, so this line throws
-                        // if saved results exist on such a node.
-                        FormOperation operation = _operations.Where(t => StringUtils.EqualsIgnoreCase(t.Operation, action.OperationKey)).FirstOrDefault();
+                        FormOperation operation = _operations?.Where(t => StringUtils.EqualsIgnoreCase(t.Operation, action.OperationKey)).FirstOrDefault();
                         if (operation != null)
                         {
                             this.View.Model.SetValue(KEY_FOperationKey, operation.Operation, rowIndex);
@@ -1003,7 +1001,7 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.ApprovalDesign
                         this.View.Model.SetValue("FApprovalType", (int)action.ApprovalType, rowIndex);
                         this.View.Model.SetValue("FAllowRejectReturn", action.AllowRejectReturn, rowIndex);
                         this.View.Model.SetValue("FAllowCancel", action.AllowCancel, rowIndex);
-                        FormOperation operation2 = _operations.Where(t => StringUtils.EqualsIgnoreCase(t.Operation, action.CancelOperationKey)).FirstOrDefault();
+                        FormOperation operation2 = _operations?.Where(t => StringUtils.EqualsIgnoreCase(t.Operation, action.CancelOperationKey)).FirstOrDefault();
                         if (operation2 != null)
                         {
                             this.View.Model.SetValue(KEY_FCancelOperationKey, operation2.Operation, rowIndex);

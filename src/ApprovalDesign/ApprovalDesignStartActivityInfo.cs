@@ -605,7 +605,7 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.ApprovalDesign
                         View.Model.SetValue("FAllowCancel", action.AllowCancel, row);
                         // The cancel key is not checked in InitParam, so a key with no matching
                         // operation just leaves both cancel columns empty.
-                        FormOperation cancelOperation = _operations.FirstOrDefault(t => StringUtils.EqualsIgnoreCase(t.Operation, action.CancelOperationKey));
+                        FormOperation cancelOperation = _operations?.FirstOrDefault(t => StringUtils.EqualsIgnoreCase(t.Operation, action.CancelOperationKey));
                         if (cancelOperation != null)
                         {
                             View.Model.SetValue(KEY_FCancelOperationKey, cancelOperation.Operation, row);

@@ -47,6 +47,13 @@ namespace ApprovalFlow.Tests
             Assert.True(Has(view, "ShowForm", "PUR_PurchaseOrder Embed in FPanelBill"));
             Assert.Equal("[财务审批]Carol,Dave", view.Model.GetValue("FNextActHandler"));
             Assert.True(Has(view, "Value", "待核对供应商报价"));
+
+            view = Run("assign-deal", s =>
+            {
+                s["Steps"] = new JArray();
+                ((JArray)s["Data"]["Processes"][0]["Process"]["Activities"][2]["ActionEvents"]).AddFirst(JObject.Parse("{'$type':'Kingdee.BOS.Workflow.ActionEvents.MessageAction, Platform.Stubs'}"));
+            });
+            Assert.Equal("[财务审批]Carol,Dave", view.Model.GetValue("FNextActHandler"));
         }
 
         // after: the node's after-processing setting (none: close; 0: next task; 1: stay read-only), set here for a screen opened
@@ -354,6 +361,10 @@ namespace ApprovalFlow.Tests
 
             Assert.Equal("部门经理审批", view.ReturnData);
             Assert.True(view.IsClosed);
+
+            view = Run("assign-cancel-actselect", s => { s["ComplexParams"]["ActivityNames"]["$values"] = new JArray(); s["Steps"][0].Remove(); });
+            Assert.True(Has(view, "Error", "请选择要撤销的环节！"));
+            Assert.False(view.IsClosed);
         }
 
         [Fact]

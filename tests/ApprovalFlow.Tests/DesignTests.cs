@@ -99,6 +99,10 @@ namespace ApprovalFlow.Tests
             Assert.Equal(3, view.Model.GetEntryRowCount("FActions"));
 
             Assert.Equal("Save", Open("design-final.json").Model.GetValue("FOperationKey", 0));
+
+            view = RunFile("design-approval.json", s => { s["ComplexParams"]["WFElement"]["FormId"] = ""; ((JArray)s["Steps"]).Clear(); });
+            Assert.Equal(true, view.Model.GetValue("FSelect", 0));
+            Assert.Null(view.Model.GetValue("FCancelOperationKey", 0));
         }
 
         [Fact]
@@ -229,6 +233,9 @@ namespace ApprovalFlow.Tests
             Assert.Equal("HANDLE", handle.Id);
             Assert.Equal("Close", handle.CancelOperationKey);
             Assert.Equal((int)AssignResultSave.Allow, handle.bSave);
+
+            view = RunFile("design-start.json", s => s["ComplexParams"]["WFElement"]["FormId"] = "");
+            Assert.Equal("HANDLE", Outcomes(Action<OriginatorModifyAction>(view).Actions).Single().Id);
         }
 
         [Fact]
