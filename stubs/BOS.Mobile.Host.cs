@@ -109,14 +109,14 @@ namespace Kingdee.BOS.Mobile
             FireMobile(x => x.AfterMobileClientRequest(new MobileClientRequestEventArgs { Key = key, Value = value }));
         }
 
-        // Ticks or unticks a list row (0-based); the client then reports the row (1-based) as double-clicked.
+        // Ticks or unticks a list row (0-based); the client then reports the row as double-clicked.
         public void ToggleRow(string entityKey, int row)
         {
             var list = GetControl<MobileListViewControl>(entityKey);
             var rows = list.GetSelectedRows().ToList();
             if (!rows.Remove(row)) rows.Add(row);
             list.SetSelectRows(rows.OrderBy(r => r).ToArray());
-            var e = new EntityRowClickEventArgs { Key = entityKey, Row = row + 1 };
+            var e = new EntityRowClickEventArgs { Key = entityKey, Row = row };
             FireMobile(x => x.EntityRowDoubleClick(e));
         }
 

@@ -552,7 +552,7 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.Mobile
             parameter.CustomParams.Add("CountersignActivityIds", countersignActivityIds);
 
             //一个环节只要可以进行设置，就需要缓存其操作前的用户原始ID信息，用户环节可以迭代时找回被替换的审批人
-            var serializeOriginalUserIds = SerializatonUtil.SerializeToBase64(_dictOriginalUserIds[_actionResult]);
+            var serializeOriginalUserIds = _dictOriginalUserIds.ContainsKey(_actionResult) ? SerializatonUtil.SerializeToBase64(_dictOriginalUserIds[_actionResult]) : string.Empty;
             parameter.CustomParams.Add("OriginalUserIds", serializeOriginalUserIds);
             parameter.CustomParams.Add("CanAddParticipant", this._policy.CanAddParticipant.ToString());
 

@@ -650,7 +650,7 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.Mobile
 				break;
 			case MobileApprovalStatus.Interaction:
 				this.ShowInteractionForm(context, approvalResult, actionResult, approvalArg, approvalAssign, nextHandle, wfProvider, nextHandlerControl, isSetNextHandler, postList, view, callBack);
-				break;
+				return;
 			case MobileApprovalStatus.Failed:
 				MobApprovalHandleWrapper.ShowApprovalError(assignId, approvalResult, view, delegate(MessageBoxResult msgResult)
 				{

@@ -296,11 +296,10 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.Mobile
             base.EntityRowDoubleClick(e);
             int[] targets = View.GetControl<MobileListViewControl>("FReceiverIdsEntity").GetSelectedRows();
             List<int> selRows = targets.ToList();
-            // e.Row is 1-based while the model and selected-row indexes are 0-based, hence the -1.
             // The receiver list follows the row's selection state after the click.
-            var userIdTmp = Model.GetValue("FUserId", e.Row - 1).ToString();
+            var userIdTmp = Model.GetValue("FUserId", e.Row).ToString();
             var userIdVal = long.Parse(userIdTmp);
-            if (selRows.Contains(e.Row - 1))
+            if (selRows.Contains(e.Row))
             {
                 if (!_addReceiverList.Contains(userIdVal)) _addReceiverList.Add(userIdVal);
             }

@@ -306,13 +306,6 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.Mobile
             {
                 View.GetControl("FPostLayout").SetCustomPropertyValue("visible", false);
             }
-            // Quick submit only fires when no post has to be chosen. It goes through the same
-            // SUBMIT path as the button, so comment and handler checks still apply.
-            if (!ObjectUtils.IsNullOrEmpty(View.OpenParameter.GetCustomParameter("RequireQuickSubmit"))
-                && !_approvalHandle.PostVisible)
-            {
-                ButtonClick(new ButtonClickEventArgs("SUBMIT", "-1"));
-            }
 
             View.GetControl("FTopLayout").SetCustomPropertyValue("visible", false);
             View.GetControl("FHandlerStr").SetCustomPropertyValue("visible", false);
@@ -428,6 +421,14 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.Mobile
             #endregion
 
             View.GetControl(FSIGNFLOWLAYOUTKEY).Visible = !_isPC && _isShowSignature;
+
+            // Quick submit only fires when no post has to be chosen. It goes through the same
+            // SUBMIT path as the button, so comment and handler checks still apply.
+            if (!ObjectUtils.IsNullOrEmpty(View.OpenParameter.GetCustomParameter("RequireQuickSubmit"))
+                && !_approvalHandle.PostVisible)
+            {
+                ButtonClick(new ButtonClickEventArgs("SUBMIT", "-1"));
+            }
 
             // Tells the client template that binding is done. The client then answers with a
             // "loaded" request, which triggers PageLoaded.
@@ -1373,13 +1374,16 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.Mobile
                 }
                 else
                 {
-                    // If the file-server upload fails, the entry is still queued, but without
-                    // FlowFileId or FileStorage.
+                    // If the file-server upload fails, the entry is not queued.
                     FileUploadResult uploadResult = UploadAttachment(thisFile.OldName, file.Item1);
                     if (uploadResult.Success)
                     {
                         flowFile.FileStorage = _fileStorageType;
                         flowFile.FlowFileId = uploadResult.FileId;
+                    }
+                    else
+                    {
+                        continue;
                     }
                 }
                 // The extension keeps its dot. For example, "a.b.pdf" gives ".pdf". A name with no

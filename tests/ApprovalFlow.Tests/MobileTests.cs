@@ -115,6 +115,12 @@ public class MobileTests
             Act2(s)["Esignature"] = Act2(s)["IsMobileEsignature"] = true;
         });
         Assert.True(Err(view, "强制手签"));
+        view = Run("x-open", s =>
+        {
+            s["CustomParams"]["RequireQuickSubmit"] = "1";
+            Act2(s)["Esignature"] = Act2(s)["IsMobileEsignature"] = true;
+        });
+        Assert.True(Err(view, "手写签名") && Submitted() == null);
     }
 
     [Fact]
@@ -234,6 +240,8 @@ public class MobileTests
     {
         Assert.True(Has(Run("xaddsign"), "Js", "MOB_ApprovalTpl.showLayer"));
         Assert.True(Called("AddsignAssignment(A2, [102], Disposition, " + Asked));
+        Run("xaddsign", s => Steps(s)[4]["Row"] = 1);
+        Assert.True(Called("AddsignAssignment(A2, [101], Disposition, " + Asked));
         var view = Run("xaddsign", s =>
         {
             Steps(s).Insert(1, Set("FAddsignType", "1"));
