@@ -156,8 +156,8 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.Mobile
 			{
 				return null;
 			}
-			List<AssignResult> source = this.ApprovalAssign.ApprovalAction.Where((AssignResult a) => a.ApprovalType == AssignResultApprovalType.WorkflowForward).ToList<AssignResult>();
-			this._forwardApprovalItems = source.Select((AssignResult approvalItem, int i) => new EnumItem
+			List<AssignResult> forwardActions = this.ApprovalAssign.ApprovalAction.Where((AssignResult a) => a.ApprovalType == AssignResultApprovalType.WorkflowForward).ToList<AssignResult>();
+			this._forwardApprovalItems = forwardActions.Select((AssignResult approvalItem, int i) => new EnumItem
 			{
 				Seq = i,
 				Caption = approvalItem.Name,
@@ -179,8 +179,8 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.Mobile
 			{
 				return null;
 			}
-			List<AssignResult> list = this.ApprovalAssign.ApprovalAction.ToList<AssignResult>();
-			this._approvalItems = list.Select((AssignResult approvalItem, int i) => new EnumItem
+			List<AssignResult> approvalActions = this.ApprovalAssign.ApprovalAction.ToList<AssignResult>();
+			this._approvalItems = approvalActions.Select((AssignResult approvalItem, int i) => new EnumItem
 				{
 					Seq = i,
 					Caption = approvalItem.Name,
@@ -220,11 +220,11 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.Mobile
 		}
 		private static List<EnumItem> GetPostList(string assignId, MobileWFProvider wfProvider)
 		{
-			List<EnumItem> list = new List<EnumItem>();
+			List<EnumItem> postItems = new List<EnumItem>();
 			List<KeyValuePair<int, string>> postInfoList = wfProvider.GetPostInfoList(assignId);
 			if (postInfoList != null && postInfoList.Count > 0)
 			{
-				list = (from post in postInfoList
+				postItems = (from post in postInfoList
 				select new EnumItem(new DynamicObject(EnumItem.EnumItemType))
 				{
 					EnumId = post.Key.ToString(),
@@ -232,7 +232,7 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.Mobile
 					Caption = new LocaleValue(post.Value)
 				}).ToList<EnumItem>();
 			}
-			return list;
+			return postItems;
 		}
 		public bool HasReportLine
 		{
@@ -242,7 +242,7 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.Mobile
 				{
 					return this._hasReportLine.Value;
 				}
-				this._hasReportLine = new bool?(MobileWFProvider.HasPostRelation(this.NextHandle.ActivityDefine, this.NextHandle.ProcessDefine));
+				this._hasReportLine = MobileWFProvider.HasPostRelation(this.NextHandle.ActivityDefine, this.NextHandle.ProcessDefine);
 				return this._hasReportLine.Value;
 			}
 		}
@@ -254,7 +254,7 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.Mobile
 				{
 					return this._isShowApprovalPostSelect.Value;
 				}
-				this._isShowApprovalPostSelect = new bool?(WorkflowParticipantServiceHelper.IsShowApprovalPostSelect(this._ctx, this.AssignId));
+				this._isShowApprovalPostSelect = WorkflowParticipantServiceHelper.IsShowApprovalPostSelect(this._ctx, this.AssignId);
 				return this._isShowApprovalPostSelect.Value;
 			}
 		}
@@ -266,7 +266,7 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.Mobile
 				{
 					return this._postVisible.Value;
 				}
-				this._postVisible = new bool?(this.PostList != null && this.PostList.Count > 1 && this.HasReportLine && this.IsShowApprovalPostSelect);
+				this._postVisible = this.PostList != null && this.PostList.Count > 1 && this.HasReportLine && this.IsShowApprovalPostSelect;
 				return this._postVisible.Value;
 			}
 		}
@@ -309,12 +309,12 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.Mobile
 		}
 		private void InitOriginalUserIds(string result)
 		{
-			Dictionary<int, List<string>> dictionary;
-			if (this._dictOriginalUserIds.TryGetValue(result, out dictionary))
+			Dictionary<int, List<string>> originalUserIds;
+			if (this._dictOriginalUserIds.TryGetValue(result, out originalUserIds))
 			{
 				return;
 			}
-			dictionary = new Dictionary<int, List<string>>();
+			originalUserIds = new Dictionary<int, List<string>>();
 			NextPersonModelList specifyNextList = this.NextHandle.GetSpecifyNextList(result, true);
 			if (specifyNextList == null)
 			{
@@ -322,23 +322,23 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.Mobile
 			}
 			foreach (NextPersonModel nextPersonModel in specifyNextList.ModelList)
 			{
-				List<string> value = (from userMember in nextPersonModel.UserList
+				List<string> userIds = (from userMember in nextPersonModel.UserList
 				select userMember.Id).ToList<string>();
-				dictionary.Add(nextPersonModel.ActivityId, value);
+				originalUserIds.Add(nextPersonModel.ActivityId, userIds);
 			}
 			if (result == EnumStatus.ApprovalAssignResult.Consent.ToString() && this.NextHandle.JumpActivityModelList != null && this.NextHandle.JumpActivityModelList.ModelList != null)
 			{
-				foreach (NextPersonModel nextPersonModel2 in this.NextHandle.JumpActivityModelList.ModelList)
+				foreach (NextPersonModel jumpModel in this.NextHandle.JumpActivityModelList.ModelList)
 				{
-					if (!dictionary.Keys.Contains(nextPersonModel2.ActivityId))
+					if (!originalUserIds.Keys.Contains(jumpModel.ActivityId))
 					{
-						List<string> value2 = (from userMember in nextPersonModel2.UserList
+						List<string> jumpUserIds = (from userMember in jumpModel.UserList
 						select userMember.Id).ToList<string>();
-						dictionary.Add(nextPersonModel2.ActivityId, value2);
+						originalUserIds.Add(jumpModel.ActivityId, jumpUserIds);
 					}
 				}
 			}
-			this._dictOriginalUserIds.Add(result, dictionary);
+			this._dictOriginalUserIds.Add(result, originalUserIds);
 		}
 		public ApprovalArg CreateApprovalArg(string actionResult, int postId, string disposition = null, bool rejectReturn = false)
 		{
@@ -382,10 +382,10 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.Mobile
 			}
 			else if (this._dictOriginalUserIds.ContainsKey(actionResult))
 			{
-				Dictionary<int, List<string>> dictionary = this._dictOriginalUserIds[actionResult];
-				if (dictionary != null && dictionary.Count > 0 && !dictionary.ContainsKey(this._approvalArg.Target))
+				Dictionary<int, List<string>> originalUserIds = this._dictOriginalUserIds[actionResult];
+				if (originalUserIds != null && originalUserIds.Count > 0 && !originalUserIds.ContainsKey(this._approvalArg.Target))
 				{
-					this._approvalArg.Target = dictionary.First<KeyValuePair<int, List<string>>>().Key;
+					this._approvalArg.Target = originalUserIds.First<KeyValuePair<int, List<string>>>().Key;
 				}
 			}
 			return this._approvalArg;
@@ -436,10 +436,10 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.Mobile
 			}
 			else if (this._dictOriginalUserIds.ContainsKey(actionResult))
 			{
-				Dictionary<int, List<string>> dictionary = this._dictOriginalUserIds[actionResult];
-				if (dictionary != null && dictionary.Count > 0 && !dictionary.ContainsKey(this._approvalArg.Target))
+				Dictionary<int, List<string>> originalUserIds = this._dictOriginalUserIds[actionResult];
+				if (originalUserIds != null && originalUserIds.Count > 0 && !originalUserIds.ContainsKey(this._approvalArg.Target))
 				{
-					this._approvalArg.Target = dictionary.First<KeyValuePair<int, List<string>>>().Key;
+					this._approvalArg.Target = originalUserIds.First<KeyValuePair<int, List<string>>>().Key;
 				}
 			}
 			return this._approvalArg;
@@ -477,8 +477,8 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.Mobile
 		{
 			ApprovalResultModel approvalResultModel = new ApprovalResultModel();
 			NextPersonModelList specifyNextList = nextHandle.GetSpecifyNextList(actionResult, true);
-			bool flag = string.IsNullOrWhiteSpace(actionResult) || specifyNextList == null || specifyNextList.ModelList == null || specifyNextList.ModelList.Count == 0;
-			if (nextHandlerControl && !isSetNextHandler && !flag)
+			bool isNextStepsAutoPass = string.IsNullOrWhiteSpace(actionResult) || specifyNextList == null || specifyNextList.ModelList == null || specifyNextList.ModelList.Count == 0;
+			if (nextHandlerControl && !isSetNextHandler && !isNextStepsAutoPass)
 			{
 				approvalResultModel.ApprovalStatus = MobileApprovalStatus.NeedHandle;
 				return approvalResultModel;
@@ -509,16 +509,16 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.Mobile
 				return operationResult;
 			}
 			ActionEventCollection actionEvents = nextHandle.ActivityDefine.ActionEvents;
-			bool flag;
+			bool isSubmitSave;
 			if (nextHandle.ActivityDefine is ManualOperationActivity)
 			{
-				flag = nextHandle.ActivityCanSave;
+				isSubmitSave = nextHandle.ActivityCanSave;
 			}
 			else
 			{
-				flag = MobileWFProvider.IsSubmitSave(actionEvents, actionResult);
+				isSubmitSave = MobileWFProvider.IsSubmitSave(actionEvents, actionResult);
 			}
-			if (flag)
+			if (isSubmitSave)
 			{
 				return MobileWFProvider.BillSubmitVerification(this._view, approvalArg.Option, approvalAssign, this._elementControl, approvalAssign.ObjectTypeId);
 			}
@@ -528,8 +528,8 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.Mobile
 		{
 			ApprovalResultModel approvalResultModel = new ApprovalResultModel();
 			NextPersonModelList specifyNextList = nextHandle.GetSpecifyNextList(actionResult, true);
-			bool flag = string.IsNullOrWhiteSpace(actionResult) || specifyNextList == null || specifyNextList.ModelList == null || specifyNextList.ModelList.Count == 0;
-			if (nextHandlerControl && !isSetNextHandler && !flag)
+			bool isNextStepsAutoPass = string.IsNullOrWhiteSpace(actionResult) || specifyNextList == null || specifyNextList.ModelList == null || specifyNextList.ModelList.Count == 0;
+			if (nextHandlerControl && !isSetNextHandler && !isNextStepsAutoPass)
 			{
 				approvalResultModel.ApprovalStatus = MobileApprovalStatus.NeedHandle;
 				return approvalResultModel;
@@ -543,12 +543,12 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.Mobile
 			{
 				approvalArg.Option = OperateOption.Create();
 			}
-			Dictionary<int, IList<UserMember>> dictionary = approvalArg.DicNext;
-			if (dictionary == null)
+			Dictionary<int, IList<UserMember>> nextActHandlers = approvalArg.DicNext;
+			if (nextActHandlers == null)
 			{
-				dictionary = nextHandle.GetConsentNextHandler(actionResult, false);
+				nextActHandlers = nextHandle.GetConsentNextHandler(actionResult, false);
 			}
-			approvalArg.Option.SetVariableValue("WF_NextActHandler", dictionary);
+			approvalArg.Option.SetVariableValue("WF_NextActHandler", nextActHandlers);
 			approvalResultModel.OperationResult = wfProvider.Approval(approvalArg);
 			if (!approvalResultModel.OperationResult.IsSuccess)
 			{
@@ -564,8 +564,7 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.Mobile
 				return;
 			}
 			result.ApprovalStatus = MobileApprovalStatus.Failed;
-			bool flag = MobApprovalHandleWrapper.ValidationOperationResult(result.OperationResult);
-			result.IsWarning = !flag;
+			result.IsWarning = !MobApprovalHandleWrapper.ValidationOperationResult(result.OperationResult);
 		}
 		public ApprovalResultModel RedoApproval(string actionResult, bool ignoreWarning)
 		{
@@ -587,15 +586,15 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.Mobile
 		}
 		private static bool ValidationOperationResult(IOperationResult result)
 		{
-			bool result2 = true;
+			bool noWarning = true;
 			OperateResultCollection operateResult = result.OperateResult;
 			foreach (ValidationErrorInfo validationErrorInfo in result.ValidationErrors)
 			{
 				if (validationErrorInfo.Level == ErrorLevel.Warning)
 				{
-					result2 = false;
+					noWarning = false;
 				}
-				OperateResult operateResult2 = new OperateResult
+				OperateResult errorResult = new OperateResult
 				{
 					PKValue = validationErrorInfo.BillPKID,
 					RowIndex = validationErrorInfo.RowIndex,
@@ -604,12 +603,12 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.Mobile
 					Message = validationErrorInfo.Message,
 					MessageType = ((validationErrorInfo.Level == ErrorLevel.Warning) ? MessageType.Warning : MessageType.Normal)
 				};
-				if (!operateResult.Contains(operateResult2))
+				if (!operateResult.Contains(errorResult))
 				{
-					operateResult.Add(operateResult2);
+					operateResult.Add(errorResult);
 				}
 			}
-			return result2;
+			return noWarning;
 		}
 		public void DoApproval(string actionResult, int postId, string disposition, bool rejectReturn, IMobileView view, Action<ApprovalResultModel, bool> callBack = null)
 		{
@@ -630,23 +629,22 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.Mobile
 			string assignId = (approvalArg == null) ? string.Empty : approvalArg.AssignId;
 			if (approvalResult == null)
 			{
-				string empty = string.Empty;
-				empty += string.Format("{0} approvalResult is null", actionResult ?? string.Empty);
-				MobApprovalHandleWrapper.WriteAssignLog(assignId, empty);
+				string message = string.Format("{0} approvalResult is null", actionResult ?? string.Empty);
+				MobApprovalHandleWrapper.WriteAssignLog(assignId, message);
 				MobApprovalHandleWrapper.CallBack(null, false, callBack);
 				return;
 			}
-			string text = string.Empty;
+			string errorMessage = string.Empty;
 			switch (approvalResult.ApprovalStatus)
 			{
 			case MobileApprovalStatus.ActionResultInteractionForm:
 				this.ShowInteractionForm(context, approvalResult, actionResult, approvalArg, approvalAssign, nextHandle, wfProvider, nextHandlerControl, isSetNextHandler, postList, view, callBack);
 				return;
 			case MobileApprovalStatus.NeedHandle:
-				text = ResManager.LoadKDString("下一步处理人为空，请手工指定！", "002406030026590", SubSystemType.BOS, new object[0]);
+				errorMessage = ResManager.LoadKDString("下一步处理人为空，请手工指定！", "002406030026590", SubSystemType.BOS, new object[0]);
 				break;
 			case MobileApprovalStatus.NeedPost:
-				text = ResManager.LoadKDString("请您选择岗位。", "002523000001719", SubSystemType.BOS, new object[0]);
+				errorMessage = ResManager.LoadKDString("请您选择岗位。", "002523000001719", SubSystemType.BOS, new object[0]);
 				break;
 			case MobileApprovalStatus.Interaction:
 				this.ShowInteractionForm(context, approvalResult, actionResult, approvalArg, approvalAssign, nextHandle, wfProvider, nextHandlerControl, isSetNextHandler, postList, view, callBack);
@@ -658,13 +656,13 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.Mobile
 				});
 				break;
 			}
-			if (!text.IsNullOrEmptyOrWhiteSpace())
+			if (!errorMessage.IsNullOrEmptyOrWhiteSpace())
 			{
 				if (approvalResult.OperationResult == null || !approvalResult.OperationResult.IsSuccess)
 				{
-					string message = string.Format("{0} message", text ?? string.Empty);
+					string message = string.Format("{0} message", errorMessage ?? string.Empty);
 					MobApprovalHandleWrapper.WriteAssignLog(assignId, message);
-					view.ShowErrMessage(text, "", MessageBoxType.Advise);
+					view.ShowErrMessage(errorMessage, "", MessageBoxType.Advise);
 				}
 			}
 			MobApprovalHandleWrapper.CallBack(approvalResult, true, callBack);
@@ -682,23 +680,23 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.Mobile
 				{
 					string interactionFormId = approvalResult.OperationResult.InteractionContext.InteractionFormId ?? string.Empty;
 					Dictionary<string, RespondDataContext> interactionFlag = approvalResult.OperationResult.InteractionContext.Option.GetInteractionFlag();
-					string message2;
+					string message;
 					if (interactionFlag != null && interactionFlag.Count > 0 && interactionFlag.Keys.Count > 0)
 					{
-						string arg = string.Join(",\r\n", interactionFlag.Keys);
-						message2 = string.Format("NoSupportMobile interactionFormId:{0} Flag Keys: {1}", interactionFormId, arg);
+						string flagKeys = string.Join(",\r\n", interactionFlag.Keys);
+						message = string.Format("NoSupportMobile interactionFormId:{0} Flag Keys: {1}", interactionFormId, flagKeys);
 					}
 					else
 					{
-						message2 = string.Format("NoSupportMobile interactionFormId:{0} is null or Count 0", interactionFormId);
+						message = string.Format("NoSupportMobile interactionFormId:{0} is null or Count 0", interactionFormId);
 					}
-					MobApprovalHandleWrapper.WriteAssignLog(assignId, message2);
+					MobApprovalHandleWrapper.WriteAssignLog(assignId, message);
 				}
 			}
 			catch (Exception ex)
 			{
-				string message3 = string.Format("InteractionNoSupportMobileLog: {0}", ex.Message);
-				Logger.Error("BOS MOBILE", message3, ex);
+				string message = string.Format("InteractionNoSupportMobileLog: {0}", ex.Message);
+				Logger.Error("BOS MOBILE", message, ex);
 			}
 		}
 		private void RedoApprovalByMsgResult(Context context, string actionResult, ApprovalResultModel approvalResult, ApprovalArg approvalArg, ApprovalAssign approvalAssign, MobNextHandleWrapper nextHandle, MobileWFProvider wfProvider, bool nextHandlerControl, bool isSetNextHandler, List<EnumItem> postList, IMobileView view, Action<ApprovalResultModel, bool> callBack, bool isOK)
@@ -714,7 +712,7 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.Mobile
 			ApprovalResultModel result;
 			if (approvalResult.IsSubmitSave)
 			{
-				OperateOption operateOption = MobApprovalHandleWrapper.GetOperateOption(approvalArg, new bool?(true));
+				OperateOption operateOption = MobApprovalHandleWrapper.GetOperateOption(approvalArg, true);
 				result = this.Submit(actionResult, operateOption);
 			}
 			else
@@ -769,16 +767,16 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.Mobile
 					{
 						return;
 					}
-					bool flag = approvalArg != null && approvalArg.Option != null && approvalArg.Option.GetIgnoreWarning();
+					bool ignoreWarning = approvalArg != null && approvalArg.Option != null && approvalArg.Option.GetIgnoreWarning();
 					ApprovalResultModel approvalResultModel;
 					if (approvalResult.IsSubmitSave)
 					{
-						OperateOption operateOption = MobApprovalHandleWrapper.GetOperateOption(approvalArg, new bool?(flag));
+						OperateOption operateOption = MobApprovalHandleWrapper.GetOperateOption(approvalArg, ignoreWarning);
 						approvalResultModel = this.Submit(actionResult, operateOption);
 					}
 					else
 					{
-						approvalResultModel = this.RedoApproval(actionResult, approvalArg, approvalAssign, nextHandle, wfProvider, nextHandlerControl, isSetNextHandler, postList, flag);
+						approvalResultModel = this.RedoApproval(actionResult, approvalArg, approvalAssign, nextHandle, wfProvider, nextHandlerControl, isSetNextHandler, postList, ignoreWarning);
 					}
 					approvalResultModel.ReturnData = nFormResult;
 					this.ApprovalProcessing(context, approvalResultModel, actionResult, approvalArg, approvalAssign, nextHandle, wfProvider, nextHandlerControl, isSetNextHandler, postList, view, callBack);
@@ -797,38 +795,38 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.Mobile
 		{
 			if (ApprovalResult == null || ApprovalResult.OperationResult == null || view == null)
 			{
-				string text = string.Empty;
+				string logMessage = string.Empty;
 				if (ApprovalResult == null)
 				{
-					text += "ShowApprovalError ApprovalResult is null";
+					logMessage += "ShowApprovalError ApprovalResult is null";
 				}
 				else if (ApprovalResult.OperationResult == null)
 				{
-					text += "ShowApprovalError OperationResult is null";
+					logMessage += "ShowApprovalError OperationResult is null";
 				}
 				if (view == null)
 				{
-					text += "ShowApprovalError view is null";
+					logMessage += "ShowApprovalError view is null";
 				}
-				MobApprovalHandleWrapper.WriteAssignLog(assginId, text);
+				MobApprovalHandleWrapper.WriteAssignLog(assginId, logMessage);
 				return;
 			}
-			string text2 = string.Empty;
+			string message = string.Empty;
 			if (ApprovalResult.OperationResult.OperateResult != null && ApprovalResult.OperationResult.OperateResult.Count > 0)
 			{
-				text2 = string.Join(";", from t in ApprovalResult.OperationResult.OperateResult
+				message = string.Join(";", from t in ApprovalResult.OperationResult.OperateResult
 				select t.Message);
 			}
 			if (ApprovalResult.IsWarning)
 			{
-				string text3 = string.Join("<br/>", (from info in ApprovalResult.OperationResult.ValidationErrors
+				string validationMessage = string.Join("<br/>", (from info in ApprovalResult.OperationResult.ValidationErrors
 				select info.Message).ToArray<string>());
-				if (!text3.IsNullOrEmpty())
+				if (!validationMessage.IsNullOrEmpty())
 				{
-					text2 = text3;
+					message = validationMessage;
 				}
 			}
-			if (text2.IsNullOrEmptyOrWhiteSpace())
+			if (message.IsNullOrEmptyOrWhiteSpace())
 			{
 				MobApprovalHandleWrapper.WriteAssignLog(assginId, "ShowApprovalError message is null");
 				view.ShowErrMessage(MobApprovalHandleWrapper.NoSupportMobileMsg, "", MessageBoxType.Advise);
@@ -836,8 +834,8 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.Mobile
 			}
 			if (ApprovalResult.IsWarning)
 			{
-				MobApprovalHandleWrapper.WriteAssignLog(assginId, text2);
-				string warnMsg = MobApprovalHandleWrapper.GetWarnMsg(text2);
+				MobApprovalHandleWrapper.WriteAssignLog(assginId, message);
+				string warnMsg = MobApprovalHandleWrapper.GetWarnMsg(message);
 				view.ShowMessage(warnMsg, MessageBoxOptions.YesNo, delegate(MessageBoxResult msgResult)
 				{
 					if (callBack != null)
@@ -847,16 +845,14 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.Mobile
 				}, "", MessageBoxType.Advise);
 				return;
 			}
-			MobApprovalHandleWrapper.WriteAssignLog(assginId, text2);
-			view.ShowErrMessage(text2, "", MessageBoxType.Advise);
+			MobApprovalHandleWrapper.WriteAssignLog(assginId, message);
+			view.ShowErrMessage(message, "", MessageBoxType.Advise);
 		}
 		private static string GetWarnMsg(string message)
 		{
 			try
 			{
-				string value = "{0}\r\n确认继续？";
-				string result = string.Format(value, message);
-				return result;
+				return string.Format("{0}\r\n确认继续？", message);
 			}
 			catch (Exception ex)
 			{
@@ -881,8 +877,8 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.Mobile
 			string selectedData = null;
 			if (this.NextHandle.IsBackwardReject(actionResult))
 			{
-				NextPersonModelList specifyNextList2 = this.NextHandle.GetSpecifyNextList(actionResult, true);
-				selectedData = WorkflowSerializer.Default.Serialize(specifyNextList2);
+				NextPersonModelList selectedNextList = this.NextHandle.GetSpecifyNextList(actionResult, true);
+				selectedData = WorkflowSerializer.Default.Serialize(selectedNextList);
 			}
 			MobileShowParameter mobileShowParameter = new MobileShowParameter
 			{
@@ -891,14 +887,14 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.Mobile
 			mobileShowParameter.CustomParams.Add("ActionResult", actionResult);
 			mobileShowParameter.CustomParams.Add("NextPersonModel", data);
 			mobileShowParameter.CustomParams.Add("SelectedNextPersonModel", selectedData);
-			string value = string.Join<int>(",", this.NextHandle.NextCountersignActivityIds);
-			mobileShowParameter.CustomParams.Add("CountersignActivityIds", value);
-			string data2 = string.Empty;
+			string countersignActivityIds = string.Join<int>(",", this.NextHandle.NextCountersignActivityIds);
+			mobileShowParameter.CustomParams.Add("CountersignActivityIds", countersignActivityIds);
+			string originalUserIds = string.Empty;
 			if (this._dictOriginalUserIds.ContainsKey(actionResult))
 			{
-				data2 = SerializatonUtil.SerializeToBase64(this._dictOriginalUserIds[actionResult]);
+				originalUserIds = SerializatonUtil.SerializeToBase64(this._dictOriginalUserIds[actionResult]);
 			}
-			mobileShowParameter.CustomParams.Add("OriginalUserIds", data2);
+			mobileShowParameter.CustomParams.Add("OriginalUserIds", originalUserIds);
 			mobileShowParameter.CustomParams.Add("CanAddParticipant", this.ApprovalAssign.CanAddParticipant.ToString());
 			mobileShowParameter.CustomParams.Add("NextHandlerControl", this._nextHandlerControl.ToString());
 			this.SetOtherParam(actionResult, mobileShowParameter);
@@ -913,27 +909,27 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.Mobile
 			{
 				param.CustomParams.Add("canReject", this.NextHandle.ActivityCanReject.ToString());
 				param.CustomParams.Add("RejectPolicy", ((int)this.NextHandle.RejectActivityModel.RejectPolicy).ToString());
-				string data = WorkflowSerializer.Default.Serialize(this.NextHandle.RejectActivityModel);
-				param.CustomParams.Add("backAct", data);
+				string backAct = WorkflowSerializer.Default.Serialize(this.NextHandle.RejectActivityModel);
+				param.CustomParams.Add("backAct", backAct);
 				return;
 			}
 			if (actionResult.EqualsIgnoreCase("Consent"))
 			{
-				string text = string.Empty;
-				bool flag = this.NextHandle.JumpActivityModelList != null && this.NextHandle.JumpActivityModelList.ModelList.Count != 0;
-				param.CustomParams.Add("CanJump", flag.ToString());
-				if (flag)
+				string jumpAct = string.Empty;
+				bool isJumpActivityList = this.NextHandle.JumpActivityModelList != null && this.NextHandle.JumpActivityModelList.ModelList.Count != 0;
+				param.CustomParams.Add("CanJump", isJumpActivityList.ToString());
+				if (isJumpActivityList)
 				{
-					text = WorkflowSerializer.Default.Serialize(this.NextHandle.JumpActivityModelList);
+					jumpAct = WorkflowSerializer.Default.Serialize(this.NextHandle.JumpActivityModelList);
 					if (this.NextHandle.JumpActivityModel != null)
 					{
-						string data2 = WorkflowSerializer.Default.Serialize(this.NextHandle.JumpActivityModel);
-						param.CustomParams.Add("JumpAct", data2);
+						string resultAct = WorkflowSerializer.Default.Serialize(this.NextHandle.JumpActivityModel);
+						param.CustomParams.Add("JumpAct", resultAct);
 					}
 				}
-				if (!string.IsNullOrWhiteSpace(text))
+				if (!string.IsNullOrWhiteSpace(jumpAct))
 				{
-					param.CustomParams["NextPersonModel"] = text;
+					param.CustomParams["NextPersonModel"] = jumpAct;
 				}
 			}
 		}
@@ -989,16 +985,16 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.Mobile
 		{
 			if (actionResult.EqualsIgnoreCase("Reject"))
 			{
-				string[] source = handler.Split(new char[]
+				string[] hexParts = handler.Split(new char[]
 				{
 					','
 				});
-				byte[] data = source.Select((string x) => (byte)Convert.ToInt32(x, 16)).ToArray<byte>();
+				byte[] data = hexParts.Select((string x) => (byte)Convert.ToInt32(x, 16)).ToArray<byte>();
 				this.NextHandle.RejectActivityModel = SerializationHelper.DeserializeObject<NextPersonModel>(data);
 				return;
 			}
-			bool flag = this.NextHandle.JumpActivityModelList != null && this.NextHandle.JumpActivityModelList.ModelList != null && this.NextHandle.JumpActivityModelList.ModelList.Count != 0;
-			if (flag)
+			bool isJumpActivityList = this.NextHandle.JumpActivityModelList != null && this.NextHandle.JumpActivityModelList.ModelList != null && this.NextHandle.JumpActivityModelList.ModelList.Count != 0;
+			if (isJumpActivityList)
 			{
 				this.NextHandle.JumpActivityModel = WorkflowSerializer.Default.Deserialize<NextPersonModel>(handler);
 				return;
@@ -1042,29 +1038,28 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.Mobile
 		}
 		public Dictionary<string, List<IMember>> GetUserParticipantType(NextPersonModel nextPersonModel)
 		{
-			Dictionary<string, List<IMember>> dictionary = new Dictionary<string, List<IMember>>();
+			Dictionary<string, List<IMember>> userParticipantTypes = new Dictionary<string, List<IMember>>();
 			foreach (ActualParticipants actualParticipants in nextPersonModel.ActualParticipantsList)
 			{
 				foreach (UserMember userMember in actualParticipants.ActualUserMember)
 				{
-					List<IMember> list;
-					if (!dictionary.TryGetValue(userMember.Id, out list))
+					List<IMember> participantTypes;
+					if (!userParticipantTypes.TryGetValue(userMember.Id, out participantTypes))
 					{
-						list = new List<IMember>();
-						dictionary.Add(userMember.Id, list);
+						participantTypes = new List<IMember>();
+						userParticipantTypes.Add(userMember.Id, participantTypes);
 					}
-					if (!list.Contains(actualParticipants.ParticipantsDefinition))
+					if (!participantTypes.Contains(actualParticipants.ParticipantsDefinition))
 					{
-						list.Add(actualParticipants.ParticipantsDefinition);
+						participantTypes.Add(actualParticipants.ParticipantsDefinition);
 					}
 				}
 			}
-			return dictionary;
+			return userParticipantTypes;
 		}
 		public static void WriteAssignLog(string assignId, string message)
 		{
-			string text = string.Format("WriteAssignLog assignId:{0},\r\n info:{1}", assignId ?? string.Empty, message ?? string.Empty);
-			Logger.Info("BOS MOBILE", text);
+			Logger.Info("BOS MOBILE", string.Format("WriteAssignLog assignId:{0},\r\n info:{1}", assignId ?? string.Empty, message ?? string.Empty));
 		}
 		public void SetApprovalArgTarget(int target)
 		{
