@@ -298,14 +298,14 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.Mobile
             // The callback closes this view when the approval succeeded, or when it failed without
             // being processed; in that second case the parent is told to return to the detail
             // screen. A failed but processed result leaves the view open so the user can retry.
-            this._approvalHandle.DoApproval(actionResult, postId, comment, false, this.View, new Action<ApprovalResultModel, bool>((result, processed) =>
+            this._approvalHandle.DoApproval(actionResult, postId, comment, false, this.View, (result, processed) =>
             {
                 if (result != null && result.OperationResult != null && (result.OperationResult.IsSuccess || !processed))
                 {
                     bool backIsDetail = !result.OperationResult.IsSuccess && !processed;
                     this.BackToParentWindow(backIsDetail);
                 }
-            }));
+            });
         }
 
         /// <summary>

@@ -290,10 +290,10 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.Mobile
             }
             else if (e.Field.Key.EqualsIgnoreCase("FOpinion"))
             {
-                DynamicObject obj = this.View.Model.GetValue("FOpinion") as DynamicObject;
-                if (obj != null)
+                DynamicObject opinion = this.View.Model.GetValue("FOpinion") as DynamicObject;
+                if (opinion != null)
                 {
-                    this.View.Model.SetValue("FCOMMENT", obj[2].ToString());
+                    this.View.Model.SetValue("FCOMMENT", opinion[2].ToString());
                 }
             }
         }
@@ -616,9 +616,9 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.Mobile
             if (!ObjectUtils.IsNullOrEmptyOrWhiteSpace(this.Model.GetValue("FPost"))) //岗位是下拉选择的值
                 postId = Convert.ToInt32(this.Model.GetValue("FPost"));
 
-            var _approvalItem = AssignmentServiceHelper.GetApprovalItemById(this.View.Context, _approvalItemId);
+            var approvalItem = AssignmentServiceHelper.GetApprovalItemById(this.View.Context, _approvalItemId);
             IDictionary<string, object> precodnition = new Dictionary<string, object>();
-            var assignResult = _approvalItem.Actions.FirstOrDefault(p => p.Id.EqualsIgnoreCase(_actionResult));
+            var assignResult = approvalItem.Actions.FirstOrDefault(p => p.Id.EqualsIgnoreCase(_actionResult));
             precodnition.Add(_policy.VariableName, assignResult.Id);
 
             IDictionary<string, object> dicTmpParam = new Dictionary<string, object>();

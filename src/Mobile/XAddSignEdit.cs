@@ -116,13 +116,13 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.Mobile
                 // "android", or both "win" and "touch" (case-insensitive) counts as a touch device
                 // and not a PC. For example "Windows NT 10.0; Touch" matches both "win" and
                 // "touch", so _isPC becomes false.
-                bool isIPad = (ipadReg.IsMatch(userAgent)
+                bool isTouchDevice = (ipadReg.IsMatch(userAgent)
                               || androidReg.IsMatch(userAgent)
                               || (winReg.IsMatch(userAgent)
                                   && polytouchReg.IsMatch(userAgent)));
                 // _isPC only ever goes from true to false here; the signature layout is hidden
                 // whenever it stays true.
-                _isPC = !isIPad;
+                _isPC = !isTouchDevice;
             }
 
             LoadHtmlTemplate();
@@ -166,13 +166,13 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.Mobile
                 var actionEvtDefine = activity.ActionEvents.FirstOrDefault(item => item is ApprovalAction);
                 if (actionEvtDefine != null && actionEvtDefine is ApprovalAction)
                 {
-                    ApprovalAction actionEvents = actionEvtDefine as ApprovalAction;
-                    _isShowSignature = actionEvents != null
-                                   && actionEvents.Esignature != null
-                                   && actionEvents.Esignature.GetValue(new Kingdee.BOS.Workflow.Engine.ActionEventContext());
-                    _isMobileEsignature = actionEvents != null
-                                   && actionEvents.IsMobileEsignature != null
-                                   && actionEvents.IsMobileEsignature.GetValue(new Kingdee.BOS.Workflow.Engine.ActionEventContext());
+                    ApprovalAction approvalAction = actionEvtDefine as ApprovalAction;
+                    _isShowSignature = approvalAction != null
+                                   && approvalAction.Esignature != null
+                                   && approvalAction.Esignature.GetValue(new Kingdee.BOS.Workflow.Engine.ActionEventContext());
+                    _isMobileEsignature = approvalAction != null
+                                   && approvalAction.IsMobileEsignature != null
+                                   && approvalAction.IsMobileEsignature.GetValue(new Kingdee.BOS.Workflow.Engine.ActionEventContext());
                 }
             }
 
@@ -803,10 +803,10 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.Mobile
             {
                 actionResult = Model.GetValue("FApprovalItem").ToString();
             }
-            return actionResult.ToString();
+            return actionResult;
         }
 
-        private void DoApproval(string actionResult, int postId, AddsignContext addsignData, byte[] _mobileEsignature)
+        private void DoApproval(string actionResult, int postId, AddsignContext addsignData, byte[] mobileEsignature)
         {
             var disposition = string.Empty;
             if (addsignData != null)
@@ -818,7 +818,7 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.Mobile
                 .DoApproval(actionResult,
                     postId,
                     disposition,
-                    _mobileEsignature,
+                    mobileEsignature,
                     false,
                     View,
                     (result, processed) => {

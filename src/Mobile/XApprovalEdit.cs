@@ -237,16 +237,15 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.Mobile
                     ? string.Empty
                     : HttpContext.Current.Request.UserAgent ?? string.Empty;
                 Regex uaIpad = new Regex("ipad", RegexOptions.IgnoreCase);
-                // The variable is named uaIphone but the pattern matches "android". iPhone agents
-                // are left to IsMobileDevice.
-                Regex uaIphone = new Regex("android", RegexOptions.IgnoreCase);
+                // iPhone agents are left to IsMobileDevice.
+                Regex uaAndroid = new Regex("android", RegexOptions.IgnoreCase);
                 Regex uaWin = new Regex("win", RegexOptions.IgnoreCase);
                 Regex uaTouch = new Regex("touch", RegexOptions.IgnoreCase);
                 // A Windows agent counts as mobile only when it also contains "touch". For
                 // example, "Windows NT 10.0; Touch" is mobile, while "Windows NT 10.0" alone stays
                 // PC.
                 var isMobile = uaIpad.IsMatch(userAgent) || //ipad
-                               uaIphone.IsMatch(userAgent) || //android
+                               uaAndroid.IsMatch(userAgent) || //android
                                (uaWin.IsMatch(userAgent) && uaTouch.IsMatch(userAgent)); //windows移动设备
                 _isPC = !isMobile;
             }
@@ -311,11 +310,10 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.Mobile
             View.GetControl("FHandlerStr").SetCustomPropertyValue("visible", false);
             View.GetControl("FNextHandlerLableLayout").SetCustomPropertyValue("visible", false);
 
-            // The out value is the reject flag for this action, not the add-participant result.
             // When the action is not a reject, the reject-policy layout is hidden.
-            bool usedForAddParticipant;
-            IsCanAddParticipant(out usedForAddParticipant);
-            if (!usedForAddParticipant)
+            bool isReject;
+            IsCanAddParticipant(out isReject);
+            if (!isReject)
             {
                 View.GetControl("FFromHandlerLayout").SetCustomPropertyValue("visible", false);
             }
@@ -441,8 +439,8 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.Mobile
         /// </summary>
         private void IsCanAddParticipant()
         {
-            bool usedForAddParticipant;
-            IsCanAddParticipant(out usedForAddParticipant);
+            bool isReject;
+            IsCanAddParticipant(out isReject);
         }
 
         /// <summary>
@@ -457,7 +455,7 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.Mobile
             isReject = _approvalHandle.IsReject(_actionResult);
             if (isReject)
             {
-                bool backTo = this.GetRejectPolicyId() != 0; //节点参与人
+                bool backTo = this.GetRejectPolicyId() != (int)RejectPolicy.RejectTo; //节点参与人
                 usedForAddParticipant = backTo && usedForAddParticipant;
             }
             View.GetControl("FAddHandlerLayout").SetCustomPropertyValue("visible", usedForAddParticipant);
@@ -696,24 +694,24 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.Mobile
             }
             else
             {
-                string isReject = "1";
+                string fromHandler = "1";
                 RejectPolicy policy = RejectPolicy.BackTo;
                 var parameter = SystemParameterServiceHelper.Load(Context, 0, 0, "WF_SystemParameter", 0, true);
-                var usedForAddParticipant =
+                var isRejectToParticipants =
                     ObjectUtils.Object2Bool(parameter["FRejectToParticipants"], false);
                 // For a non-start node, a reject switches to node handlers when the parameter is
                 // off and the model already has actual handlers. It also marks the handlers as
                 // set, so SUBMIT writes them back.
-                if (!usedForAddParticipant
+                if (!isRejectToParticipants
                     && this._approvalHandle.IsReject(this._actionResult)
                     && nextPersonModel != null
                     && nextPersonModel.ActHandlerList != null && nextPersonModel.ActHandlerList.Count > 0) //如果驳回给最后一个审批人==给指定节点中审批人 ,但需要add参与人
                 {
-                    isReject = "0";
+                    fromHandler = "0";
                     policy = RejectPolicy.RejectTo;
                     this._approvalHandle.IsSetNextHandler = true;
                 }
-                this.Model.SetValue("FFromHandler", isReject);
+                this.Model.SetValue("FFromHandler", fromHandler);
                 SetEntryData(nextNodeId, policy);
             }
             IsCanAddParticipant();
@@ -1233,28 +1231,28 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.Mobile
             }
             // The returned data can be an HTML data URI. The "data:...;base64," prefix is split
             // off so that only the base64 body is compressed and decoded.
-            string text = Convert.ToString(formResult.ReturnData);
+            string signatureText = Convert.ToString(formResult.ReturnData);
             StringBuilder stringBuilder = new StringBuilder();
-            string imageText = text;
-            if (ImageUtil.IsHtmlBase64Image(text))
+            string imageText = signatureText;
+            if (ImageUtil.IsHtmlBase64Image(signatureText))
             {
-                int prefixLength = text.IndexOf(',') + 1;
-                int dataLength = text.Length - prefixLength;
-                if (dataLength > 0 && prefixLength > 0 && prefixLength + dataLength <= text.Length)
+                int prefixLength = signatureText.IndexOf(',') + 1;
+                int dataLength = signatureText.Length - prefixLength;
+                if (dataLength > 0 && prefixLength > 0 && prefixLength + dataLength <= signatureText.Length)
                 {
-                    imageText = Kingdee.BOS.Util.StringUtils.SubStr(text, prefixLength, dataLength, "");
-                    string prefix = Kingdee.BOS.Util.StringUtils.SubStr(text, 0, prefixLength, "");
+                    imageText = Kingdee.BOS.Util.StringUtils.SubStr(signatureText, prefixLength, dataLength, "");
+                    string prefix = Kingdee.BOS.Util.StringUtils.SubStr(signatureText, 0, prefixLength, "");
                     stringBuilder.Append(prefix);
                 }
             }
             // The image is compressed to a base64 string before decoding. In forced mode, the
             // bytes stay only in memory and are sent with the approval. The path is a fixed
             // marker, so the page shows a signature.
-            text = ImageUtil.CompressImage(imageText, 400, 0, CompressImageType.None, 70, 32);
+            signatureText = ImageUtil.CompressImage(imageText, 400, 0, CompressImageType.None, 70, 32);
             if (_isMobileEsignature)
             {
-                _signaturePath = !StringUtils.IsEmpty(text) ? "mobileEsignature" : string.Empty;
-                _mobileEsignature = !Kingdee.BOS.Util.StringUtils.IsEmpty(text) ? Convert.FromBase64String(text) : null;
+                _signaturePath = !StringUtils.IsEmpty(signatureText) ? "mobileEsignature" : string.Empty;
+                _mobileEsignature = !Kingdee.BOS.Util.StringUtils.IsEmpty(signatureText) ? Convert.FromBase64String(signatureText) : null;
                 InitSignatureInfo();
                 SetSignatureInfoInPage();
                 return;
@@ -1262,9 +1260,9 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.Mobile
             // In plain mode, the image is compressed again and stored as the user's signet, so
             // later approvals reuse it through PageLoaded.
             byte[] signetBytes = null;
-            if (!ObjectUtils.IsNullOrEmptyOrWhiteSpace(text))
+            if (!ObjectUtils.IsNullOrEmptyOrWhiteSpace(signatureText))
             {
-                signetBytes = (!ObjectUtils.IsNullOrEmptyOrWhiteSpace(text) ? Convert.FromBase64String(text) : null);
+                signetBytes = (!ObjectUtils.IsNullOrEmptyOrWhiteSpace(signatureText) ? Convert.FromBase64String(signatureText) : null);
                 signetBytes = ImageUtil.CompressImage(signetBytes, 0, 0, CompressImageType.None, 90, 50, true, false);
             }
             _signaturePath = Kingdee.BOS.ServiceHelper.UserServiceHelper.SaveSignetToTempFilePath(base.Context, base.Context.UserId, signetBytes, _signaturePath);
@@ -1421,28 +1419,27 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.Mobile
             var batchId = Guid.NewGuid().ToString();
             foreach (var thioFile in _flowFiles)
             {
-                var obj = new DynamicObject(WfAttachMetadata.BusinessInfo.GetDynamicObjectType());
-                obj[Attachment] = thioFile.Attachment;
-                obj[ThumbnailId] = thioFile.ThumbnailId;
+                var attachmentRow = new DynamicObject(WfAttachMetadata.BusinessInfo.GetDynamicObjectType());
+                attachmentRow[Attachment] = thioFile.Attachment;
+                attachmentRow[ThumbnailId] = thioFile.ThumbnailId;
 
-                var wfFileStorage = _fileStorageType;
-                obj[FileStorage] = wfFileStorage;
-                obj[FileId] = thioFile.FlowFileId;
-                obj[ExtName] = thioFile.ExtName;
-                obj[AttachmentName] = thioFile.AttachmentName;
-                obj[AttachmentSize] = thioFile.AttachmentSize;
-                obj[AllowDownLoad] = true;
-                obj[CstAssignId] = _assignId;
-                obj[CstSessionId] = System.Guid.NewGuid().ToString();
-                obj[CstSessionBatchId] = batchId;
-                obj[FCreatorId_Id] = Convert.ToInt32(Context.UserId);
-                obj[FCreateDate] = TimeServiceHelper.GetSystemDateTime(Context);
+                attachmentRow[FileStorage] = _fileStorageType;
+                attachmentRow[FileId] = thioFile.FlowFileId;
+                attachmentRow[ExtName] = thioFile.ExtName;
+                attachmentRow[AttachmentName] = thioFile.AttachmentName;
+                attachmentRow[AttachmentSize] = thioFile.AttachmentSize;
+                attachmentRow[AllowDownLoad] = true;
+                attachmentRow[CstAssignId] = _assignId;
+                attachmentRow[CstSessionId] = System.Guid.NewGuid().ToString();
+                attachmentRow[CstSessionBatchId] = batchId;
+                attachmentRow[FCreatorId_Id] = Convert.ToInt32(Context.UserId);
+                attachmentRow[FCreateDate] = TimeServiceHelper.GetSystemDateTime(Context);
                 // Reads back the field set just above, so these two lines must stay after the
                 // creator and date assignments.
-                obj[FModifierId_Id] = obj[FCreatorId_Id];
-                obj[FModifyDate] = obj[FCreateDate];
-                obj["FStatus"] = 1;
-                objectCollection.Add(obj);
+                attachmentRow[FModifierId_Id] = attachmentRow[FCreatorId_Id];
+                attachmentRow[FModifyDate] = attachmentRow[FCreateDate];
+                attachmentRow["FStatus"] = 1;
+                objectCollection.Add(attachmentRow);
             }
             if (objectCollection.Count > 0)
             {
@@ -1816,9 +1813,9 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.Mobile
         private void UpdateHandlerEntityHeight()
         {
             // 30 pixels per row, capped at 150. For example, 3 rows give 90 and 7 rows give 150.
-            int count = Model.GetEntryRowCount("FHandlerEntity") * 30;
-            count = count > 150 ? 150 : count;
-            View.GetControl("FHandlerEntity").SetCustomPropertyValue("height", count);
+            int height = Model.GetEntryRowCount("FHandlerEntity") * 30;
+            height = height > 150 ? 150 : height;
+            View.GetControl("FHandlerEntity").SetCustomPropertyValue("height", height);
             View.UpdateView("FHandlerEntity");
         }
         #endregion
