@@ -63,20 +63,20 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.ApprovalDesign
             new AssignResult(){
                     Id = EnumStatus.ApprovalAssignResult.Consent.ToString(),
                     Name = LocaleValue.Parse("/2052/审批同意/1033/Consent/3076/審批同意"),
-                    bSave = 0,
+                    bSave = (int)EnumStatus.AssignResultSave.Allow,
                     AllowCancel=true,
                     ApprovalType=EnumStatus.AssignResultApprovalType.WorkflowForward,
                 },
                 new AssignResult(){
                     Id = EnumStatus.ApprovalAssignResult.Reject.ToString(),
                     Name = LocaleValue.Parse("/2052/驳回重审/1033/Reject/3076/駁回重審"),
-                    bSave = 0,
+                    bSave = (int)EnumStatus.AssignResultSave.Allow,
                     ApprovalType=EnumStatus.AssignResultApprovalType.Reject,
                 },
                 new AssignResult(){
                     Id = EnumStatus.ApprovalAssignResult.Terminate.ToString(),
                     Name = LocaleValue.Parse("/2052/终止流程/1033/Terminate Flow/3076/終止流程"),
-                    bSave = 0,
+                    bSave = (int)EnumStatus.AssignResultSave.Allow,
                     ApprovalType=EnumStatus.AssignResultApprovalType.Termination,
                 }};
         #region 事件重载
@@ -132,8 +132,8 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.ApprovalDesign
                         // form is cleared, so a saved result cannot keep pointing at an operation
                         // the form no longer offers. When the form has no operations at all, every
                         // key is cleared.
-                        bool flag = canOperation && _operations.Exists(t => t.Operation == assignResult.OperationKey);
-                        if (!flag)
+                        bool operationExists = canOperation && _operations.Exists(t => t.Operation == assignResult.OperationKey);
+                        if (!operationExists)
                         {
                             assignResult.OperationKey = "";
                         }
@@ -397,7 +397,6 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.ApprovalDesign
         public override void DataChanged(DataChangedEventArgs e)
         {
             base.DataChanged(e);
-            string upper = e.Field.Key.ToUpper();
             if (StringUtils.EqualsIgnoreCase(e.Field.Key, "FChkNowSend")|| StringUtils.EqualsIgnoreCase(e.Field.Key, "FCheckEmail"))
             {
                 // This only warns while editing; CheckCustomerCondition calls the same check again
@@ -484,8 +483,8 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.ApprovalDesign
                 this.View.ShowErrMessage(ResManager.LoadKDString("启用了超时处理，超时时间不能为空。", "002523030015946", SubSystemType.BOS, new object[0]));
                 return false;
             }
-            FlowTimeoutStrategy radioGroup = (FlowTimeoutStrategy)Convert.ToInt32(this.View.Model.GetValue("FRadioGroup"));
-            switch (radioGroup)
+            FlowTimeoutStrategy strategy = (FlowTimeoutStrategy)Convert.ToInt32(this.View.Model.GetValue("FRadioGroup"));
+            switch (strategy)
             {
                 case FlowTimeoutStrategy.AutoApproval:
                     // With auto-approval, the specified handler is reset to 0 so it is not saved
@@ -890,31 +889,28 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.ApprovalDesign
                 rule.DesideType = desideType;
                 if (desideType == VoteType.Count)
                 {
-                    int deside = Convert.ToInt32(objDeside);
-                    rule.DetermineDeside = deside;
+                    rule.DetermineDeside = Convert.ToInt32(objDeside);
                 }
                 else
                 {
-                    decimal deside2 = Convert.ToDecimal(objDeside);
-                    rule.PercentDeside = deside2;
+                    rule.PercentDeside = Convert.ToDecimal(objDeside);
                 }
                 VoteType passType = (VoteType)Convert.ToInt32(objPassType);
                 rule.PassType = passType;
                 if (passType == VoteType.Count)
                 {
-                    int pass = Convert.ToInt32(objPass);
-                    rule.DeterminePass = pass;
+                    rule.DeterminePass = Convert.ToInt32(objPass);
                 }
                 else
                 {
-                    decimal pass2 = Convert.ToDecimal(objPass);
+                    decimal passRatio = Convert.ToDecimal(objPass);
                     // A ratio above 1 means more than all voters, so it is rejected; 0.5 means
                     // half. Only the pass ratio is checked; the decide ratio is not.
-                    if (pass2 > 1m)
+                    if (passRatio > 1m)
                     {
                         throw new WorkflowException(ResManager.LoadKDString("比例值不能大于1！", "002523030015958", SubSystemType.BOS, new object[0]));
                     }
-                    rule.PercentPass = pass2;
+                    rule.PercentPass = passRatio;
                 }
                 rules.Add(rule);
             }
@@ -971,7 +967,7 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.ApprovalDesign
                     this.View.Model.SetValue("FName", result.Name, rowIndex);
                     // bSave is inverted: 0 means the save box is checked, and GetActions writes 0
                     // back for a checked box.
-                    this.View.Model.SetValue("FChkSave", (result.bSave == 0) ? true : false, rowIndex);
+                    this.View.Model.SetValue("FChkSave", (result.bSave == (int)EnumStatus.AssignResultSave.Allow) ? true : false, rowIndex);
                     this.View.Model.SetValue("FAllowCancel", result.AllowCancel, rowIndex);
                     this.View.Model.SetValue("FAllowRejectReturn", result.AllowRejectReturn, rowIndex);
                     this.View.Model.SetValue("FApprovalType", (int)result.ApprovalType, rowIndex);
@@ -991,7 +987,7 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.ApprovalDesign
                         SetApprovalType(action);
                         this.View.Model.SetValue("FSelect", true, rowIndex);
                         this.View.Model.SetValue("FName", action.Name, rowIndex);
-                        this.View.Model.SetValue("FChkSave", (action.bSave == 0) ? true : false, rowIndex);
+                        this.View.Model.SetValue("FChkSave", (action.bSave == (int)EnumStatus.AssignResultSave.Allow) ? true : false, rowIndex);
                         FormOperation operation = _operations?.Where(t => StringUtils.EqualsIgnoreCase(t.Operation, action.OperationKey)).FirstOrDefault();
                         if (operation != null)
                         {
@@ -1001,11 +997,11 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.ApprovalDesign
                         this.View.Model.SetValue("FApprovalType", (int)action.ApprovalType, rowIndex);
                         this.View.Model.SetValue("FAllowRejectReturn", action.AllowRejectReturn, rowIndex);
                         this.View.Model.SetValue("FAllowCancel", action.AllowCancel, rowIndex);
-                        FormOperation operation2 = _operations?.Where(t => StringUtils.EqualsIgnoreCase(t.Operation, action.CancelOperationKey)).FirstOrDefault();
-                        if (operation2 != null)
+                        FormOperation cancelOperation = _operations?.Where(t => StringUtils.EqualsIgnoreCase(t.Operation, action.CancelOperationKey)).FirstOrDefault();
+                        if (cancelOperation != null)
                         {
-                            this.View.Model.SetValue(KEY_FCancelOperationKey, operation2.Operation, rowIndex);
-                            this.View.Model.SetValue(KEY_FCancelOperationName, operation2.OperationName.ToString(), rowIndex);
+                            this.View.Model.SetValue(KEY_FCancelOperationKey, cancelOperation.Operation, rowIndex);
+                            this.View.Model.SetValue(KEY_FCancelOperationName, cancelOperation.OperationName.ToString(), rowIndex);
                         }
                     }
                 }
@@ -1080,7 +1076,7 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.ApprovalDesign
                             Id = id,
                             Name = objName as LocaleValue,
                             OperationKey = operation,
-                            bSave = (save ? 0 : 1),
+                            bSave = (save ? (int)EnumStatus.AssignResultSave.Allow : (int)EnumStatus.AssignResultSave.Disallow),
                             AllowCancel = (bool)allowCancel,
                             AllowRejectReturn = (bool)allowReject,
                             CancelOperationKey = (cancelOpKey as string),

@@ -69,7 +69,7 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.ApprovalDesign
         {
             Id = EnumStatus.ApprovalAssignResult.Reject.ToString(),
             Name = LocaleValue.Parse("/2052/驳回重审/1033/Reject/3076/駁回重審"),
-            bSave = 0,
+            bSave = (int)EnumStatus.AssignResultSave.Allow,
             ApprovalType = EnumStatus.AssignResultApprovalType.Reject
         };
 
@@ -230,10 +230,8 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.ApprovalDesign
             this._activity.CanReject = (bool)this.View.Model.GetValue("FCanReject");
             // This flag goes through Convert.ToBoolean, so a null value reads as false instead of
             // throwing.
-            var FCanSpecifyNext = Convert.ToBoolean(this.View.Model.GetValue("FCanSpecifyNext"));
-            this._activity.CanSpecifyNext = (FCanSpecifyNext);
-            bool canSave = (bool)this.View.Model.GetValue("FChkSave");
-            this._activity.CanSave = (canSave);
+            this._activity.CanSpecifyNext = Convert.ToBoolean(this.View.Model.GetValue("FCanSpecifyNext"));
+            this._activity.CanSave = (bool)this.View.Model.GetValue("FChkSave");
 
 
             this._action.MessageTitle = this.GetConstArgumentForDynamicText<InArgument<string>>("FTitle");

@@ -223,11 +223,11 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.ApprovalDesign
                 {
                     case MessageSenderType.ADMIN:
                         this.Model.SetValue("FSenderAdmin", true);
-                        this.Model.SetValue("FSender", 0);                        
+                        this.Model.SetValue("FSender", (int)MessageSenderType.ADMIN);                        
                         break;
                     case MessageSenderType.LAST_APPROVERL:
                         this.Model.SetValue("FSenderLast", true);
-                        this.Model.SetValue("FSender", 1);
+                        this.Model.SetValue("FSender", (int)MessageSenderType.LAST_APPROVERL);
                         break;
                     default:
                         break;
@@ -300,9 +300,9 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.ApprovalDesign
         {
             string fBillFormId = _wfElement.FormId;
             Context fBaseContext = Context;
-            string fSql2 = "select FID,FNAME,FCREATEID from T_BOS_EXCELPRINT WHERE FBILLFORMID=@FBILLFORMID order by FNAME asc";
-            SqlParam fParam2 = new SqlParam("@FBILLFORMID", KDDbType.String, fBillFormId);
-            DynamicObjectCollection fExcelPrints = DBServiceHelper.ExecuteDynamicObject(fBaseContext, fSql2, null, null, System.Data.CommandType.Text, fParam2);
+            string fSql = "select FID,FNAME,FCREATEID from T_BOS_EXCELPRINT WHERE FBILLFORMID=@FBILLFORMID order by FNAME asc";
+            SqlParam fParam = new SqlParam("@FBILLFORMID", KDDbType.String, fBillFormId);
+            DynamicObjectCollection fExcelPrints = DBServiceHelper.ExecuteDynamicObject(fBaseContext, fSql, null, null, System.Data.CommandType.Text, fParam);
             DynamicObjectCollection fExcelPrintsCollection = null;
             if (fExcelPrints != null && fExcelPrints.Count > 0)
             {

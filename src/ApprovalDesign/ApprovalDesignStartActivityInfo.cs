@@ -75,7 +75,7 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.ApprovalDesign
                 {
                     // Ids are the enum names as text; SetActions matches saved outcomes by them
                     // and SetApprovalType compares against them exactly.
-                    Id = ((ApprovalAssignResult)ApprovalAssignResult.HANDLE).ToString(),
+                    Id = ApprovalAssignResult.HANDLE.ToString(),
                     Name = LocaleValue.Parse("/2052/重新提交/1033/Re-submit/3076/重新提交", null),
                     bSave = (int)AssignResultSave.Allow,
                     ApprovalType = AssignResultApprovalType.WorkflowForward,
@@ -83,7 +83,7 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.ApprovalDesign
                 },
                 new AssignResult
                 {
-                    Id = ((ApprovalAssignResult)ApprovalAssignResult.Terminate).ToString(),
+                    Id = ApprovalAssignResult.Terminate.ToString(),
                     Name = LocaleValue.Parse("/2052/终止流程/1033/Terminate Flow/3076/終止流程", null),
                     bSave = (int)AssignResultSave.Allow,
                     ApprovalType = AssignResultApprovalType.Termination
@@ -309,12 +309,12 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.ApprovalDesign
                 {
                     foreach (var assignResult in results)
                     {
-                        bool result;
+                        bool operationExists;
                         if (hasOperations)
-                            result = _operations.Exists(t => t.Operation == assignResult.OperationKey);
-                        else result = false;
+                            operationExists = _operations.Exists(t => t.Operation == assignResult.OperationKey);
+                        else operationExists = false;
 
-                        if (!result)
+                        if (!operationExists)
                         {
                             assignResult.OperationKey = "";
                         }
@@ -383,8 +383,8 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.ApprovalDesign
             // Closing the picker without a choice returns no operation, which empties both the key
             // and the name of that column.
             FormOperation formOperation = e.ReturnData as FormOperation;
-            string text = (formOperation == null) ? string.Empty : formOperation.Operation;
-            string text2 = (formOperation == null) ? string.Empty : formOperation.OperationName.ToString((CultureInfo)null);
+            string operationKey = (formOperation == null) ? string.Empty : formOperation.Operation;
+            string operationName = (formOperation == null) ? string.Empty : formOperation.OperationName.ToString((CultureInfo)null);
    
             // The same picker serves both the handling and the cancel column; the field key
             // decides which key and name pair is written.
@@ -392,13 +392,13 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.ApprovalDesign
             //审批处理
             if (isApproval)
             {
-                View.Model.SetItemValueByID(KEY_FOperationKey, text, row);
-                View.Model.SetItemValueByID(KEY_FOperationName, text2, row);
+                View.Model.SetItemValueByID(KEY_FOperationKey, operationKey, row);
+                View.Model.SetItemValueByID(KEY_FOperationName, operationName, row);
             }
             else //撤销操作
             {
-                View.Model.SetItemValueByID(KEY_FCancelOperationKey, text, row);
-                View.Model.SetItemValueByID(KEY_FCancelOperationName, text2, row);
+                View.Model.SetItemValueByID(KEY_FCancelOperationKey, operationKey, row);
+                View.Model.SetItemValueByID(KEY_FCancelOperationName, operationName, row);
             }
             View.UpdateView("FActions", row);
         }
