@@ -251,19 +251,18 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.ApprovalAssignmet
                     }
                 }
 
-                string temp = string.Empty;
-                temp = base.DistinctUserMember(dictAssign, this.m_nextHandlerWapper.RejectActivityModel?.ActHandlerList);
+                string rejectUserNames = base.DistinctUserMember(dictAssign, this.m_nextHandlerWapper.RejectActivityModel?.ActHandlerList);
                 // With the BackTo reject policy, the users selected in the reject form are shown
                 // in addition to the node's default handlers.
                 if (this.m_nextHandlerWapper.RejectActivityModel != null && this.m_nextHandlerWapper.RejectActivityModel.RejectPolicy == RejectPolicy.BackTo)
                 {
-                    temp = (temp + "," + base.DistinctUserMember(dictAssign, this.m_nextHandlerWapper.RejectActivityModel.SelectUserList)).Trim(',');
+                    rejectUserNames = (rejectUserNames + "," + base.DistinctUserMember(dictAssign, this.m_nextHandlerWapper.RejectActivityModel.SelectUserList)).Trim(',');
                 }
 
-                if (!string.IsNullOrWhiteSpace(temp))
+                if (!string.IsNullOrWhiteSpace(rejectUserNames))
                 {
                     string nextActName = this.m_nextHandlerWapper.RejectActivityModel.ActivityName[base.Context.UserLocale.LCID];
-                    text = string.Format("[{0}]{1}", nextActName, temp);
+                    text = string.Format("[{0}]{1}", nextActName, rejectUserNames);
                 }
             }
             else
@@ -369,14 +368,14 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.ApprovalAssignmet
                     // which users were added. When no snapshot exists, an empty map is sent.
                     strOriginalUser = SerializatonUtil.SerializeToBase64(dictOriginalUserIds.ContainsKey(ApprovalAssignResult.Consent) ? dictOriginalUserIds[ApprovalAssignResult.Consent] : new Dictionary<int, List<string>>());
                     //部分退回需要展示会签信息
-                    var str = string.Join(",", this.m_nextHandlerWapper.NextCountersignActivityIds);
-                    param.CustomParams.Add("CountersignActivityIds", str);
+                    var countersignActivityIds = string.Join(",", this.m_nextHandlerWapper.NextCountersignActivityIds);
+                    param.CustomParams.Add("CountersignActivityIds", countersignActivityIds);
                     break;
                 case ApprovalAssignResult.Reject:
-                    string _warning;
-                    if (!this.m_nextHandlerWapper.CanReject(out _warning))
+                    string rejectWarning;
+                    if (!this.m_nextHandlerWapper.CanReject(out rejectWarning))
                     {
-                        this.View.ShowErrMessage(_warning, "");
+                        this.View.ShowErrMessage(rejectWarning, "");
                         return;
                     }
                     InitRejectFormParameter(ref formId, param, ref action, ref serStr);
@@ -402,10 +401,10 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.ApprovalAssignmet
             formId = NEXTHANDLER_REGECT_FORM_KEY;
             action = AfterOpenRejectForm;
             param.CustomParams.Add("currenctActId", this.m_nextHandlerWapper.ActivityID.ToString());
-            string temp = string.Join(",", this.m_nextHandlerWapper.RejectCountersignActivityIds);
+            string countersignActivityIds = string.Join(",", this.m_nextHandlerWapper.RejectCountersignActivityIds);
             param.CustomParams.Add("canReject", this.m_nextHandlerWapper.ActivityCanReject.ToString());
             param.CustomParams.Add("RejectPolicy", ((int)this.m_nextHandlerWapper.RejectActivityModel.RejectPolicy).ToString());
-            param.CustomParams.Add("CountersignActivityIds", temp);
+            param.CustomParams.Add("CountersignActivityIds", countersignActivityIds);
             serStr = WorkflowSerializer.Default.Serialize(this.m_nextHandlerWapper.RejectPersonModelList);
             string serDefaultAct = WorkflowSerializer.Default.Serialize(this.m_nextHandlerWapper.RejectActivityModel);
             param.CustomParams.Add("backAct", serDefaultAct);
@@ -488,7 +487,7 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.ApprovalAssignmet
             {
                 // For every result other than Consent, the handler field can be edited when the
                 // node allows either specifying the next handler or rejecting.
-                this.EnableNextActHandler(activityCanSpecifyNext ? true : activityCanReject);
+                this.EnableNextActHandler(activityCanSpecifyNext || activityCanReject);
             }
         }
 
@@ -833,12 +832,12 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.ApprovalAssignmet
                     IEnumerable<Kingdee.BOS.Workflow.Assignment.AssignResult> results = action.Actions.GetConstValue<IEnumerable<Kingdee.BOS.Workflow.Assignment.AssignResult>>();
                     if (results != null)
                     {
-                        object op = this.View.Model.GetValue(this.KEY_AssignResultGroup);
-                        if (op != null)
+                        object resultValue = this.View.Model.GetValue(this.KEY_AssignResultGroup);
+                        if (resultValue != null)
                         {
-                            string strValue = op.ToString();
-                            Kingdee.BOS.Workflow.Assignment.AssignResult temp = results.Where(p => p.Id == strValue).FirstOrDefault();
-                            if (temp != null && temp.bSave == 0 && billView.Model is IBillModel)
+                            string strValue = resultValue.ToString();
+                            Kingdee.BOS.Workflow.Assignment.AssignResult matchedResult = results.Where(p => p.Id == strValue).FirstOrDefault();
+                            if (matchedResult != null && matchedResult.bSave == (int)AssignResultSave.Allow && billView.Model is IBillModel)
                             {
                                 saveOption.SetVariableValue("_IsWFInvokeFlag_", true);
                                 saveResult = ((IBillModel)billView.Model).Save(saveOption);
@@ -883,13 +882,12 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.ApprovalAssignmet
                 return;
             }
             this.FillApprovalItem();
-            ApprovalAssignResult approvalResult = (ApprovalAssignResult)Enum.Parse(typeof(ApprovalAssignResult), result.ToString());
+            ApprovalAssignResult approvalResult = (ApprovalAssignResult)Enum.Parse(typeof(ApprovalAssignResult), result);
             if (option == null)
             {
                 option = OperateOption.Create();
             }
-            IOperationResult operationResult = null;
-            operationResult = this.DoSubmitAssignment(_approvalItem, approvalResult, option);
+            IOperationResult operationResult = this.DoSubmitAssignment(_approvalItem, approvalResult, option);
             if (operationResult == null)
             {
                 return;
@@ -1536,19 +1534,19 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.ApprovalAssignmet
         /// <returns></returns>
         private Dictionary<int, IList<UserMember>> GetNextActHandler(ApprovalAssignResult result, bool getEmptyList = false)
         {
-            Dictionary<int, IList<UserMember>> jumpActivityDicHandle = new Dictionary<int, IList<UserMember>>();
+            Dictionary<int, IList<UserMember>> nextHandler = new Dictionary<int, IList<UserMember>>();
             switch (result)
             {
                 case ApprovalAssignResult.Consent:
-                    jumpActivityDicHandle = this.m_nextHandlerWapper.GetConsentNextHandler(getEmptyList);
+                    nextHandler = this.m_nextHandlerWapper.GetConsentNextHandler(getEmptyList);
                     break;
                 case ApprovalAssignResult.Reject:
-                    jumpActivityDicHandle = this.m_nextHandlerWapper.GetRejectPolicyNextHandler();
+                    nextHandler = this.m_nextHandlerWapper.GetRejectPolicyNextHandler();
                     break;
                 default:
                     break;
             }
-            return jumpActivityDicHandle;
+            return nextHandler;
         }
 
         /// <summary>

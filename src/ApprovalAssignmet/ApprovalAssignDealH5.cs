@@ -103,12 +103,12 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.ApprovalAssignmet
             //初始化是否显示下一步处理人控件
             if (GetParameterOperationStatus(this.View) != OperationStatus.VIEW)//只看不处理时，一律不显示下一步处理人控件
             {
-                bool canJump = false;
+                bool startActivityCanSpecifyNext = false;
                 m_nextHandlerWapper = new NextHandleWrapper(_currentAssignId, base.Context, _policy);
                 //审批流提交节点，只要节点上设置了下一步处理人或者驳回策略，也需要显示下一步处理人选择控件
                 if (m_nextHandlerWapper.ActivityDefine is ApprovalStartActivity)
-                    canJump = GetCanSpecifyNext(m_nextHandlerWapper.ActivityDefine);
-                if (m_nextHandlerWapper.ActivityCanSpecifyNext || canJump)
+                    startActivityCanSpecifyNext = GetCanSpecifyNext(m_nextHandlerWapper.ActivityDefine);
+                if (m_nextHandlerWapper.ActivityCanSpecifyNext || startActivityCanSpecifyNext)
                 {
                     // The system parameter turns on manual control of next handlers. It is read
                     // only when this activity allows specifying handlers, otherwise it stays at
@@ -425,8 +425,8 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.ApprovalAssignmet
                 return false;
 
             #region 单据中需要锁控制的问题
-            IOperationResult successResult = new OperationResult();
-            successResult.IsSuccess = true;
+            IOperationResult saveResult = new OperationResult();
+            saveResult.IsSuccess = true;
             ActionEventCollection actionEvents = m_nextHandlerWapper.ActivityDefine.ActionEvents;
             Activity activityDefine = m_nextHandlerWapper.ActivityDefine;
             if (option == null)
@@ -450,7 +450,7 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.ApprovalAssignmet
                         // This flag marks the save as started by the workflow, so the bill side
                         // can tell it apart from a user save.
                         newOption.SetVariableValue("_IsWFInvokeFlag_", true);
-                        successResult = ((IBillModel)billView.Model).Save(newOption);
+                        saveResult = ((IBillModel)billView.Model).Save(newOption);
                     }
                 }
             }
@@ -463,9 +463,8 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.ApprovalAssignmet
                     List<ActionEvent> approvalActions = actionEvents.Where(p => p is ApprovalAction).ToList();
                     if (approvalActions != null && approvalActions.Count > 0)
                     {
-                        ActionEvent action = approvalActions[0];
-                        ApprovalAction actionEvent = action as ApprovalAction;
-                        IEnumerable<AssignResult> routes = WorkflowElementExtend.GetConstValue<IEnumerable<AssignResult>>(actionEvent.Actions);
+                        ApprovalAction approvalAction = approvalActions[0] as ApprovalAction;
+                        IEnumerable<AssignResult> routes = WorkflowElementExtend.GetConstValue<IEnumerable<AssignResult>>(approvalAction.Actions);
                         if (routes != null)
                         {
                             var assignResultValue = this.View.Model.GetValue(KEY_AssignResultGroup);
@@ -477,13 +476,13 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.ApprovalAssignmet
                                 {
                                     // A bSave value of 0 on the matching result route means the
                                     // bill is saved before the task is submitted. Any other value
-                                    // skips the save, and successResult stays a plain success.
-                                    if (ar.bSave == 0)//等于0时进行保存
+                                    // skips the save, and saveResult stays a plain success.
+                                    if (ar.bSave == (int)AssignResultSave.Allow)//等于0时进行保存
                                     {
                                         if (billView.Model is IBillModel)
                                         {
                                             newOption.SetVariableValue("_IsWFInvokeFlag_", true);
-                                            successResult = ((IBillModel)billView.Model).Save(newOption);
+                                            saveResult = ((IBillModel)billView.Model).Save(newOption);
                                         }
                                     }
                                 }
@@ -497,7 +496,7 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.ApprovalAssignmet
             // marks the option with IgnoreSaveWarning and calls Submit again. On that second pass
             // the check above copies the option with warnings ignored, so the same warning is not
             // shown twice.
-            bool check = WorkflowPlugInHelper.CheckOperationResult(this.View, successResult, option, delegate (FormResult formresult, IInteractionResult opResult, OperateOption opOption)
+            return WorkflowPlugInHelper.CheckOperationResult(this.View, saveResult, option, delegate (FormResult formresult, IInteractionResult opResult, OperateOption opOption)
             {
                 if (opOption != null && !opOption.ContainsVariable("IgnoreSaveWarning"))
                 {
@@ -506,7 +505,6 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.ApprovalAssignmet
                 }
                 Submit(opOption);
             });
-            return check;
             #endregion
         }
 
@@ -537,13 +535,12 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.ApprovalAssignmet
             FillApprovalItem();
             #endregion
 
-            ApprovalAssignResult result = (ApprovalAssignResult)Enum.Parse(typeof(ApprovalAssignResult), approvalResult.ToString());
+            ApprovalAssignResult result = (ApprovalAssignResult)Enum.Parse(typeof(ApprovalAssignResult), approvalResult);
             if (option == null)
             {
                 option = OperateOption.Create();
             }
-            IOperationResult opResult = null;
-            opResult = this.DoSubmitAssignment(_approvalItem, result, option);
+            IOperationResult opResult = this.DoSubmitAssignment(_approvalItem, result, option);
             if (opResult != null)
             {
                 if (opResult.IsSuccess)
@@ -571,7 +568,7 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.ApprovalAssignmet
                     if (opResult.OperateResult.Count > 1)
                     {
                         object showApprovalResult = SystemParameterServiceHelper.GetParamter(base.Context, 0, 0, "WF_SystemParameter", "FShowApprovalResult", 0);
-                        if (ObjectUtils.Object2Bool(showApprovalResult ?? (object)false, false))
+                        if (ObjectUtils.Object2Bool(showApprovalResult ?? false, false))
                         {
                             this.View.ShowOperateResult(opResult.OperateResult, delegate (FormResult formResult)
                             {
@@ -585,7 +582,7 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.ApprovalAssignmet
                 else
                 {
                     // Results that need interaction resubmit with the option the user confirmed.
-                    WorkflowPlugInHelper.CheckOperationResult(this.View, opResult, option, delegate (FormResult formresult, IInteractionResult opResult1, OperateOption opOption)
+                    WorkflowPlugInHelper.CheckOperationResult(this.View, opResult, option, delegate (FormResult formresult, IInteractionResult interactionResult, OperateOption opOption)
                     {
                         SubmitAssignment(postId, opOption);
                     });
@@ -974,31 +971,31 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.ApprovalAssignmet
             string serIds = null;//下一步处理人ID序列化
             parameter.CustomParams.Add("NextHandlerControl", _nextHandlerControl.ToString());
 
-            string safeInfo;
-            bool _canJump;
+            string warning;
+            bool canJump;
             string json;
-            string dictIdValue;
+            string countersignActivityIds;
 
             switch (result)
             {
                 case (ApprovalAssignResult.Consent):
-                    if (!m_nextHandlerWapper.CanSpecifyNext(out safeInfo))
+                    if (!m_nextHandlerWapper.CanSpecifyNext(out warning))
                     {
-                        this.View.ShowErrMessage(safeInfo);
+                        this.View.ShowErrMessage(warning);
                         return;
                     }
                     formId = NEXTHANDLER_AGREE_FORM_KEY;
                     action = AfterOpenNextPersonForm;
-                    _canJump = true;
+                    canJump = true;
                     // Jump mode is used only when the activity offers jump targets. The same test
                     // decides how AfterOpenNextPersonForm deserializes the returned data, so the
                     // two places must agree.
                     if (m_nextHandlerWapper.JumpActivityModelList.ModelList.Count == 0)
                     {
-                        _canJump = false;
+                        canJump = false;
                     }
-                    parameter.CustomParams.Add("CanJump", _canJump.ToString());
-                    if (_canJump)
+                    parameter.CustomParams.Add("CanJump", canJump.ToString());
+                    if (canJump)
                     {
                         serStr = WorkflowSerializer.Default.Serialize(m_nextHandlerWapper.JumpActivityModelList);//序列化下一步处理人多人单步跳转
                         if (m_nextHandlerWapper.JumpActivityModel != null)
@@ -1016,13 +1013,13 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.ApprovalAssignmet
                     // ran for this result. InitNextHandler runs that method when handlers were not
                     // set by hand.
                     serIds = SerializatonUtil.SerializeToBase64(dictOriginalUserIds[ApprovalAssignResult.Consent]);//需要序列化ID
-                    dictIdValue = string.Join(",", m_nextHandlerWapper.NextCountersignActivityIds);
-                    parameter.CustomParams.Add("CountersignActivityIds", dictIdValue);
+                    countersignActivityIds = string.Join(",", m_nextHandlerWapper.NextCountersignActivityIds);
+                    parameter.CustomParams.Add("CountersignActivityIds", countersignActivityIds);
                     break;
                 case ApprovalAssignResult.Reject:
-                    if (!m_nextHandlerWapper.CanReject(out safeInfo))
+                    if (!m_nextHandlerWapper.CanReject(out warning))
                     {
-                        this.View.ShowErrMessage(safeInfo);
+                        this.View.ShowErrMessage(warning);
                         return;
                     }
                     InitRejectFormParameter(ref formId, parameter, ref action, ref serStr);//初始化驳回表单的参数
@@ -1059,14 +1056,14 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.ApprovalAssignmet
             if (e.ReturnData != null)
             {
                 string ret = e.ReturnData.ToString();
-                bool _canJump = true;
+                bool canJump = true;
                 // This must match the CanJump rule in ShowNextHandlerForm, because the returned
                 // JSON is either a single jump model or a whole list.
                 if (m_nextHandlerWapper.JumpActivityModelList.ModelList.Count == 0)
                 {
-                    _canJump = false;
+                    canJump = false;
                 }
-                if (_canJump)
+                if (canJump)
                 {
                     m_nextHandlerWapper.JumpActivityModel = WorkflowSerializer.Default.Deserialize<NextPersonModel>(ret);
                 }
@@ -1084,11 +1081,11 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.ApprovalAssignmet
             if (e.ReturnData != null)
             {
                 string ret = e.ReturnData.ToString();
-                string[] str = ret.Split(new Char[] { ',' });
+                string[] hexParts = ret.Split(new Char[] { ',' });
                 // The reject form returns the serialized model as comma-separated hexadecimal byte
                 // values. Each piece is parsed in base 16 and narrowed to a byte, so "0A,FF"
                 // becomes the bytes 10 and 255.
-                byte[] bytes = str.Select(x => (byte)Convert.ToInt32(x, 16)).ToArray();
+                byte[] bytes = hexParts.Select(x => (byte)Convert.ToInt32(x, 16)).ToArray();
                 // The byte array is deserialized back into the chosen reject target, which
                 // replaces the wrapper's current reject model.
                 m_nextHandlerWapper.RejectActivityModel = SerializationHelper.DeserializeObject<NextPersonModel>(bytes);
@@ -1111,13 +1108,13 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.ApprovalAssignmet
             {
                 return;
             }
-            bool reject = false;
+            bool canReject = false;
             bool canSpecifyNext = false;
 
             ApprovalActivity activity = m_nextHandlerWapper.ActivityDefine as ApprovalActivity;
             if (activity != null)
             {
-                reject = activity.CanReject;
+                canReject = activity.CanReject;
                 canSpecifyNext = activity.CanSpecifyNext;
             }
             else if (m_nextHandlerWapper.ActivityDefine is ApprovalStartActivity)
@@ -1144,8 +1141,7 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.ApprovalAssignmet
             }
             else
             {
-                // This is the same as canSpecifyNext || reject.
-                this.EnableNextActHandler(canSpecifyNext ? canSpecifyNext : reject);
+                this.EnableNextActHandler(canSpecifyNext || canReject);
             }
         }
 
@@ -1216,10 +1212,10 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.ApprovalAssignmet
                 // 驳回的下一步处理人的显示格式：【驳回节点名】处理人1, 处理人2
                 if (!string.IsNullOrWhiteSpace(disValue))
                 {
-                    string nextConfigValue = m_nextHandlerWapper.RejectActivityModel.ActivityName[base.Context.UserLocale.LCID];
+                    string nextActName = m_nextHandlerWapper.RejectActivityModel.ActivityName[base.Context.UserLocale.LCID];
                     // The display reads as "[node name]user1,user2", with the node name taken in
                     // the user's locale.
-                    dispValue = string.Format("[{0}]{1}", nextConfigValue, disValue);
+                    dispValue = string.Format("[{0}]{1}", nextActName, disValue);
                 }
             }
             else
@@ -1297,12 +1293,12 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.ApprovalAssignmet
             {
                 // 界面显示数据根据参与人的显示名显示 上一环节名称 下一环节参与人名称1；下一环节参与人名称2<BR/>           
                 Dictionary<string, string> dictIds = new Dictionary<string, string>();
-                string idsOld = DistinctUserMember(dictIds, next.SelectUserList);
-                if (!string.IsNullOrWhiteSpace(idsOld))
+                string userNames = DistinctUserMember(dictIds, next.SelectUserList);
+                if (!string.IsNullOrWhiteSpace(userNames))
                 {
                     // Each activity adds one "[name]users;" segment, and the last ';' is trimmed.
                     // For example, two activities A and B give "[A]u1;[B]u2".
-                    dispValue = string.Format("{0}[{1}]{2};", dispValue, next.ActivityName, idsOld);
+                    dispValue = string.Format("{0}[{1}]{2};", dispValue, next.ActivityName, userNames);
                 }
             }
             return dispValue.TrimEnd(new Char[] { ';' });
@@ -1333,8 +1329,8 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.ApprovalAssignmet
             // 驳回的下一步处理人的显示格式：【驳回节点名】处理人1, 处理人2
             if (!string.IsNullOrWhiteSpace(disValue))
             {
-                string nextConfigValue = m_nextHandlerWapper.RejectActivityModel.ActivityName[base.Context.UserLocale.LCID];
-                dispValue = string.Format("[{0}]{1}", nextConfigValue, disValue);
+                string nextActName = m_nextHandlerWapper.RejectActivityModel.ActivityName[base.Context.UserLocale.LCID];
+                dispValue = string.Format("[{0}]{1}", nextActName, disValue);
             }
 
             return dispValue;
@@ -1543,12 +1539,12 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.ApprovalAssignmet
         // 获取任务交办待办任务处理界面上级界面对应的视图
         private IDynamicFormView GetCasePageView()
         {
-            object obj = this.View.OpenParameter.GetCustomParameter("CasePageId");
-            if (obj == null)
+            object casePageId = this.View.OpenParameter.GetCustomParameter("CasePageId");
+            if (casePageId == null)
             {
                 return null;
             }
-            IDynamicFormView parentView = this.View.GetView(obj.ToString());
+            IDynamicFormView parentView = this.View.GetView(casePageId.ToString());
             // Only a parent of the H5 approval process form counts as the case page. Any other
             // parent returns null.
             if (parentView == null || !StringUtils.EqualsIgnoreCase(parentView.BillBusinessInfo.GetForm().Id, "WF_ApprovalProcessH5"))

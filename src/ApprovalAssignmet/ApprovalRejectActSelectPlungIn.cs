@@ -74,9 +74,9 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.ApprovalAssignmet
                     this.View.ShowErrMessage(ResManager.LoadKDString("请选择你要驳回的级次！", "002523030015865", SubSystemType.KFDBOS));
                     return;
                 }
-                object curindex = this.View.Model.GetValue("FActId", rowIndex);
+                object selectedActId = this.View.Model.GetValue("FActId", rowIndex);
                 // Returns the chosen activity id to the calling screen before closing.
-                this.View.ReturnToParentWindow(curindex);
+                this.View.ReturnToParentWindow(selectedActId);
                 this.View.Close();
             }
         }

@@ -211,8 +211,8 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.ApprovalAssignmet
                     View.Model.SetValue(KEY_BillNo2, billNo, rowIndex);
                     // This finds the caption of the default option. If nothing matches, the
                     // activity column is left empty instead of null.
-                    var item2 = lstEnum.Where(r => r.Value == defaultValue).Select(r => r.Caption).FirstOrDefault();
-                    Model.SetValue(KEY_Activity2, (item2 == null ? string.Empty : item2.ToString()), rowIndex);
+                    var defaultCaption = lstEnum.Where(r => r.Value == defaultValue).Select(r => r.Caption).FirstOrDefault();
+                    Model.SetValue(KEY_Activity2, (defaultCaption == null ? string.Empty : defaultCaption.ToString()), rowIndex);
                     Model.SetValue(KEY_ActivityValue, defaultValue, rowIndex);
                 }
                 else
@@ -614,9 +614,9 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.ApprovalAssignmet
             var load = BusinessDataServiceHelper.LoadSingle(Context, kvString, formMetadata.BusinessInfo.GetDynamicObjectType());
             if (null != load)
             {
-                Field billNo = formMetadata.BusinessInfo.GetBillNoField();
+                Field billNoField = formMetadata.BusinessInfo.GetBillNoField();
                 // A null bill-number value becomes an empty string.
-                return (load[billNo.PropertyName] ?? "").ToString();
+                return (load[billNoField.PropertyName] ?? "").ToString();
             }
 
             return string.Empty;

@@ -462,7 +462,7 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.ApprovalAssignmet
                                 var selected = results.Where(p => p.Id == strValue).FirstOrDefault();
                                 // A result whose bSave is 0 requires the bill to be saved before
                                 // submitting. Other results submit without saving.
-                                if (selected != null && selected.bSave == 0)
+                                if (selected != null && selected.bSave == (int)AssignResultSave.Allow)
                                 {// 保存前先保存单据
                                     operate.SetVariableValue("_IsWFInvokeFlag_", true);
                                     result = SaveBillByAssignId(this.Context, _assignId, operate);
@@ -483,7 +483,7 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.ApprovalAssignmet
             // If the save asks the user a question, the callback submits again. The first retry
             // marks IgnoreSaveWarning so the second pass copies the option with warnings
             // suppressed. This prevents the same warning from looping.
-            var msg = WorkflowPlugInHelper.CheckOperationResult(this.View, result, option, (formresult, interactionResult, opOption) =>
+            return WorkflowPlugInHelper.CheckOperationResult(this.View, result, option, (formresult, interactionResult, opOption) =>
             {
                 if (opOption != null && !opOption.ContainsVariable("IgnoreSaveWarning"))
                 {   // 添加校验标志位
@@ -492,7 +492,6 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.ApprovalAssignmet
                 }
                 Submit(opOption);
             });
-            return msg;
         }
 
 
@@ -550,8 +549,7 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.ApprovalAssignmet
             approvalItem.Status = ApprovalItemStatus.Finished;
             // Server time is used rather than client time, so completion times are consistent
             // across clients.
-            DateTime? completeTime = TimeServiceHelper.GetSystemDateTime(this.Context);
-            approvalItem.CompletedTime = completeTime;
+            approvalItem.CompletedTime = TimeServiceHelper.GetSystemDateTime(this.Context);
             if (option == null)
             {
                 option = Kingdee.BOS.Orm.OperateOption.Create();
@@ -568,8 +566,8 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.ApprovalAssignmet
             //如果是驳回，系统是否存在驳回重新参与固定规则，且当前流程实例不是驳回重参与流程实例历史实例
             if (!hasRules && actionResultType == AssignResultApprovalType.Reject)
             {
-                var rejectToParticipantsByRule = SystemParameterServiceHelper.Load(this.Context, 0, 0, "WF_SystemParameter", 0, true);
-                var rejectToParticipants = ObjectUtils.Object2Bool(rejectToParticipantsByRule["FRejectToParticipants"], false);
+                var systemParameter = SystemParameterServiceHelper.Load(this.Context, 0, 0, "WF_SystemParameter", 0, true);
+                var rejectToParticipants = ObjectUtils.Object2Bool(systemParameter["FRejectToParticipants"], false);
                 // The routing is overridden unless the system lets rejected work go back to its
                 // former participants. Reject-to-start-node policies are overridden in either
                 // case.
@@ -597,7 +595,7 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.ApprovalAssignmet
                                 approvalAssignmentContext.NextActHandler =
                                           model.ModelList.Where(r => r.ActivityId == 1).ToDictionary(m => m.ActivityId,
                                                   m => m.ActHandlerList.ToList() as IList<UserMember>);
-                                approvalAssignmentContext.Target = 1;
+                                approvalAssignmentContext.Target = WorkflowTforOpTypeEnum.StartActivity;
                                 //打通标记 驳回重新参与人有：同意、拒绝，(固定获取习惯： 先获取初始的赋能操作Id和操作键。 如果本来就没有，就写一个操作结果)
                                 if (!ListUtils.IsEmpty(approvalAssignmentContext.NextActHandler)
                                     && approvalAssignmentContext.ApprovalItems[0].Actions.Any())
@@ -635,8 +633,8 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.ApprovalAssignmet
             {
                 // For approval-flow processes the result key must be an ApprovalAssignResult name. Any
                 // other key throws.
-                ApprovalAssignResult result1 = (ApprovalAssignResult)Enum.Parse(typeof(ApprovalAssignResult), approvalItem.ActionResult);
-                if (result1 == ApprovalAssignResult.Reject)
+                ApprovalAssignResult assignResult = (ApprovalAssignResult)Enum.Parse(typeof(ApprovalAssignResult), approvalItem.ActionResult);
+                if (assignResult == ApprovalAssignResult.Reject)
                 {
                     string message;
                     // Rejection is refused when the wrapper forbids it, and the form stays open
@@ -650,7 +648,7 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.ApprovalAssignmet
                     ApprovalActivity acti = m_nextHandlerWapper.ActivityDefine as ApprovalActivity;
                     if (acti != null && acti.IsRejectStartNode)
                     {
-                        approvalAssignmentContext.Target = 1;
+                        approvalAssignmentContext.Target = WorkflowTforOpTypeEnum.StartActivity;
                     }
                     else
                     {
@@ -658,7 +656,7 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.ApprovalAssignmet
                     }
 
                 }
-                else if (result1 == ApprovalAssignResult.Consent)
+                else if (assignResult == ApprovalAssignResult.Consent)
                 {
                     //存在审批策略且有驳回节点时，指向驳回节点
                     if (hasRules && m_nextHandlerWapper != null && m_nextHandlerWapper.RejectActivityModel != null)
@@ -675,12 +673,12 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.ApprovalAssignmet
 
             // When the submit needs user interaction, the callback submits again with the option
             // the user answered, using the same post.
-            bool msg = WorkflowPlugInHelper.CheckOperationResult(this.View, res, option, (formresult, opResult, opOption) =>
+            bool checkPassed = WorkflowPlugInHelper.CheckOperationResult(this.View, res, option, (formresult, opResult, opOption) =>
             {
                 SubmitAssignment(postId, opOption);
             });
 
-            if (msg)
+            if (checkPassed)
             {
                 // If some entries failed, the results are shown and the form stays open. It closes
                 // only when every entry succeeded.

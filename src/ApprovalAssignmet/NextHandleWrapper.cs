@@ -846,8 +846,8 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.ApprovalAssignmet
             {
                 // The system parameter is read again for every model. A missing or unreadable
                 // FRejectToParticipants value counts as false, which means reject to creator.
-                DynamicObject obj = SystemParameterServiceHelper.Load(Ctx, 0, 0, "WF_SystemParameter", 0, true);
-                bool isRejectParticipant = ObjectUtils.Object2Bool(obj["FRejectToParticipants"], false);
+                DynamicObject systemParameter = SystemParameterServiceHelper.Load(Ctx, 0, 0, "WF_SystemParameter", 0, true);
+                bool isRejectParticipant = ObjectUtils.Object2Bool(systemParameter["FRejectToParticipants"], false);
                 if (isRejectParticipant)
                 {
                     item.RejectPolicy = RejectPolicy.BackTo;
@@ -927,8 +927,8 @@ namespace Kingdee.BOS.ApprovalFlow.PlugIns.ApprovalAssignmet
             //2.如果系统参数设置为能，则显示
             if (approvalResult == ApprovalAssignResult.Reject)
             {
-                DynamicObject obj = SystemParameterServiceHelper.Load(Ctx, 0, 0, "WF_SystemParameter", 0, true);
-                bool isRejectParticipant = ObjectUtils.Object2Bool(obj["FRejectToParticipants"], false);
+                DynamicObject systemParameter = SystemParameterServiceHelper.Load(Ctx, 0, 0, "WF_SystemParameter", 0, true);
+                bool isRejectParticipant = ObjectUtils.Object2Bool(systemParameter["FRejectToParticipants"], false);
                 if (isRejectParticipant)
                 {
                     item.RejectPolicy = RejectPolicy.BackTo;
